@@ -1,0 +1,119 @@
+using Nexus.TCBus.StrategyBulkRQ.Types;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SolviMex
+{
+    /// <summary>
+    /// 停損單
+    /// </summary>
+    /// <seealso cref="SolviMex.Strategy1&lt;SolviMex.StrategySettings, SolviMex.OrderPriceType1&gt;" />
+    /// <seealso cref="SolviMex.IStrategy" />
+    public class STOStrategy : Strategy1<StrategySettings, OrderPriceType1>, IStrategy
+    {
+        /// <summary>
+        /// 策略類別(停損單/移動小停利單/OCO單/大小單/MLP單)
+        /// </summary>
+        /// <value>策略類別(停損單/移動小停利單/OCO單/大小單/MLP單)</value>
+        public StrategyType StrategyType => StrategyType.STO;
+
+        /// <summary>
+        /// Converts to strategyrq.
+        /// </summary>
+        /// <param name="sampleRQ">The sample rq.</param>
+        /// <returns>Nexus.TCBus.StrategyBulkRQ.Types.StrategyRQ.</returns>
+        public StrategyRQ ToStrategyRQ(StrategyRQ sampleRQ)
+        {
+            var orderSettings = OrderSettings;
+            var settings = StrategySettings;
+
+            var (trigPxType, trigQtyType, trigOp, trigValue, _) = settings.ToTrigConfig();
+            var (orderPriceType, orderValue, pxTicks) = orderSettings.GetPriceConfig();
+            var execInst = Order.ToEwgwExecInst();
+
+            var setRQ = sampleRQ.Clone();
+
+            // 共用欄位
+            setRQ.FillCommonFields(settings, orderSettings, EWGW.eStrategy.STO, "smart-54");
+
+            setRQ.LIT = new StrategyRQ.Types.Cond_LmtIfTouch()
+            {
+                EffTime = EffTime.ToString("yyyyMMdd HHmmss"),
+                ExpTime = ExpTime.ToString("yyyyMMdd") + " 235959",
+                LITTrigPxType = trigPxType,
+                LITTrigQtyType = trigQtyType,
+                LITTrigOp = trigOp,
+                LITTrigValue = (Int64)trigValue,
+                LITPxType = orderPriceType,
+                LITOrdPx = orderValue,
+                LITExecInst = execInst,
+                LITOrdQty = (Int64)(orderSettings.OrderQty * 1000),
+                LITPxTicks = pxTicks,
+            };
+
+            return setRQ;
+        }
+
+        /// <summary>
+        /// Ins the plain text.
+        /// </summary>
+        /// <returns>System.String.</returns>
+        public string ToPlainText()
+        {
+            var settings = StrategySettings;
+            var account = Account;
+            var stkCode = settings.StkCode;
+            var strategyType = StrategyType;
+            var effTime = EffTime;
+            var expTime = ExpTime;
+            var order = Order;
+            var outputStrategyType = EnumEx.GetDescriptionName(strategyType);
+            var orderSettings = OrderSettings;
+
+            return $"日期:{DateTime.Now.ToString("yyyy/MM/dd")},帳號{account.AccountText()},商品名稱:{stkCode},策略種類:{outputStrategyType}," +
+                $"起日:{effTime.ToString("yyyy/MM/dd")},迄日:{expTime.ToString("yyyy/MM/dd")},買賣類型:整股,{EnumEx.GetDescriptionName(orderSettings.OrderType)},下單種類:{orderSettings.TimeInforce.TimeInforceText()}," +
+                $"價格類別:{orderSettings.PriceType},價格:{orderSettings.FormatPriceText()},單位:{orderSettings.OrderQty}({orderSettings.OrderQty * 1000}股),下單方式:{order},觸發種類:{settings.FormatConditionText()}," +
+                $"自動拆單:OFF,自動鋪單:OFF,";
+        }
+
+        /// <summary>
+        /// Gets the settings stock.
+        /// </summary>
+        /// <returns>System.Collections.Generic.List&lt;Quote&gt;.</returns>
+        public List<Quote> GetSettingsStock()
+        {
+            var allStkCode = new List<Quote>
+            {
+                new Quote
+                {
+                    MarketType = StrategySettings.MarketType,
+                    StockCode = StrategySettings.StkCode
+                }
+            }
+            .ToList();
+            return allStkCode;
+        }
+
+        /// <summary>
+        /// Checks the strategy contents.
+        /// </summary>
+        /// <param name="stkDic">The STK dic.</param>
+        /// <returns>System.String.</returns>
+        public string CheckStrategyContents(Dictionary<string, double> stkDic)
+        {
+            var s = this;
+            var SS = s.StrategySettings;
+            var OS = s.OrderSettings;
+
+            return GetErr().FirstOrDefault(x => !x.IsNullOrWhiteSpace());
+
+            IEnumerable<string> GetErr()
+            {
+                yield return s.EffTime.CheckDate(s.ExpTime);
+                yield return SS.CheckStrategySettings(stkDic);
+                yield return OS.CheckOrderSettings(stkDic, s.StrategySettings.StkCode);
+            }
+        }
+    }
+}

@@ -1,0 +1,142 @@
+using FortifyFix;
+
+namespace System.Linq;
+public static class LinqEx
+{
+    public static IEnumerable<T> Distinct<T>(this IEnumerable<T> source, Func<T, T, bool> comparer) => source.Distinct(comparer.CreateComparer());
+
+    public static Dictionary<TKey, TResult> GroupByToDictionary<TSource, TKey, TResult>(this IEnumerable<TSource> source
+                                                                                    , Func<TSource, TKey> keySelector
+                                                                                    , Func<IGrouping<TKey, TSource>, TResult> resultSelector) => source.GroupBy(keySelector)
+                                                                                                                                                       .ToDictionary(x => x.Key, resultSelector);
+
+    public static IEnumerable<TSource[]> Chunk<TSource>(this IEnumerable<TSource> source, int size)
+    {
+        using (var enumerator = source.GetEnumerator())
+        {
+            while (enumerator.MoveNext())
+            {
+                var chunk = new TSource[size];
+                chunk[0] = enumerator.Current;
+
+                var count = 1;
+
+                while (count < chunk.Length && enumerator.MoveNext())
+                {
+                    chunk[count] = enumerator.Current;
+                    count++;
+                }
+
+                if (count == chunk.Length)
+                {
+                    yield return chunk;
+                }
+                else
+                {
+                    Array.Resize(ref chunk, count);
+                    yield return chunk;
+                    yield break;
+                }
+            }
+        }
+    }
+
+    public static IEnumerable<R> QuickSelect<T, R>(this IEnumerable<T> source, Func<T, int,CancellationToken, R> parse, CancellationToken cancellationToken = default, int? parallelCount = null)
+    {
+        var queue = new global::System.Collections.Concurrent.BlockingCollection<R?>();
+        var queueTask = new global::System.Collections.Concurrent.BlockingCollection<Task<R?>>();
+        EasyBlockingCollectionWithWaitTask<(T, int), R?>? wait = null;
+
+        using (EscapeDispose.Escape(() => wait?.SafeDispose()))
+        {
+
+            Task.Run(async () =>
+            {
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        Func<T, int, Task<R?>> func ;
+                        
+                        if (!parallelCount.HasValue)
+                        {
+                            func = (item, seq) =>
+                            {
+                                return Task.Run(() =>
+                                {
+                                    if (cancellationToken.IsCancellationRequested)
+                                    {
+                                        return default;
+                                    }
+
+                                    return parse(item, seq,cancellationToken);
+                                });
+                            };
+                        }
+                        else
+                        {
+                            wait = new EasyBlockingCollectionWithWaitTask<(T, int), R?>(tuple =>
+                            {
+                                return parse(tuple.Item1, tuple.Item2, cancellationToken);
+                            }, "", parallelCount.Value);
+
+                            func = (item, seq) =>
+                            {
+                                return wait.AddAndWait((item, seq));
+                            };
+                        }
+
+                        var seq = 0;
+
+                        foreach (var item in source)
+                        {
+                            if (cancellationToken.IsCancellationRequested)
+                            {
+                                break;
+                            }
+
+                            queueTask.Add(func(item, seq));
+                            seq++;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        e.LogException();
+                    }
+                    finally
+                    {
+                        queueTask.CompleteAdding();
+                    }
+                });
+
+                foreach (var task in queueTask.GetConsumingEnumerable(cancellationToken))
+                {
+                    queue.Add(await task);
+                }
+
+                queue.CompleteAdding();
+            });
+
+            foreach (var item in queue.GetConsumingEnumerable(cancellationToken))
+            {
+                yield return item;
+            }
+
+            Task.Run(async () =>
+            {
+                while (!queue.IsCompleted)
+                {
+                    await Task.Delay(1000);
+                }
+                queue?.SafeDispose();
+
+                while (!queueTask.IsCompleted)
+                {
+                    await Task.Delay(1000);
+                }
+                queueTask?.SafeDispose();
+            });
+        }
+    }
+
+}
