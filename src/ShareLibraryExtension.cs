@@ -1,11 +1,8 @@
-using CollectiveODMDAPI.Model;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using NX_Aegir.Service;
 using NX_LiteShareLibrary;
 using NX_SystemCheck;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -15,13 +12,11 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Grpc.Core;
-using ObberaNNGLite.Service;
-using JalsaZo.Service;
+using JalsaZo.Extension;
 
 public static class ShareLibraryExtension
 {
@@ -388,17 +383,17 @@ public static class ShareLibraryExtension
 
     public static void SysLog(this LogLevel level, string message, [CallerMemberName]string caller = "")
     {
-        Extension.LogAllWithNow(level: level
-            , jsonOrString: message
-            , caller: caller, category: "SYS-JOB");
+        Extension.LogAllWithNow(logLevel: level
+            , message: message
+            , function: caller, channel: "SYS-JOB");
     }
 
     public static void SysLogGroup(this LogLevel level, string group, string message, [CallerMemberName]string caller = "")
     {
-        Extension.LogAllWithNow(level: level
-            , jsonOrString: message
-            , group: group
-            , caller: caller, category: "SYS-JOB");
+        Extension.LogAllWithNow(logLevel: level
+            , message: message
+            , identity: group
+            , function: caller, channel: "SYS-JOB");
     }
 
     private static readonly string encodeTable = "ABCDEFGHIJKLMNOPQRSTUVWXYZ124578";

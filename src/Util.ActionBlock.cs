@@ -1,3 +1,4 @@
+using JalsaZo.Extension;
 using System.Threading.Tasks.Dataflow;
 
 public class EasyActionBlock<T> : IDisposable

@@ -1,4 +1,3 @@
-using Grpc.Net.Common;
 using Microsoft.Extensions.Logging;
 using NX_LiteShareLibrary.Extension;
 using NX_ShareInterface;
@@ -6,9 +5,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text;
-using ILogger = Microsoft.Extensions.Logging.ILogger;
 using IMessageSystemLog = NX_ShareInterface.IEventLog;
-using LogFields = (string, string, string, string, string, string, string, string, string, double, string, string, string, string, string, string, string, string);
+using LogFields = (string, string, string, string, string, string, string, (string, string, double, string, string, string, string, (string, string, string, string)));
 
 namespace JalsaZo.Extension;
 
@@ -43,8 +41,8 @@ public static class Extension
     public static void LogGroup(this LogLevel level, string group, string message, [CallerMemberName] string caller = "")
     {
         Logger.Log<IObberaLogModule, LogFields>(level, message, ("", "", "", "", "", "", "",
-                                group, "", 0d, "", "", "", "",
-                                "", "", "", ""), caller);
+                                (group, "", 0d, "", "", "", "",
+                                ("", "", "", ""))), caller);
     }
 
     public static void Log(this LogLevel level, string message, [CallerMemberName] string caller = "")
@@ -60,8 +58,8 @@ public static class Extension
     public static void Log(this LogLevel level, DateTime dateTime, string message, [CallerMemberName] string caller = "")
     {
         Logger.Log<IObberaLogModule, LogFields>(level, message, dateTime, ("", "", "", "", "", "", "",
-                        "", "", 0d, "", "", "", "",
-                        "", "", "", ""), caller);
+                        ("", "", 0d, "", "", "", "",
+                        ("", "", "", ""))), caller);
     }
 
 
@@ -93,9 +91,9 @@ public static class Extension
     {
         Logger.Log<IObberaLogModule, LogFields>(logLevel, message, dateTime, (userIP, requestIP, messageOut
                             , channel, msgInTime, msgOutTime, serverIP
-                            , identity, account, duration, connectionID
-                            , screen, statistics, customData, token
-                            , trackNo, performRecord, systemID), function);
+                            , (identity, account, duration, connectionID
+                            , screen, statistics, customData, (token
+                            , trackNo, performRecord, systemID))), function);
     }
 
 

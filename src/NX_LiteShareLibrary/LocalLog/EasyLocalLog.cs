@@ -1,11 +1,8 @@
 using System;
-using System.Dynamic;
 using System.IO;
 using System.Collections.Generic;
-using NX_LiteShareLibrary.Logger;
 using System.Reflection;
-using Extension;
-using NX_LiteShareLibrary.Schedule;
+using JalsaZo.Extension;
 
 namespace NX_LiteShareLibrary.LocalLog
 {

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using NX_LiteShareLibrary.Logger;
-using NX_LiteShareLibrary.Schedule;
 using FortifyFix;
-using Extension;
+using JalsaZo.Extension;
 using Microsoft.Extensions.Logging;
 
 namespace NX_LiteShareLibrary.LocalLog
@@ -87,7 +85,7 @@ namespace NX_LiteShareLibrary.LocalLog
             }
             catch (Exception ex)
             {
-                Ex.FortifyEmpty(ex);
+                System.Ex.FortifyEmpty(ex);
             }
 
             if (fileMaxSize.HasValue)

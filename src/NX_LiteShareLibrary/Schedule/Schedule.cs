@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using NX_LiteShareLibrary.Logger;
 
-using Extension;
+using JalsaZo.Extension;
 using Microsoft.Extensions.Logging;
 
 namespace NX_LiteShareLibrary.Schedule

@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using NX_LiteShareLibrary.Schedule;
+using JalsaZo.Extension;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -103,7 +103,7 @@ namespace NX_LiteShareLibrary.Switch
             {
                 if (x is null || x?.CanUse != true)
                 {
-                    Extension.Log(LogLevel.Information, $"[{Name}] Switch Current To Index [{Handles.IndexOf(handle)}]");
+                    global::JalsaZo.Extension.Extension.Log(LogLevel.Information, $"[{Name}] Switch Current To Index [{Handles.IndexOf(handle)}]");
                     CurrentHandle.Update(handle);
                     CurrentAsync.Post(handle?.Client);
                     First.TrySetResult(true);
@@ -123,7 +123,7 @@ namespace NX_LiteShareLibrary.Switch
                 if (x == handle)
                 {
                     var next = Handles.FirstOrDefault(h => h.CanUse);
-                    Extension.Log(LogLevel.Information, $"[{Name}] Switch Current To Index [{Handles.IndexOf(next)}]");
+                    global::JalsaZo.Extension.Extension.Log(LogLevel.Information, $"[{Name}] Switch Current To Index [{Handles.IndexOf(next)}]");
                     CurrentHandle.Update(next);
                     CurrentAsync.Post(next?.Client);
                     return (true, next?.Client);
@@ -176,11 +176,11 @@ namespace NX_LiteShareLibrary.Switch
                     {
                         if (value)
                         {
-                            Extension.Log(LogLevel.Information, "Instance[" + HandleID + "] 可以開始使用");
+                            global::JalsaZo.Extension.Extension.Log(LogLevel.Information, "Instance[" + HandleID + "] 可以開始使用");
                         }
                         else
                         {
-                            Extension.Log(LogLevel.Information, "Instance[" + HandleID + "] 不可使用");
+                            global::JalsaZo.Extension.Extension.Log(LogLevel.Information, "Instance[" + HandleID + "] 不可使用");
                         }
                     }
                     _CanUse = value;

@@ -1,45 +1,14 @@
-using FortifyFix;
+using JalsaZo.Extension;
 
 namespace System.Linq;
 public static class LinqEx
 {
-    public static IEnumerable<T> Distinct<T>(this IEnumerable<T> source, Func<T, T, bool> comparer) => source.Distinct(comparer.CreateComparer());
+    public static IEnumerable<T> Distinct<T>(this IEnumerable<T> source, Func<T, T, bool> comparer) => source.Distinct(DyEqualityComparer.CreateComparer(comparer));
 
     public static Dictionary<TKey, TResult> GroupByToDictionary<TSource, TKey, TResult>(this IEnumerable<TSource> source
                                                                                     , Func<TSource, TKey> keySelector
                                                                                     , Func<IGrouping<TKey, TSource>, TResult> resultSelector) => source.GroupBy(keySelector)
                                                                                                                                                        .ToDictionary(x => x.Key, resultSelector);
-
-    public static IEnumerable<TSource[]> Chunk<TSource>(this IEnumerable<TSource> source, int size)
-    {
-        using (var enumerator = source.GetEnumerator())
-        {
-            while (enumerator.MoveNext())
-            {
-                var chunk = new TSource[size];
-                chunk[0] = enumerator.Current;
-
-                var count = 1;
-
-                while (count < chunk.Length && enumerator.MoveNext())
-                {
-                    chunk[count] = enumerator.Current;
-                    count++;
-                }
-
-                if (count == chunk.Length)
-                {
-                    yield return chunk;
-                }
-                else
-                {
-                    Array.Resize(ref chunk, count);
-                    yield return chunk;
-                    yield break;
-                }
-            }
-        }
-    }
 
     public static IEnumerable<R> QuickSelect<T, R>(this IEnumerable<T> source, Func<T, int,CancellationToken, R> parse, CancellationToken cancellationToken = default, int? parallelCount = null)
     {

@@ -1,7 +1,6 @@
 #nullable disable
 #pragma warning disable CS8618
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -16,7 +15,7 @@ using FortifyFix;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using NX_ShareInterface;
-using static NX_LiteShareLibrary.ShareLibraryExtension;
+using JalsaZo.Extension;
 
 public static class LogEx
 {
@@ -580,7 +579,7 @@ namespace NX_LiteShareLibrary.Extension
             {
                 Task.Run(async () =>
                 {
-                    global::Extension.Log(Microsoft.Extensions.Logging.LogLevel.Information, "第一次取IP失敗,啟動Task每30秒重複嘗試取IP");
+                    global::JalsaZo.Extension.Extension.Log(Microsoft.Extensions.Logging.LogLevel.Information, "第一次取IP失敗,啟動Task每30秒重複嘗試取IP");
                     while (true)
                     {
                         await Task.Delay(30 * 1000);
@@ -591,7 +590,7 @@ namespace NX_LiteShareLibrary.Extension
                             {
                                 localIPAddress = rr;
                                 _localIPAddressCompletionSource.TrySetResult(rr);
-                                global::Extension.Log(Microsoft.Extensions.Logging.LogLevel.Information, $"重取IP成功! [{rr}]");
+                                global::JalsaZo.Extension.Extension.Log(Microsoft.Extensions.Logging.LogLevel.Information, $"重取IP成功! [{rr}]");
                                 break;
                             }
 

@@ -1,0 +1,10 @@
+using System.Text.Json;
+
+namespace StandIn;
+
+/// <summary>The stand-in's data file: accounts, holdings and quotes.</summary>
+public sealed class StandInData
+{
+    public static StandInData Load(string path) =>
+        JsonSerializer.Deserialize<StandInData>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+}
