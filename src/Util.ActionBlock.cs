@@ -64,7 +64,7 @@ public class EasyActionBlock<T> : IDisposable
             if (disposing)
             {
                 ActionBlock.Complete();
-                CancellationTokenSource.SafeDispose(CancellationTokenSource.Cancel);
+                CancellationTokenSource?.SafeDispose(CancellationTokenSource.Cancel);
             }
 
             disposedValue = true;

@@ -1,4 +1,3 @@
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 
 namespace FortifyFix;

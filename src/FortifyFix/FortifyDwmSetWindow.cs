@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Threading.Tasks.Dataflow;
 
 namespace FortifyFix;
 public static class FortifyDwmSetWindow

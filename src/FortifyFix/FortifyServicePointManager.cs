@@ -1,5 +1,3 @@
-using global::FortifyFix;
-
 namespace FortifyFix;
 
 public static class FortifyServicePointManager

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Collections.Immutable;
 
 namespace FortifyFix;
 
@@ -17,9 +16,7 @@ public static class FortifyType
     {
         _GetType = (typeName) =>
         {
-            allowedTypes.Contains(typeName);
-
-            return System.Type.GetType(typeName);
+            return allowedTypes.Contains(typeName) ? System.Type.GetType(typeName) : null;
         };
     }
 

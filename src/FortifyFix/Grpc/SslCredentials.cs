@@ -1,5 +1,3 @@
-using FortifyFix;
-using System.Security.Cryptography.X509Certificates;
 using global::Grpc.Core;
 
 namespace FortifyFix.Grpc;

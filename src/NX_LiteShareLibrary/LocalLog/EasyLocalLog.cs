@@ -8,7 +8,7 @@ namespace NX_LiteShareLibrary.LocalLog
 {
     public static class EasyLocalLog
     {
-        private static readonly string DefaultPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Log";
+        private static readonly string DefaultPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Log");
 
         private static LocalLog _DefaultLog = null;
         private static readonly object Lock = new object();

@@ -13,7 +13,6 @@ using BusinessLogicLayer;
 using BusinessLogicLayer.LogModule;
 using FortifyFix;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging;
 using NX_ShareInterface;
 using JalsaZo.Extension;
 
@@ -378,7 +377,7 @@ namespace NX_LiteShareLibrary
                     }
                 }
 
-                if (r.Item.Task.IsCompleted && r.Item.Task.IsCompleted)
+                if (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted)
                 {
                     Dic.Execute(x => x.Remove(key));
                 }
@@ -444,7 +443,7 @@ namespace NX_LiteShareLibrary
                         }
                     }
 
-                    if (r.Item.Task.IsCompleted && r.Item.Task.IsCompleted)
+                    if (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted)
                     {
                         Dic.Execute(x => x.Remove(key));
                     }

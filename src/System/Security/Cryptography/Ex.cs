@@ -1,6 +1,5 @@
 using System;
 using FortifyFix;
-using System.Security.Cryptography;
 
 namespace System.Security.Cryptography;
 

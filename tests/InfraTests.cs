@@ -1,0 +1,328 @@
+using System.Collections.Concurrent;
+using BusinessLogicLayer;
+using BusinessLogicLayer.LogModule;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using NX_LiteShareLibrary;
+using NX_LiteShareLibrary.Schedule;
+using NX_LiteShareLibrary.Switch;
+using NX_ShareInterface;
+using NX_SystemCheck;
+
+namespace SolviMex.Tests;
+
+static class Wait
+{
+    public static async Task Until(Func<bool> done, int ms = 5000)
+    {
+        var end = DateTime.Now.AddMilliseconds(ms);
+        while (!done() && DateTime.Now < end)
+            await Task.Delay(20);
+        Assert.True(done(), "timed out");
+    }
+}
+
+public class LocalLogTests
+{
+    [Fact]
+    public async Task LocalLog_writes_keeps_and_clears_files()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var old = Path.Combine(dir, $"trade_{DateTime.Today.AddDays(-10):MM_dd}.txt");
+        var kept = Path.Combine(dir, $"trade_{DateTime.Today.AddDays(-1):MM_dd}.txt");
+        File.WriteAllText(old, "old");
+        File.WriteAllText(kept, "kept");
+
+        using (var log = new NX_LiteShareLibrary.LocalLog.LocalLog("trade", 3, dir))
+        {
+            log.Write("第一行");
+            log.Write("second", System.Text.Encoding.UTF8);
+            var file = Path.Combine(dir, log.FileName);
+            await Wait.Until(() => ReadShared(file).Contains("second"));
+            Assert.Equal($"trade_{DateTime.Today:MM_dd}.txt", log.FileName);
+        }
+        Assert.False(File.Exists(old));
+        Assert.True(File.Exists(kept));
+    }
+
+    [Fact]
+    public async Task EasyLocalLog_writes_under_a_real_Log_folder()
+    {
+        var name = "easy" + Guid.NewGuid().ToString("N")[..8];
+        NX_LiteShareLibrary.LocalLog.EasyLocalLog.Log(name, "hello easy log");
+        var dir = Path.Combine(AppContext.BaseDirectory, "Log");
+        await Wait.Until(() => Directory.Exists(dir) && Directory.GetFiles(dir, name + "_*.txt").Any(f => ReadShared(f).Contains("hello easy log")));
+    }
+
+    internal static string ReadShared(string path)
+    {
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(fs).ReadToEnd();
+    }
+}
+
+public class ModuleRegistryTests
+{
+    public interface ICounterModule : IModule { IConfiguration Config { get; } int Id { get; } }
+    class Counter : ICounterModule
+    {
+        static int next;
+        public int Id { get; } = Interlocked.Increment(ref next);
+        public IConfiguration Config { get; private set; }
+        public int IniCount;
+        public void Ini(IConfiguration configuration) { Config = configuration; IniCount++; }
+    }
+
+    [Fact]
+    public void RegisterModule_honours_both_modes_and_hands_on_the_configuration()
+    {
+        var cfg = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["a"] = "1" }).Build();
+        LogicHandle.RegisterModule<ICounterModule>("k", () => new Counter(), RegisterMode.NullRegister, cfg);
+        var first = ModuleHandle<ICounterModule>.TryGetInstance("k");
+        Assert.Equal("1", first.Config["a"]);
+        Assert.Equal(1, ((Counter)first).IniCount);
+
+        LogicHandle.RegisterModule<ICounterModule>("k", () => new Counter(), RegisterMode.NullRegister);
+        Assert.Same(first, ModuleHandle<ICounterModule>.TryGetInstance("k"));
+
+        LogicHandle.RegisterModule<ICounterModule>(() => new Counter(), RegisterMode.AlwaysRegister, cfg);
+        var a = ModuleHandle<ICounterModule>.Instance;
+        LogicHandle.RegisterModule<ICounterModule>(() => new Counter(), RegisterMode.AlwaysRegister, cfg);
+        Assert.NotEqual(a.Id, ModuleHandle<ICounterModule>.Instance.Id);
+
+        LogicHandle.RemoveModule<ICounterModule>("k");
+        Assert.False(ModuleHandle<ICounterModule>.TryGetInstance("k", out _));
+    }
+}
+
+public class LoggingTests
+{
+    class Sink : ILogModule, IObberaLogger, IEventLog
+    {
+        public readonly ConcurrentQueue<string> Lines = new();
+        public void Ini(IConfiguration configuration) { }
+        public bool IsEnable(LogLevel logLevel) => true;
+        public void Log(LogLevel level, string functionName, string message, DateTime dateTime, object[] objects) => Lines.Enqueue($"{level}|{functionName}|{message}");
+        public void Log(DateTime dateTime, string 系統name, string 系統ip, LogLevel level, string message, string 網路區域, string 網路區域ip, string 客戶編號, string 作業方式, string 使用者ip, string 委託單號, string 委託書號, double 帳號, string functionName, string 市場別, string 新舊刪改別, string 網路單號, string 後台用戶, string 策略結果, string pubKey, string company, string bucketId)
+            => Lines.Enqueue($"{level}|{functionName}|{message}|{網路區域ip}|{委託單號}");
+        public void LogError(string message) => Lines.Enqueue("EVENT " + message);
+    }
+
+    static readonly Sink sink = new();
+
+    [Fact]
+    public async Task Exceptions_and_messages_reach_the_registered_log_modules()
+    {
+        JalsaZo.Extension.Extension.IniLoggerExtension(sink, sink);
+        LogicHandle.RegisterModule<ILogModule>(() => sink, RegisterMode.AlwaysRegister);
+
+        new InvalidOperationException("壞掉了").LogException("說明");
+        Logger.Log(LogLevel.Warning, "plain message", "Caller1");
+        JalsaZo.Extension.Extension.Log(LogLevel.Error, "structured message", "Caller2");
+        LogLevel.Information.SysLogGroup("群組", "job message", "Caller3");
+
+        await Wait.Until(() => sink.Lines.Count(l => l.Contains("壞掉了") || l.Contains("plain message") || l.Contains("structured message") || l.Contains("job message")) >= 5);
+        Assert.Contains(sink.Lines, l => l.StartsWith("Error|Exceptions_and_messages_reach_the_registered_log_modules|Infomation : [說明]") && l.Contains("壞掉了"));
+        Assert.Contains("Warning|Caller1|plain message", sink.Lines);
+        Assert.Contains("Error|Caller2|structured message||", sink.Lines);
+        Assert.Contains(sink.Lines, l => l.StartsWith("EVENT [") && l.EndsWith("Caller2 : structured message"));
+        Assert.Contains("Information|Caller3|job message|SYS-JOB|群組", sink.Lines);
+    }
+}
+
+public class ScheduleTests
+{
+    [Fact]
+    public async Task PerTimeSpan_runs_repeatedly_and_stops_on_cancel()
+    {
+        int count = 0;
+        var cts = Schedule.CreatePerTimeSpanSchedule("t", TimeSpan.FromMilliseconds(50), () => Interlocked.Increment(ref count));
+        await Wait.Until(() => count >= 3);
+        cts.Cancel();
+        await Task.Delay(150);
+        var stopped = count;
+        await Task.Delay(200);
+        Assert.Equal(stopped, count);
+    }
+
+    [Fact]
+    public async Task AtTimePerDay_runs_at_the_given_time()
+    {
+        int count = 0;
+        var at = DateTime.Now.AddMilliseconds(400).TimeOfDay;
+        var cts = Schedule.CreateAtTimePerDaySchedule("d", at, () => Interlocked.Increment(ref count));
+        await Task.Delay(100);
+        Assert.Equal(0, count);
+        await Wait.Until(() => count == 1);
+        cts.Cancel();
+    }
+
+    [Fact]
+    public async Task EndActionPerTimeSpan_never_overlaps_a_running_action()
+    {
+        int running = 0, most = 0, runs = 0;
+        var cts = Schedule.CreateEndActionPerTimeSpanSchedule("e", TimeSpan.FromMilliseconds(20), () =>
+        {
+            most = Math.Max(most, Interlocked.Increment(ref running));
+            Thread.Sleep(60);
+            Interlocked.Decrement(ref running);
+            Interlocked.Increment(ref runs);
+        });
+        await Wait.Until(() => runs >= 4);
+        cts.Cancel();
+        Assert.Equal(1, most);
+    }
+}
+
+public class SwitchTests
+{
+    public class Client : ICheck, IDisposable
+    {
+        public string Name;
+        public static readonly ConcurrentDictionary<string, bool> Healthy = new();
+        public double Rate => 0.1;
+        public Task<bool> CheckAsync() => Task.FromResult(Healthy[Name]);
+        public void Dispose() { }
+    }
+
+    class ClientSwitch : Switch<Client, string>
+    {
+        public ClientSwitch(params string[] names) : base(names) { }
+        protected override Client CreateClient(string config) => new Client { Name = config };
+    }
+
+    [Fact]
+    public async Task Switch_moves_to_the_next_client_when_the_check_fails()
+    {
+        Client.Healthy["s-a"] = true;
+        Client.Healthy["s-b"] = true;
+        using var sw = new ClientSwitch("s-a", "s-b");
+        var changed = new ConcurrentQueue<string>();
+        sw.OnCurrentChanged += c => changed.Enqueue(c?.Name);
+        Assert.True(await sw.StartForFirst().WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal("s-a", sw.Current.Name);
+
+        Client.Healthy["s-a"] = false;
+        await Wait.Until(() => sw.Current?.Name == "s-b");
+        Assert.Equal(new[] { "s-a", "s-b" }, changed.ToArray());
+    }
+}
+
+public class QueueTests
+{
+    [Fact]
+    public async Task ActionBlock_processes_in_order_and_disposes()
+    {
+        var seen = new ConcurrentQueue<int>();
+        var block = new EasyActionBlock<int>(x => seen.Enqueue(x));
+        for (int i = 0; i < 5; i++) block.Post(i);
+        await Wait.Until(() => seen.Count == 5);
+        Assert.Equal(new[] { 0, 1, 2, 3, 4 }, seen.ToArray());
+        block.Dispose();
+        Assert.False(block.Post(9));
+    }
+
+    [Fact]
+    public async Task BlockingCollections_process_and_answer()
+    {
+        var seen = new ConcurrentQueue<string>();
+        using var plain = new JalsaZo.Extension.EasyBlockingCollection<string>(x => seen.Enqueue(x));
+        plain.Add("x");
+        using var waiting = new JalsaZo.Extension.EasyBlockingCollectionWithWaitTask<int>(x => seen.Enqueue("w" + x));
+        await waiting.AddAndWait(1);
+        Assert.Contains("w1", seen);
+        using var answering = new JalsaZo.Extension.EasyBlockingCollectionWithWaitTask<int, int>(x => x * 2, parallelNum: 2);
+        Assert.Equal(new[] { 2, 4, 6 }, await Task.WhenAll(answering.AddAndWait(1), answering.AddAndWait(2), answering.AddAndWait(3)));
+        await Wait.Until(() => seen.Contains("x"));
+    }
+
+    [Fact]
+    public async Task QuickSelect_keeps_the_source_order()
+    {
+        var r = Enumerable.Range(1, 6).QuickSelect((x, i, c) => { Thread.Sleep((6 - x) * 10); return x * 10 + i; }, parallelCount: 3).ToArray();
+        Assert.Equal(new[] { 10, 21, 32, 43, 54, 65 }, r);
+    }
+
+    [Fact]
+    public async Task EasyWait_pairs_a_request_with_its_reply_by_key_and_times_out()
+    {
+        var wait = new EasyWait<int, string, string>(TimeSpan.FromMilliseconds(300));
+        var pending = wait.WaitForReceive(7, "request");
+        wait.Receive(7, "reply");
+        Assert.Equal(("request", "reply"), await pending);
+
+        await Assert.ThrowsAsync<OperationCanceledException>(() => wait.WaitForReceive(8, "lost"));
+        Assert.Equal(("quiet", null), await wait.WaitForReceive(9, "quiet", false));
+    }
+
+    [Fact]
+    public void Lockers_serialise_access()
+    {
+        var locker = EasyLocker.CreateLocker(new List<int>());
+        var key = new object();
+        Parallel.For(0, 200, i =>
+        {
+            locker.Execute(l => l.Add(i));
+            key.SingletonExecute(() => { });
+        });
+        Assert.Equal(200, locker.Execute(l => l.Distinct().Count()));
+        locker.Update(new List<int> { 1 });
+        Assert.Equal(1, locker.Execute(l => l.Count));
+        Assert.Equal(5, key.SingletonExecute(() => 5));
+    }
+}
+
+public class HelperTests
+{
+    [Fact]
+    public async Task Fortify_self_tests_all_pass()
+    {
+        var lines = new List<string>();
+        var r = await FortifyTest.RunTest(lines.Add);
+        Assert.True(r.Success, r.Message);
+        Assert.True(lines.Count >= 10);
+        Assert.Null(FortifyFix.FortifyType.FortifyGetType("System.IO.File"));
+    }
+
+    public class Healthy : ISystemCheck
+    {
+        public bool IsEnable => true;
+        public string 檢查項目名稱 => "健康";
+        public Task<SystemCheckDetail> CheckAsync() => Task.FromResult(new SystemCheckDetail { 檢查結果 = LogLevel.Warning, 訊息 = "慢" });
+    }
+
+    public class Disabled : ISystemCheck
+    {
+        public bool IsEnable => false;
+        public string 檢查項目名稱 => "停用";
+        public Task<SystemCheckDetail> CheckAsync() => throw new Exception();
+    }
+
+    [Fact]
+    public async Task SystemCheck_runs_every_plugin_and_reports_the_highest_level()
+    {
+        var r = await ShareLibraryExtension.SystemCheckAsync();
+        Assert.Equal(LogLevel.Warning, r.最高警示等級);
+        Assert.Contains(r.檢查明細, d => d.Item2 == "停用" && d.Item3.檢查結果 == LogLevel.None && d.Item3.訊息 == "不須檢驗");
+    }
+
+    class Holder { private int value = 3; }
+
+    [Fact]
+    public void String_byte_and_reflection_helpers()
+    {
+        var bytes = new byte[] { 0x01, 0xAB, 0xFF, 0x10 };
+        Assert.Equal("0x01ABFF10", bytes.ToHex());
+        Assert.Equal(bytes, "01ABFF10".HexToByte());
+        Assert.Equal((byte)(0x01 ^ 0xAB ^ 0xFF ^ 0x10), bytes.GetCheckSum());
+        Assert.Equal(bytes, ShareLibraryExtension.GetBytesFromBase32(ShareLibraryExtension.GetBase32FromBytes(bytes)));
+        Assert.Equal("交易 ok", "交易 ok".Encode32().Decode32());
+        Assert.True("  ".IsNullOrWhiteSpace());
+        Assert.Equal("a,b", new[] { "a", "b" }.StringJoin(","));
+
+        var field = typeof(Holder).GetField("value", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var h = new Holder();
+        field.CreateSetter<Holder, int>()(h, 42);
+        Assert.Equal(42, field.CreateGetter<Holder, int>()(h));
+    }
+}
