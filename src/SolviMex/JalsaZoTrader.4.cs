@@ -396,7 +396,7 @@ namespace SolviMex
         {
             if (StrategyType < 1 || StrategyType > 6)
             {
-                return (OnResponse<ConditionStrategyResult>)CallErrorOnResponse((int)enumErrorType.APIError, 100003, "", 0, $"{nameof(GetConditionStrategy)} 執行異常，策略類型設定有誤，請檢查條件參數");
+                return CallErrorOnResponse((int)enumErrorType.APIError, 100003, "", 0, $"{nameof(GetConditionStrategy)} 執行異常，策略類型設定有誤，請檢查條件參數").As<ConditionStrategyResult>();
             }
 
             return CheckWithResponse<ConditionStrategyResult>(
@@ -536,7 +536,7 @@ namespace SolviMex
         {
             if (StrategyType < 1 || StrategyType > 6)
             {
-                return (OnResponse<HisConditionStrategyResult>)CallErrorOnResponse((int)enumErrorType.APIError, 100003, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，策略類型設定有誤，請檢查條件參數");
+                return CallErrorOnResponse((int)enumErrorType.APIError, 100003, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，策略類型設定有誤，請檢查條件參數").As<HisConditionStrategyResult>();
             }
 
             if (DateTime.TryParseExact(SDate, "yyyy/MM/dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dtSDate) &&
@@ -544,17 +544,17 @@ namespace SolviMex
             {
                 if (dtSDate < DateTime.Now.AddYears(-2))
                 {
-                    return (OnResponse<HisConditionStrategyResult>)CallErrorOnResponse((int)enumErrorType.APIError, 100004, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，查詢區間超過範圍，僅提供近兩年之條件單設定明細查詢");
+                    return CallErrorOnResponse((int)enumErrorType.APIError, 100004, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，查詢區間超過範圍，僅提供近兩年之條件單設定明細查詢").As<HisConditionStrategyResult>();
                 }
 
                 if (dtEDate >= dtSDate.AddYears(1))
                 {
-                    return (OnResponse<HisConditionStrategyResult>)CallErrorOnResponse((int)enumErrorType.APIError, 100004, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，查詢起訖日區間僅限一年，請檢查條件參數");
+                    return CallErrorOnResponse((int)enumErrorType.APIError, 100004, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，查詢起訖日區間僅限一年，請檢查條件參數").As<HisConditionStrategyResult>();
                 }
             }
             else
             {
-                return (OnResponse<HisConditionStrategyResult>)CallErrorOnResponse((int)enumErrorType.APIError, 100004, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，日期輸入格式有誤，請檢查條件參數");
+                return CallErrorOnResponse((int)enumErrorType.APIError, 100004, "", 0, $"{nameof(GetHisConditionStrategy)} 執行異常，日期輸入格式有誤，請檢查條件參數").As<HisConditionStrategyResult>();
             }
 
             return CheckWithResponse<HisConditionStrategyResult>(
@@ -593,13 +593,13 @@ namespace SolviMex
                 if (dtSDate < DateTime.Now.AddYears(-2))
                 {
                     LogHandle.WriteTxtLog(enumLogType.System, $"[{nameof(GetHisRealizedGainLoss)}] Msg:{"輸入日期不符"} ");
-                    return (OnResponse<RealizedGainLossResult>)CallErrorOnResponse((int)enumErrorType.APIError, 201021011, "", 0, $"{nameof(GetHisRealizedGainLoss)} 執行異常，僅提供近2年內資料");
+                    return CallErrorOnResponse((int)enumErrorType.APIError, 201021011, "", 0, $"{nameof(GetHisRealizedGainLoss)} 執行異常，僅提供近2年內資料").As<RealizedGainLossResult>();
                 }
 
                 if (dtEDate > dtSDate.AddYears(1))
                 {
                     LogHandle.WriteTxtLog(enumLogType.System, $"[{nameof(GetHisRealizedGainLoss)}] Msg:{"輸入日期不符"} ");
-                    return (OnResponse<RealizedGainLossResult>)CallErrorOnResponse((int)enumErrorType.APIError, 201021011, "", 0, $"{nameof(GetHisRealizedGainLoss)} 執行異常，單次查詢區間不得超過1年");
+                    return CallErrorOnResponse((int)enumErrorType.APIError, 201021011, "", 0, $"{nameof(GetHisRealizedGainLoss)} 執行異常，單次查詢區間不得超過1年").As<RealizedGainLossResult>();
                 }
 
                 return CheckWithResponse<RealizedGainLossResult>(
@@ -619,7 +619,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 LogEx.LogException(ex, "", nameof(GetHisRealizedGainLossSync));
-                return (OnResponse<RealizedGainLossResult>)CallErrorOnResponse((int)enumErrorType.APIError, 201021011, "", 0, $"{nameof(GetHisRealizedGainLoss)} 執行異常");
+                return CallErrorOnResponse((int)enumErrorType.APIError, 201021011, "", 0, $"{nameof(GetHisRealizedGainLoss)} 執行異常").As<RealizedGainLossResult>();
             }
         }
 

@@ -66,7 +66,7 @@ namespace SolviMex
         public OnResponse<KLineResult> GetKLineSync(string Account, KLineType kLineType, enumMarketType MarketType, string StkCode, string Sdate, string Edate, enumLangType lng = enumLangType.NORMAL)
         {
             if (MarketType != enumMarketType.TWSE)//功能限制，只提供台股上市櫃商品
-                return (OnResponse<KLineResult>)CallErrorOnResponse(1, 500017, "", 0, $"GetKLine 執行異常， 僅提供台股上市櫃商品查詢");
+                return CallErrorOnResponse(1, 500017, "", 0, $"GetKLine 執行異常， 僅提供台股上市櫃商品查詢").As<KLineResult>();
 
 
             int 可查天數;
@@ -101,26 +101,26 @@ namespace SolviMex
                     var 回覆訊息= $"僅提供近{可查天數}{( isKlineForDay ? "天" : "年")}查詢";
 
                     if (startDate < 當日查詢日期區間_起始)
-                        return ((OnResponse<KLineResult>)CallErrorOnResponse(1, 500017, "", 0, string.Format(回覆訊息最終格式, 查詢單位, 回覆訊息)));
+                        return (CallErrorOnResponse(1, 500017, "", 0, string.Format(回覆訊息最終格式, 查詢單位, 回覆訊息)).As<KLineResult>());
 
 
                     var 搜尋日期區間 = isKlineForDay ? startDate.AddDays(可查天數) : startDate.AddYears(可查年數);
                     回覆訊息 = $"單次查詢最多{可查天數}{( isKlineForDay ? "天" : "年")}";
                     
                     if (endDate >= 搜尋日期區間)
-                        return ((OnResponse<KLineResult>)CallErrorOnResponse(1, 500017, "", 0, string.Format(回覆訊息最終格式, 查詢單位, 回覆訊息)));
+                        return (CallErrorOnResponse(1, 500017, "", 0, string.Format(回覆訊息最終格式, 查詢單位, 回覆訊息)).As<KLineResult>());
 
 
                 }
                 else//回傳：日期輸入格式有誤，請檢查條件參數
-                    return ((OnResponse<KLineResult>)CallErrorOnResponse(1, 500017, "", 0, $"GetKLine 執行異常，日期輸入格式有誤，請檢查條件參數"));
+                    return (CallErrorOnResponse(1, 500017, "", 0, $"GetKLine 執行異常，日期輸入格式有誤，請檢查條件參數").As<KLineResult>());
 
 
             }
             catch (Exception ex)
             {
                 LogEx.LogException(ex, "K線設定未正確載入", nameof(GetKLineSync));
-                return ((OnResponse<KLineResult>)CallErrorOnResponse(1, 500017, "", 0, $"GetKLine 執行異常，條件限制值取得失敗"));
+                return (CallErrorOnResponse(1, 500017, "", 0, $"GetKLine 執行異常，條件限制值取得失敗").As<KLineResult>());
             }
 
 
@@ -288,13 +288,13 @@ namespace SolviMex
                 {
                     string sError = "GetQuoteList執行異常，未取得" + Account + "帳號的商品訂閱總表";
                     LogHandle.WriteTxtLog(enumLogType.System, string.Format("[{0}] Error:{1}", "GetQuoteList", sError), "", nameof(GetQuoteListSync));
-                    onResponse = (OnResponse<SubQuoteListResult>)CallErrorOnResponse(1, 12, "", intHandle, sError);
+                    onResponse = CallErrorOnResponse(1, 12, "", intHandle, sError).As<SubQuoteListResult>();
                 }
             }
             catch (Exception ex)
             {
                 LogEx.LogException(ex, "", nameof(GetQuoteListSync));
-                onResponse = (OnResponse<SubQuoteListResult>)CallErrorOnResponse(1, 12, "",0, string.Format("{0} 取得己訂閱商品清單異常", "GetQuoteList"));
+                onResponse = CallErrorOnResponse(1, 12, "",0, string.Format("{0} 取得己訂閱商品清單異常", "GetQuoteList")).As<SubQuoteListResult>();
             }
 
             return onResponse;

@@ -39,7 +39,7 @@ namespace SolviMex
             {
                 if (this.CheckOverRQRPOrderLimit(Account, funcCode, funcName, lstStrategy.Count(), out var ret))
                 {
-                    return ret as OnResponse<OrderStrategyResult>;
+                    return ret.As<OrderStrategyResult>();
 
                 }
                 return this.CheckWithResponse<OrderStrategyResult>(Account, "NX_AlgoCOSVCClient", funcCode, lng, new Func<AcnoDetail, string, string, OrderStrategyResult>((detail, signatureResult, strPlainText) =>
@@ -72,7 +72,7 @@ namespace SolviMex
                         if (acno.AcnoDetail.StrategyPermissions.Contains(permissionType) == false)
                         {
                             LogHandle.WriteTxtLog(enumLogType.System, string.Format("[{0}] Msg:{1} ", funcName ?? "", $"無{EnumEx.GetDescriptionName(permissionType)}權限"), string.Empty, nameof(AddDelAlgoCOOdrStrategySync));
-                            return (OnResponse<OrderStrategyResult>)CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常，無{EnumEx.GetDescriptionName(permissionType)}權限");
+                            return CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常，無{EnumEx.GetDescriptionName(permissionType)}權限").As<OrderStrategyResult>();
                         }
                         //風控檢查(權限、範圍)，通過後才發送策略委託。
                         if ((modeType == PlainModeType.Add))
@@ -90,7 +90,7 @@ namespace SolviMex
                                 if (!string.IsNullOrEmpty(errorMsg))
                                 {
                                     LogHandle.WriteTxtLog(enumLogType.System, string.Format("[{0}] Msg:{1} ", funcName ?? "", errorMsg), string.Empty, nameof(AddDelAlgoCOOdrStrategySync));
-                                    return (OnResponse<OrderStrategyResult>)CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常，{errorMsg}");
+                                    return CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常，{errorMsg}").As<OrderStrategyResult>();
                                 }
 
                             }
@@ -103,7 +103,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 ex.LogException(funcName: nameof(AddDelAlgoCOOdrStrategySync));
-                return (OnResponse<OrderStrategyResult>)CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常");
+                return CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常").As<OrderStrategyResult>();
             }
         }
         /// <summary>
@@ -156,7 +156,7 @@ namespace SolviMex
             {
                 if (this.CheckOverRQRPOrderLimit(LoginAcno, 301002013, nameof(SendFutureApart), lstFutSprStore.Count, out var ret))
                 {
-                    return ret as OnResponse<FutureApartResult>;
+                    return ret.As<FutureApartResult>();
                 }
                 return this.CheckWithResponse<FutureApartResult>(LoginAcno, "NX_Trade_TW_SVCClient", 301002013, lng, new Func<AcnoDetail, string, string, FutureApartResult>((detail, signatureResult, strPlainText) =>
                  {
@@ -191,7 +191,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 ex.LogException(funcName: nameof(SendFutureApartSync));
-                return (OnResponse<FutureApartResult>)CallErrorOnResponse(1, 301002013, "", 0, "SendFutureApart 執行異常");
+                return CallErrorOnResponse(1, 301002013, "", 0, "SendFutureApart 執行異常").As<FutureApartResult>();
             }
         }
         /// <summary>
@@ -229,7 +229,7 @@ namespace SolviMex
             {
                 if (this.CheckOverRQRPOrderLimit(LoginAcno, 201041014, nameof(SendFutureCombined), lstDepositOptimum.Count, out var ret))
                 {
-                    return ret as OnResponse<FutCombinedResult>;
+                    return ret.As<FutCombinedResult>();
                 }
                 return this.CheckWithResponse<FutCombinedResult>(LoginAcno, "NX_Trade_TW_SVCClient", 201041014, lng, new Func<AcnoDetail, string, string, FutCombinedResult>((detail, signatureResult, strPlainText) =>
                 {
@@ -296,7 +296,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 ex.LogException(funcName: nameof(SendFutureCombinedSync));
-                return (OnResponse<FutCombinedResult>)CallErrorOnResponse(1, 201041014, "", 0, "SendFutureCombined 執行異常");
+                return CallErrorOnResponse(1, 201041014, "", 0, "SendFutureCombined 執行異常").As<FutCombinedResult>();
             }
         }
         /// <summary>
@@ -336,7 +336,7 @@ namespace SolviMex
             {
                 if (this.CheckOverRQRPOrderLimit(LoginAcno, 301002024, nameof(SendFutureOrder), lstFutureOrder.Count, out var ret))
                 {
-                    return ret as OnResponse<FutOrderResult>;
+                    return ret.As<FutOrderResult>();
                 }
                 Regex rgx = new Regex("[^a-zA-Z0-9]");
                 for (int i = 0; i < lstFutureOrder.Count; i++)
@@ -346,7 +346,7 @@ namespace SolviMex
                     {
 
                         LogHandle.WriteTxtLog(enumLogType.System, string.Format("[{0}] Msg:{1} ", "SendFutureOrder", "BasketNo Error"), string.Empty, nameof(SendFutureOrderSync));
-                        return (OnResponse<FutOrderResult>)CallErrorOnResponse(1, 301002024, "", 0, "SendFutureOrder 執行異常，BasketNo僅能輸入英數字請確認");
+                        return CallErrorOnResponse(1, 301002024, "", 0, "SendFutureOrder 執行異常，BasketNo僅能輸入英數字請確認").As<FutOrderResult>();
                     }
                 }
                 return this.CheckWithResponse<FutOrderResult>(LoginAcno, "NX_Trade_TW_SVCClient", 301002024, lng, new Func<AcnoDetail, string, string, FutOrderResult>((detail, signatureResult, strPlainText) =>
@@ -399,7 +399,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 ex.LogException(funcName: nameof(SendFutureOrderSync));
-                return (OnResponse<FutOrderResult>)CallErrorOnResponse(1, 301002024, "", 0, "SendFutureOrder 執行異常");
+                return CallErrorOnResponse(1, 301002024, "", 0, "SendFutureOrder 執行異常").As<FutOrderResult>();
             }
         }
         /// <summary>
@@ -438,7 +438,7 @@ namespace SolviMex
             {
                 if (this.CheckOverRQRPOrderLimit(LoginAcno, 301001031, nameof(SendStockOrder), lstStockOrder.Count, out var ret))
                 {
-                    return ret as OnResponse<StkOrderResult>;
+                    return ret.As<StkOrderResult>();
                 }
                 Regex rgx = new Regex("[^a-zA-Z0-9]");
                 for (int i = 0; i < lstStockOrder.Count; i++)
@@ -447,7 +447,7 @@ namespace SolviMex
                     if (rgx.IsMatch(item.BasketNo))
                     {
                         LogHandle.WriteTxtLog(enumLogType.System, string.Format("[{0}] Msg:{1} ", "SendStockOrder", "BasketNo Error"), string.Empty, nameof(SendStockOrderSync));
-                        return (OnResponse<StkOrderResult>)CallErrorOnResponse(1, 301001031, "", 0, "SendStockOrder 執行異常，BasketNo僅能輸入英數字請確認");
+                        return CallErrorOnResponse(1, 301001031, "", 0, "SendStockOrder 執行異常，BasketNo僅能輸入英數字請確認").As<StkOrderResult>();
                     }
                 }
                 return this.CheckWithResponse<StkOrderResult>(LoginAcno, "NX_Trade_TW_SVCClient", 301001031, lng, new Func<AcnoDetail, string, string, StkOrderResult>((detail, signatureResult, strPlainText) =>
@@ -564,7 +564,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 ex.LogException(funcName: nameof(SendStockOrderSync));
-                return (OnResponse<StkOrderResult>)CallErrorOnResponse(1, 301001031, "", 0, "SendStockOrder 執行異常");
+                return CallErrorOnResponse(1, 301001031, "", 0, "SendStockOrder 執行異常").As<StkOrderResult>();
             }
         }
         /// <summary>

@@ -97,10 +97,10 @@ namespace SolviMex
                 OnResponse resp;
 
                 if (!CheckGRPCandBlockCore(Account, functionName, clientName, out resp))
-                    return (OnResponse<T>)resp;
+                    return resp.As<T>();
 
                 if (!CheckFuncWorkCore(functionName, Account, enumQueryErrorType.OverRQRPLimit, 0, out resp))
-                    return (OnResponse<T>)resp;
+                    return resp.As<T>();
                 var acno = this.dicAcno.Execute(x =>
                 {
                     if (!x.TryGetValue(Account, out Acno a)) return null;
@@ -109,7 +109,7 @@ namespace SolviMex
                 if (acno == null)
                 {
                     LogHandle.WriteTxtLog(enumLogType.System, $"[{functionName}] Msg:TryGetValue_Acno=NULL", "", nameof(CheckWithResponse));
-                    return (OnResponse<T>)CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得帳戶資料");
+                    return CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得帳戶資料").As<T>();
                 }
 
                 if (acnoCheck != null)
@@ -123,7 +123,7 @@ namespace SolviMex
 
                 string DigestUserNameWithServerTime;
                 if (!CheckEnabledAndSignatureCore(functionName, acno, out DigestUserNameWithServerTime, out resp))
-                    return (OnResponse<T>)resp;
+                    return resp.As<T>();
 
                 var oReturn = func(acno.AcnoDetail);
                 if ((object)oReturn != null)
@@ -131,12 +131,12 @@ namespace SolviMex
                     return CallOnResponseWithResponse<T>(1, dwIndex, functionName, 0, oReturn);
                 }
                 LogHandle.WriteTxtLog(enumLogType.System, $"[{functionName}] Msg: RP=NULL", "", nameof(CheckWithResponse));
-                return (OnResponse<T>)CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得資料");
+                return CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得資料").As<T>();
             }
             catch (System.Exception ex)
             {
                 LogEx.LogException(ex, "", nameof(CheckWithResponse));
-                return (OnResponse<T>)CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常");
+                return CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常").As<T>();
             }
         }
 
@@ -168,10 +168,10 @@ namespace SolviMex
                 OnResponse resp;
 
                 if (!CheckGRPCandBlockCore(Account, functionName, clientName, out resp))
-                    return (OnResponse<T>)resp;
+                    return resp.As<T>();
 
                 if (!CheckFuncWorkCore(functionName, Account, enumQueryErrorType.OverRQRPLimit, 0, out resp))
-                    return (OnResponse<T>)resp;
+                    return resp.As<T>();
 
                 var acno = this.dicAcno.Execute(x =>
                 {
@@ -181,7 +181,7 @@ namespace SolviMex
                 if (acno == null)
                 {
                     LogHandle.WriteTxtLog(enumLogType.System, $"[{functionName}] Msg:TryGetValue_Acno=NULL", "", nameof(CheckWithResponse));
-                    return (OnResponse<T>)CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得帳戶資料");
+                    return CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得帳戶資料").As<T>();
                 }
 
                 if (acnoCheck != null) {
@@ -195,7 +195,7 @@ namespace SolviMex
                 var bySendByte = abyPlainTextFunc();
 
                 if (!CheckEnabledAndSignatureCore(functionName, acno, out string DigestUserNameWithServerTime, out resp, bySendByte.Item1))
-                    return (OnResponse<T>)resp;
+                    return resp.As<T>();
 
                 var oReturn = func(acno.AcnoDetail, DigestUserNameWithServerTime, bySendByte.Item2);
                 if ((object)oReturn != null)
@@ -203,12 +203,12 @@ namespace SolviMex
                     return CallOnResponseWithResponse<T>(1, dwIndex, functionName, 0, oReturn);
                 }
                 LogHandle.WriteTxtLog(enumLogType.System, $"[{functionName}] Msg: RP=NULL", "", nameof(CheckWithResponse));
-                return (OnResponse<T>)CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得資料");
+                return CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常，無法取得資料").As<T>();
             }
             catch (System.Exception ex)
             {
                 LogEx.LogException(ex, "", nameof(CheckWithResponse));
-                return (OnResponse<T>)CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常");
+                return CallErrorOnResponse(1, dwIndex, "", 0, $"{functionName} 執行異常").As<T>();
             }
         }
 
