@@ -5,14 +5,6 @@ using Nexus.TCBus.ServiceHelper.Encypt;
 
 namespace SolviMex;
 
-/// <summary>
-/// Crypt Exception
-/// </summary>
-internal class CryptException : Exception
-{
-  public CryptException() { }
-}
-
 internal static class GrpcClientEx
 {
   internal static ObberaPBMsg GetMockObberaPBMsgV2(this IMessage message, EncryptType encryptType, string trackno, string account, string token)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using JalsaZo.Extension;
 
 namespace SolviMex
 {
@@ -753,8 +754,8 @@ namespace SolviMex
             }
             catch
             {
-                //執行OutMsgLoad異常，執行異常
-                throw new Exception($@"{"OutMsgLoad執行異常"}");
+                //執行GetMsgLoad異常，執行異常
+                throw new Exception($@"{"GetMsgLoad執行異常"}");
             }
         }
         /// <summary>
@@ -1162,7 +1163,7 @@ namespace SolviMex
             catch
             {
                 //執行GetDataReadEnd異常，無回應封包解析
-                throw new Exception($@"{"GetByteArray執行異常"}");
+                throw new Exception($@"{"GetDataReadEnd執行異常"}");
             }
             return oByteArray;
         }

@@ -1,5 +1,4 @@
 using FSCrypt;
-using libCGCrypt;
 using NX_LiteShareLibrary.LocalLog;
 using System;
 using System.Collections.Generic;
@@ -12,7 +11,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using ObberaZlib;
 
 namespace SolviMex
 {
@@ -202,7 +200,7 @@ namespace SolviMex
                 // 2. 終止連線活動檢查 Thread
                 if (CheckAlive_Thread != null)
                 {
-                    CheckAlive_Thread.Abort();
+                    CheckAlive_Thread.Interrupt();
                 }
 
                 // 3. 清空所有連線相關的成員變數
@@ -414,13 +412,13 @@ namespace SolviMex
                         _LastEffectivePacketTime = DateTime.Now;
                         if (CheckAlive_Thread != null)
                         {
-                            CheckAlive_Thread.Abort();
+                            CheckAlive_Thread.Interrupt();
                             CheckAlive_Thread = null;
                         }
                         // _LastEffectivePacketTime was refreshed just before, so the new thread
                         // starts with a full 30-second window instead of a time left over from an
                         // earlier connection.
-                        CheckAlive_Thread = new Thread(new ThreadStart(CheckAlive));
+                        CheckAlive_Thread = new Thread(new ThreadStart(CheckAlive)) { IsBackground = true };
                         CheckAlive_Thread.Start();
                     }
                 }
@@ -497,7 +495,7 @@ namespace SolviMex
                 // CheckAlive passes false because it calls this method from its own thread.
                 if ((CheckAlive_Thread != null) && (bolAbortCheckAlive == true))
                 {
-                    CheckAlive_Thread.Abort();
+                    CheckAlive_Thread.Interrupt();
                     CheckAlive_Thread = null;
                 }
 
@@ -856,7 +854,7 @@ namespace SolviMex
                         break;
                     case SocketAsyncOperation.Receive:
                         // 錄制原始接收的二進制資料（用於除錯分析）
-                        Record?.Write(e.BytesTransferred > 0 ? e.Buffer : null);
+                        Record?.Write(e.BytesTransferred > 0 ? e.Buffer[..e.BytesTransferred] : null);
 
                         // 只有在連線已建立後才處理接收資料
                         if (intConnectionStatus >= 1)
@@ -2758,7 +2756,7 @@ namespace SolviMex
             // This value goes into reserve byte 5 of every packet. CloseConnection zeroes it, and
             // handshake completion copies it back from byLanguage_tmp when bolIsFirstLogin is
             // false.
-            this.byLanguage = byLanguage;
+            this.byLanguage = byLanguage_tmp = byLanguage;
         }
 
         /// <summary>
@@ -2919,7 +2917,7 @@ namespace SolviMex
                         // this FunctionID's hex form is removed and sent with update 1.
                         if (objOutList == null || objAddList == null || (objOutList.Count + objAddList.Count == 0 && bySubscribeFlag == 1)) //如果只有下取消一次，objOutList與objAddList都會是空的，要重批訂閱清單
                         {
-                            if (strResult.StartsWith(uintFunctionID.ToString("X").ToUpper()))
+                            if (strResult.StartsWith(uintFunctionID.ToString("X").ToUpper() + ";"))
                             {
                                 qHandle.Remove(strResult);
                                 // The stored value is read as a list whose first element is the
@@ -2945,7 +2943,7 @@ namespace SolviMex
                         // For a cancel with keys, only keys that are both subscribed and listed
                         // are removed, so cancelling a key that was never subscribed sends
                         // nothing.
-                        if (objAddList != null && strResult.ToString().StartsWith(uintFunctionID.ToString("X").ToUpper()) && objAddList.Contains(strResult))
+                        if (objAddList != null && strResult.ToString().StartsWith(uintFunctionID.ToString("X").ToUpper() + ";") && objAddList.Contains(strResult))
                         {
                             qHandle.Remove(strResult);
                             List<object> objTemp = (List<object>)qHandle_KeyByteData.Get(strResult);
@@ -3154,7 +3152,7 @@ namespace SolviMex
                     //原刪單理由 int
                     strMsg = strMsg + string.Format("{0}", objReportMerge.GetUInt()) + ",";
                     //刪單理由 string
-                    strMsg += objReportMerge.GetStr(Marshal.SizeOf(new TByte32()));
+                    strMsg += objReportMerge.GetStr(Marshal.SizeOf(new TByte32())) + ",";
                     //STATUS
                     strMsg = strMsg + string.Format("{0}", objReportMerge.GetByte()) + ",";
                     //RPTSEPERATOR

@@ -1,11 +1,8 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Xml.Serialization;
 using System.Globalization;
 using System.Diagnostics;
-using Microsoft.Win32;
 using System.Collections.Generic;
 
 

@@ -3,12 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-using ObberaShareMemory;
 using System.Globalization;
 
 namespace SolviMex

@@ -6,6 +6,7 @@ var settings = new ConfigurationBuilder()
     .AddCommandLine(args)
     .Build();
 await using var host = await StandInHost.StartAsync(settings);
+Console.WriteLine($"quote server on {host.Host}:{host.Quote.Port}");
 Console.WriteLine("stand-in server started; Ctrl+C stops it");
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };

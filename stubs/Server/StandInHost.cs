@@ -10,6 +10,7 @@ public sealed class StandInHost : IAsyncDisposable
     public IConfiguration Settings { get; }
     public string Host => Settings["Server:Host"] ?? "127.0.0.1";
     public StandInData Data { get; }
+    public QuoteServer Quote { get; private set; }
     readonly List<IAsyncDisposable> parts = new();
 
     StandInHost(IConfiguration settings)
@@ -22,6 +23,7 @@ public sealed class StandInHost : IAsyncDisposable
     {
         var host = new StandInHost(settings);
         // each part starts here and is stopped on dispose
+        host.parts.Add(host.Quote = QuoteServer.Start(settings, host.Data));
         return host;
     }
 
