@@ -177,17 +177,18 @@ public class QuoteTests
         var msg = new ObberaMsg("TW");
         msg.OnReply += ev.Handler;
         msg.SetDescption("台股報價");
+        msg.SetLanguage((byte)enumLangType.UTF8);
         var open = Task.Run(() => msg.Open("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
         using var peer = listener.AcceptSocket();
         listener.Stop();
         try
         {
-            Assert.Equal(0u, ReadPacket(peer));
+            Assert.Equal(0u, FunctionID(ReadPacket(peer)));
             var start = QuoteServer.Packet(0, 0, "0001", null, new byte[42 + 16]);
             peer.Send(start[..20]);
             Thread.Sleep(200);
             peer.Send(start[20..]);
-            Assert.Equal(30u, ReadPacket(peer));
+            Assert.Equal(30u, FunctionID(ReadPacket(peer)));
 
             var list = QuoteServer.Packet(30, 0, "0001", null, new byte[42 + 4]);
             var heartbeat = QuoteServer.RealPacket(20, [0]);
@@ -196,6 +197,11 @@ public class QuoteTests
             peer.Send([.. list, .. bad, .. heartbeat]);
             ev.Next((uint)enumGsEvent.CONNECT_PMMQuote);
             Assert.Single(ev.During(300), e => e.GetEventType == ObberaConst.WM_OBBERA_HEARTBIT);
+
+            // Requests after the handshake carry the language set before Open (reserve byte 5).
+            msg.SendEcho("TW".PadRight(8) + "ServerInfo");
+            var echo = ReadPacket(peer);
+            Assert.Equal((21u, (byte)enumLangType.UTF8), (FunctionID(echo), echo[35]));
 
             // No packet for more than 30 s: the alive check (every 10 s) closes the connection.
             msg._LastEffectivePacketTime = DateTime.Now.AddSeconds(-31);
@@ -208,13 +214,36 @@ public class QuoteTests
         }
     }
 
-    /// <summary>Reads one client packet (40-byte header) and returns its FunctionID.</summary>
-    static uint ReadPacket(Socket peer)
+    [Fact]
+    public void LogHandle_WritesJalsaZoFile_FilteredByLogType()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "quote-log-" + Guid.NewGuid().ToString("N"));
+        LogHandle.SetLogHandle(enumLogType.COMMON, dir);
+        try
+        {
+            LogHandle.WriteTxtLog(enumLogType.ALL, "封包明細");
+            LogHandle.WriteTxtLog(enumLogType.System, "台股報價 Is Connected", "S9A95-1234567", "Connect");
+            string text = "";
+            for (var end = DateTime.Now.AddSeconds(5); !text.Contains("Is Connected") && DateTime.Now < end; Thread.Sleep(50))
+                text = string.Concat(Directory.GetFiles(dir, "JalsaZo*").Select(f => new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
+            Assert.Contains("台股報價 Is Connected", text);
+            Assert.DoesNotContain("封包明細", text);
+        }
+        finally
+        {
+            LogHandle.SetLogType(enumLogType.NONE);
+        }
+    }
+
+    /// <summary>Reads one client packet (40-byte header) and returns its header.</summary>
+    static byte[] ReadPacket(Socket peer)
     {
         var header = ReadExactly(peer, 40);
         ReadExactly(peer, BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(24)));
-        return BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12));
+        return header;
     }
+
+    static uint FunctionID(byte[] header) => BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12));
 
     static byte[] ReadExactly(Socket peer, int n)
     {

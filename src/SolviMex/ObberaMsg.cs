@@ -436,10 +436,10 @@ namespace SolviMex
                                                                         nameof(OpenConnection)
                                                                         , ex.Message),
                                         strDescription, nameof(OpenConnection));
-                this.enc.GetBytes(this.printObj("OpenConnection:", ex));
-                // A connection failure is reported with event 2029, the same event CloseConnection
-                // raises for the RQRP key.
-                SendEventDelegate(2029, null, null, uint.MaxValue, uint.MaxValue, null);
+                byte[] abyErr = this.enc.GetBytes(this.printObj("OpenConnection:", ex));
+                // A connection failure is reported with the disconnect event of this key, as
+                // CloseConnection does: 2029 for RQRP, 2040 for a subscription server.
+                SendEventDelegate(GetServerKey() == "RQRP" ? 2029u : 2040u, null, null, uint.MaxValue, uint.MaxValue, abyErr);
             }
         }
 
