@@ -407,7 +407,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 LogHandle.WriteTxtLog(enumLogType.System,
-                    string.Format("FormatTObberaStkAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
+                    string.Format("FormatTObberaFutAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
                     "FormatTObberaFutAccount");
             }
 
@@ -433,14 +433,14 @@ namespace SolviMex
                         objStruct.abyIDCode.abyByte =
                             getBytesByStruct(input_data.Substring(1, 14).Trim(), 14, 0, enc);
                         objStruct.abyReserve.abyByte =
-                            getBytesByStruct(input_data.Substring(15, 7).Trim(), 14, 0, enc);
+                            getBytesByStruct(input_data.Substring(15, 7).Trim(), 7, 0, enc);
                         break;
                 }
             }
             catch (Exception ex)
             {
                 LogHandle.WriteTxtLog(enumLogType.System,
-                    string.Format("FormatTObberaStkAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
+                    string.Format("FormatTObberaIDAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
                     "FormatTObberaIDAccount");
             }
 
