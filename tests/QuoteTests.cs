@@ -178,8 +178,8 @@ public class QuoteTests
         msg.OnReply += ev.Handler;
         msg.SetDescption("台股報價");
         msg.SetLanguage((byte)enumLangType.UTF8);
-        var open = Task.Run(() => msg.Open("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
-        using var peer = listener.AcceptSocket();
+        Task.Run(() => msg.Open("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+        using var peer = listener.AcceptSocketAsync().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
         listener.Stop();
         try
         {
@@ -225,7 +225,7 @@ public class QuoteTests
             LogHandle.WriteTxtLog(enumLogType.System, "台股報價 Is Connected", "S9A95-1234567", "Connect");
             string text = "";
             for (var end = DateTime.Now.AddSeconds(5); !text.Contains("Is Connected") && DateTime.Now < end; Thread.Sleep(50))
-                text = string.Concat(Directory.GetFiles(dir, "JalsaZo*").Select(f => new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
+                text = string.Concat(Directory.GetFiles(dir, "JalsaZo*").Select(ReadShared));
             Assert.Contains("台股報價 Is Connected", text);
             Assert.DoesNotContain("封包明細", text);
         }
@@ -241,6 +241,12 @@ public class QuoteTests
         var header = ReadExactly(peer, 40);
         ReadExactly(peer, BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(24)));
         return header;
+    }
+
+    static string ReadShared(string file)
+    {
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd();
     }
 
     static uint FunctionID(byte[] header) => BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(12));
