@@ -3,12 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-using ObberaShareMemory;
 using System.Globalization;
 
 namespace SolviMex
@@ -412,7 +407,7 @@ namespace SolviMex
             catch (Exception ex)
             {
                 LogHandle.WriteTxtLog(enumLogType.System,
-                    string.Format("FormatTObberaStkAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
+                    string.Format("FormatTObberaFutAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
                     "FormatTObberaFutAccount");
             }
 
@@ -438,14 +433,14 @@ namespace SolviMex
                         objStruct.abyIDCode.abyByte =
                             getBytesByStruct(input_data.Substring(1, 14).Trim(), 14, 0, enc);
                         objStruct.abyReserve.abyByte =
-                            getBytesByStruct(input_data.Substring(15, 7).Trim(), 14, 0, enc);
+                            getBytesByStruct(input_data.Substring(15, 7).Trim(), 7, 0, enc);
                         break;
                 }
             }
             catch (Exception ex)
             {
                 LogHandle.WriteTxtLog(enumLogType.System,
-                    string.Format("FormatTObberaStkAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
+                    string.Format("FormatTObberaIDAccount Error，input_data:'{0}'，Msg:{1}", input_data, ex.Message), "",
                     "FormatTObberaIDAccount");
             }
 
