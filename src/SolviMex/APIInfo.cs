@@ -74,4 +74,28 @@ public class APIInfo
             ObberaPMMServer?.DisposeInstance();
         }
     }
+
+    /// <summary>
+    /// 帳號使用限制
+    /// </summary>
+    public class AccountControl
+    {
+        public string Account;
+        /// <summary> 單筆下單每次內含最多筆數 </summary>
+        public int BATCHCount;
+        /// <summary> 單筆下單每秒限制 </summary>
+        public int OrderRQRPSCount;
+        /// <summary> 帳務類查詢每秒限制 </summary>
+        public int AccountRQRPSCount;
+        /// <summary> 報價類查詢每秒限制 </summary>
+        public int QuoteRQRPSCount;
+        /// <summary> 訂閱報價每秒限制 </summary>
+        public int QuoteSubCount;
+        /// <summary> 訂閱報價每次最多個商品 </summary>
+        public int QuoteSubCountForOnce;
+        /// <summary> 訂閱報價上限 </summary>
+        public int QuoteSubMax;
+        /// <summary> K線查詢每秒限制 </summary>
+        public int KLineCount;
+    }
 }
