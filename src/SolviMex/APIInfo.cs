@@ -1,10 +1,67 @@
+using System.Text.Json;
 using SolviMex;
 
 /// <summary>
-/// 服務主機設定：報價主機清單
+/// 服務主機設定：版本與到期日、公告、使用限制、服務主機清單
 /// </summary>
 public class APIInfo
 {
+    /// <summary> 目前的 API 版本 </summary>
+    public string Version = "";
+    /// <summary> 舊版終止服務日 yyyyMMdd </summary>
+    public string ExpireDate = "";
+    /// <summary> 舊版開始提醒更新日 yyyyMMdd </summary>
+    public string EXpireRemindDate = "";
+    /// <summary> 公告 </summary>
+    public string PostA = "";
+    /// <summary> Log 保留天數 </summary>
+    public int RetentionLogDay;
+    /// <summary> 是否啟用使用限制 </summary>
+    public bool SecurityControl;
+    /// <summary> 訂閱報價總數上限 </summary>
+    public int SubscribeTotalCount;
+    /// <summary> K線可查範圍：[0] 天數、[1] 年數 </summary>
+    public int[] OneMKLine, FiveMKLine, DayKLine, WeekKLine, MonthKLine;
+    /// <summary> 登入帳號使用限制(多帳號取最大值) </summary>
+    public EasyLocker<AccountControl> AccountControlHandle = new EasyLocker<AccountControl>(null);
+    /// <summary> 保存於本機的主機紀錄 </summary>
+    public PersistenceData Persistence = new PersistenceData();
+    /// <summary> 交易(gRPC)主機 </summary>
+    internal List<ServerInfo> GrpcServers = new List<ServerInfo>();
+    /// <summary> 報價主機 </summary>
+    internal List<ServerInfo> QuoteServers = new List<ServerInfo>();
+    /// <summary> 主機紀錄檔 </summary>
+    internal string PersistencePath;
+
+    public class PersistenceData
+    {
+        /// <summary> 各服務上次連線的主機 </summary>
+        public Dictionary<string, string> XChangeLog { get; set; } = new Dictionary<string, string>();
+    }
+
+    /// <summary>
+    /// 取得環境的主機清單：回傳各服務鍵的主機(第一個為 主機:埠，第二個為主機)，
+    /// 並輸出交易主機與報價主機
+    /// </summary>
+    public IDictionary<string, IList<string>> GenericServer(string env, out List<ServerInfo> outServerList, out List<ServerInfo> outServerListForLog)
+    {
+        outServerList = GrpcServers;
+        outServerListForLog = QuoteServers;
+        return GrpcServers.Concat(QuoteServers).GroupBy(x => x.ServerKey)
+            .ToDictionary(g => g.Key, g => (IList<string>)new List<string> { $"{g.First().Host}:{g.First().Port}", g.First().Host });
+    }
+
+    /// <summary>
+    /// 保存目前各服務的主機
+    /// </summary>
+    public async Task Save()
+    {
+        foreach (var server in GenericServer("", out _, out _))
+            Persistence.XChangeLog[server.Key] = server.Value[0];
+        if (!string.IsNullOrEmpty(PersistencePath))
+            await File.WriteAllTextAsync(PersistencePath, JsonSerializer.Serialize(Persistence));
+    }
+
     /// <summary>
     /// 一台報價主機（PMM），包一個 ObberaMsg 連線
     /// </summary>
