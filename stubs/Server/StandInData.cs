@@ -5,6 +5,7 @@ namespace StandIn;
 /// <summary>The stand-in's data file: accounts, holdings and quotes.</summary>
 public sealed class StandInData
 {
+    public Gateway.GatewayData Gateway { get; set; }
     public static StandInData Load(string path) =>
         JsonSerializer.Deserialize<StandInData>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 }

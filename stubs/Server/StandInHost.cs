@@ -11,6 +11,7 @@ public sealed class StandInHost : IAsyncDisposable
     public string Host => Settings["Server:Host"] ?? "127.0.0.1";
     public StandInData Data { get; }
     readonly List<IAsyncDisposable> parts = new();
+    public Gateway.GatewayPart Gateway { get; private set; }
 
     StandInHost(IConfiguration settings)
     {
@@ -22,6 +23,7 @@ public sealed class StandInHost : IAsyncDisposable
     {
         var host = new StandInHost(settings);
         // each part starts here and is stopped on dispose
+        host.parts.Add(host.Gateway = await StandIn.Gateway.GatewayPart.StartAsync(host));
         return host;
     }
 
