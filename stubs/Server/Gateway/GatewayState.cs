@@ -96,6 +96,10 @@ public sealed class GatewayState(GatewayData data)
         {
             return Task.FromResult(Envelope.Seal(rq, null, keys, fault.SysCode));
         }
+        catch (Exception)
+        {
+            return Task.FromResult(Envelope.Seal(rq, null, keys, "9999"));
+        }
     }
 
     public void Record(OrderReport report)
