@@ -51,6 +51,7 @@ static class Envelope
     static T Decode<T>(ObberaPBMsg rq, KeySet k) where T : IMessage<T>, new()
     {
         var h = rq.Header;
+        var keyIv = EncryptHelper.GetEncryptKeyIv(h.Token, h.BL.ToString());
         string Gcm(string key, bool unique) => unique
             ? EncryptHelper.DecryptAesGcmFromNCT(rq.Body.Unpack<StringValue>().Value, key, "", "base64", "base64")
             : EncryptHelper.DecryptAesGcmFromNCT(rq.Body.Unpack<StringValue>().Value, key);
@@ -58,7 +59,7 @@ static class Envelope
         {
             EncryptType.None => rq.Body.Unpack<T>(),
             EncryptType.Aes => json.Parse<T>(EncryptHelper.DecryptAES256(rq.BodyEnc, k.AesKey, k.AesIv)),
-            EncryptType.UniqueAes => json.Parse<T>(EncryptHelper.DecryptAES256(rq.BodyEnc, EncryptHelper.GetEncryptKeyIv(h.Token, h.BL.ToString()).Item1, EncryptHelper.GetEncryptKeyIv(h.Token, h.BL.ToString()).Item2)),
+            EncryptType.UniqueAes => json.Parse<T>(EncryptHelper.DecryptAES256(rq.BodyEnc, keyIv.Item1, keyIv.Item2)),
             EncryptType.Asymmetric => json.Parse<T>(EncryptHelper.DecryptRSA(rq.BodyEnc, k.RSAKey)),
             EncryptType.AesGcm => FromAnyText<T>(Gcm(k.AesGcmKey, false)),
             EncryptType.UniqueAesGcm => FromAnyText<T>(Gcm(EncryptHelper.GetEncryptKey(h.Token, h.BL, KeyTable, 32), true)),
