@@ -12,6 +12,7 @@ public sealed class StandInHost : IAsyncDisposable
     public StandInData Data { get; }
     public QuoteServer Quote { get; private set; }
     readonly List<IAsyncDisposable> parts = new();
+    public Gateway.GatewayPart Gateway { get; private set; }
 
     StandInHost(IConfiguration settings)
     {
@@ -24,6 +25,8 @@ public sealed class StandInHost : IAsyncDisposable
         var host = new StandInHost(settings);
         // each part starts here and is stopped on dispose
         host.parts.Add(host.Quote = QuoteServer.Start(settings, host.Data));
+        host.parts.Add(host.Gateway = await StandIn.Gateway.GatewayPart.StartAsync(host));
+        host.Gateway.QuotePort = () => host.Quote.Port;
         return host;
     }
 
