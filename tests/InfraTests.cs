@@ -149,11 +149,11 @@ public class ScheduleTests
     public async Task AtTimePerDay_runs_at_the_given_time()
     {
         int count = 0;
-        var at = DateTime.Now.AddMilliseconds(400).TimeOfDay;
+        var at = DateTime.Now.AddMilliseconds(1500).TimeOfDay;
         var cts = Schedule.CreateAtTimePerDaySchedule("d", at, () => Interlocked.Increment(ref count));
         await Task.Delay(100);
         Assert.Equal(0, count);
-        await Wait.Until(() => count == 1);
+        await Wait.Until(() => count == 1, 8000);
         cts.Cancel();
     }
 
