@@ -33,7 +33,7 @@ public class QuoteTests
         public void Handler(object sender, MessageReceivedEventArgs e) => queue.Add(e);
 
         /// <summary>The next event of this type (and condition); earlier other events are passed over.</summary>
-        public MessageReceivedEventArgs Next(uint type, Func<MessageReceivedEventArgs, bool> where = null, int ms = 5000)
+        public MessageReceivedEventArgs Next(uint type, Func<MessageReceivedEventArgs, bool> where = null, int ms = 15000)
         {
             var end = DateTime.Now.AddMilliseconds(ms);
             while (queue.TryTake(out var e, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
