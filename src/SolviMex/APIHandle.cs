@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace SolviMex
 {
     /// <summary>
@@ -66,6 +68,56 @@ namespace SolviMex
                 enumQueryErrorType.OverRQRPLoginLimit => $"{functionName} 執行異常，超過每秒登入上限{limit}次",
                 _ => $"{functionName} 執行異常，超過每秒查詢上限{limit}次，請稍後再試",
             };
+        }
+
+        /// <summary>
+        /// 取得環境的服務主機設定檔，位址為設定 SolviMex:APIInfo:{環境}
+        /// </summary>
+        internal static async Task<APIInfoForJson> GetAPIInfoForJson(enumEnvironmentMode mode)
+        {
+            var key = $"SolviMex:APIInfo:{mode}";
+            var url = BusinessLogicLayer.LogicHandle.Instance.Configuration?[key];
+            if (string.IsNullOrEmpty(url))
+                throw new InvalidOperationException($"未設定服務主機設定檔位址 {key}");
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+            return JsonSerializer.Deserialize<APIInfoForJson>(await client.GetStringAsync(url));
+        }
+
+        /// <summary>
+        /// 服務主機設定檔轉為 APIInfo，並讀回 Log 目錄旁保存的主機紀錄
+        /// </summary>
+        internal static APIInfo GetAPIInfo(APIInfoForJson json)
+        {
+            static APIInfo.ServerInfo ToServerInfo(APIInfoForJson.Server x) => new APIInfo.ServerInfo
+            {
+                ServerKey = x.ServerKey,
+                Description = x.Description,
+                Host = x.Host,
+                Port = x.Port,
+                LstMarket = x.LstMarket ?? new List<int>(),
+            };
+            var info = new APIInfo
+            {
+                Version = json.Version ?? "",
+                ExpireDate = json.ExpireDate ?? "",
+                EXpireRemindDate = json.EXpireRemindDate ?? "",
+                PostA = json.PostA ?? "",
+                RetentionLogDay = json.RetentionLogDay,
+                SecurityControl = json.SecurityControl,
+                SubscribeTotalCount = json.SubscribeTotalCount,
+                OneMKLine = json.OneMKLine,
+                FiveMKLine = json.FiveMKLine,
+                DayKLine = json.DayKLine,
+                WeekKLine = json.WeekKLine,
+                MonthKLine = json.MonthKLine,
+                GrpcServers = json.GrpcServers?.Select(ToServerInfo).ToList() ?? new List<APIInfo.ServerInfo>(),
+                QuoteServers = json.QuoteServers?.Select(ToServerInfo).ToList() ?? new List<APIInfo.ServerInfo>(),
+            };
+            var logPath = Path.TrimEndingDirectorySeparator(LogHandle.SaveLogPath ?? "");
+            info.PersistencePath = Path.Combine(Path.GetDirectoryName(logPath) ?? "", $"{Path.GetFileName(logPath)}.XChangeLog.json");
+            if (File.Exists(info.PersistencePath))
+                info.Persistence = JsonSerializer.Deserialize<APIInfo.PersistenceData>(File.ReadAllText(info.PersistencePath)) ?? info.Persistence;
+            return info;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using BusinessLogicLayer;
 using EWGW;
 using Google.Protobuf;
-using Google.Protobuf.Collections;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Nexus.TCBus;
@@ -11,8 +10,13 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks.Dataflow;
-using JalsaZo;
+using JalsaZo.Extension;
+using NXLogin = Nexus.TCBus.NXLogin;
+using NXPositionPortfolio = Nexus.TCBus.NXPositionPortfolio;
+using NXTradeTW = Nexus.TCBus.NXTradeTW;
+using NXAlgoCOV2 = Nexus.TCBus.NXAlgoCOV2;
 using static SolviMex.FunctionHandle;
+using Nexus.TCBus.NXTradeTW;
 
 namespace SolviMex
 {

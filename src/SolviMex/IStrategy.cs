@@ -21,6 +21,9 @@ namespace SolviMex
 
         /// <summary> 依商品參考價檢查策略內容，正確時回傳空字串 </summary>
         string CheckStrategyContents(Dictionary<string, double> stkDic);
+
+        /// <summary> 強制單：不送策略，直接成為委託 </summary>
+        bool IsForced => false;
     }
 
     /// <summary>

@@ -1,41 +1,16 @@
-using Alchemy;
-using Alchemy.Handlers;
-using Alchemy.Server;
 using BusinessLogicLayer;
-using Grpc.Core;
 using NX_LiteShareLibrary;
-using NX_PositionPortfolio_Model;
-using NX_StockInfo_Model;
-using NX_StockScreening_Model;
-using NX_Trade_TW_Model;
-using NX_UserProfile_Model;
 using Nexus.TCBus.NXLogin;
-using Nexus.TCBus.StandardModel;
-using ProtoBuf;
-using Protocol.TCP;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
-using System.Timers;
-using ObberaZlib;
-using Builder = System.Action<System.Text.StringBuilder>;
-using GMessager = PropertyExtension.GMessager;
-using LogEx = global::LogEx;
+using JalsaZo.Extension;
 
 namespace SolviMex
 {
@@ -158,17 +133,17 @@ namespace SolviMex
 
         private Dictionary<enumMarketType, string> OVFutOrderMarketNo = new Dictionary<enumMarketType, string>
         {
-            { enumMarketType.MarketSGX202, "SGX" },
-            { enumMarketType.MarketCME203, "CME" },
-            { enumMarketType.MarketCBT204, "CBT" },
-            { enumMarketType.MarketTCE205, "TCE" },
-            { enumMarketType.MarketOSE207, "OSE" },
-            { enumMarketType.MarketHKF208, "HKF" },
-            { enumMarketType.MarketNBT209, "NBT" },
-            { enumMarketType.MarketLIF210, "LIF" },
-            { enumMarketType.MarketEUX211, "EUX" },
-            { enumMarketType.MarketASX212, "ASX" },
-            { enumMarketType.MarketBMX215, "CFE" },
+            { enumMarketType.SGX, "SGX" },
+            { enumMarketType.CME, "CME" },
+            { enumMarketType.CBOT, "CBT" },
+            { enumMarketType.TCE, "TCE" },
+            { enumMarketType.OSE, "OSE" },
+            { enumMarketType.HKFE, "HKF" },
+            { enumMarketType.NYBOT, "NBT" },
+            { enumMarketType.LIFFE, "LIF" },
+            { enumMarketType.XEUREX, "EUX" },
+            { enumMarketType.ASX, "ASX" },
+            { enumMarketType.CBOE, "CFE" },
         };
 
 

@@ -1,18 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text;
-using System.Timers;
-using Grpc.Core;
 using libCGCrypt;
 using Microsoft.Extensions.Logging;
-using NX_AlgoCO_Model;
-using Nexus.TCBus;
-using Nexus.TCBus.NXLogin;
-using ShareFunction;
-using static ObberaPMMServiceHelper.ObberaSpiderAPIHelper;
+using JalsaZo.Extension;
 
 namespace SolviMex
 {

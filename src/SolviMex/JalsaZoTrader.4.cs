@@ -1,41 +1,12 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using APIInfo;
 using BusinessLogicLayer;
-using CGCryptTW;
-using DAL;
-using Google.Protobuf;
-using Grpc.Core;
 using Microsoft.Extensions.Logging;
-using Nexus.TCBus;
-using Nexus.TCBus.Base;
-using Nexus.TCBus.Grpc;
-using Nexus.TCBus.MessageFlow;
 using Nexus.TCBus.NXLogin;
-using Nexus.TCBus.NXPositionPortfolio;
-using Nexus.TCBus.NXQuote;
-using Nexus.TCBus.NXStockInfo;
-using Nexus.TCBus.NXTrade;
-using Nexus.TCBus.NX_TW;
-using Nexus.TCBus.ServiceHelper;
-using NX_AlgoCO_Model;
-using NX_PositionPortfolio_Model;
-using NX_Trade_TW_Model;
-using NX_UserProfile_Model;
-using ShareFunction;
-using SolviMex.Quasania.Risk;
-using ObberaZlib;
-using static APIInfo.EnumUtility;
-using DAL.Fact21.Spec.TW;
-using Microsoft.Extensions.Configuration;
-using SolviMex.Quasania.Symbol;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
 using System.Globalization;
-using System.ComponentModel.Design;
+using JalsaZo.Extension;
 
 namespace SolviMex
 {

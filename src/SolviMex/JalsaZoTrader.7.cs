@@ -1,46 +1,23 @@
 using Nexus.TCBus;
-using Nexus.TCBus.AppModel;
-using Nexus.TCBus.HeadModel;
 using Nexus.TCBus.NXLogin;
-using Nexus.TCBus.NXLogin.NX_LoginSVC;
-using Nexus.TCBus.NXPositionPortfolio;
-using Nexus.TCBus.NXPositionPortfolio.NX_PositionPortfolioSVC;
-using Nexus.TCBus.NXStockScreening;
-using Nexus.TCBus.NXStockScreening.NX_StockScreeningSVC;
-using Nexus.TCBus.NXTrade.NX_Trade_TW_SVC;
-using Nexus.TCBus.NXTrade;
-using Nexus.TCBus.NXStockInformation.NX_StockInfoSVC;
-using Nexus.TCBus.NXStockInformation;
+using static Nexus.TCBus.NXLogin.NX_LoginSVC;
 using Nexus.TCBus.ServiceHelper.Encypt;
-using Nexus.TCBus.StkSubscription;
-using Nexus.TCBus.TW;
-using PBConvert;
-using StandardModelLib;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using BusinessLogicLayer;
-using Core_Socket_Lib;
-using FCoreUtilityLib;
-using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using GrpcConnects;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Nexus.TCBus.ServiceHelper;
-using System.Security.Cryptography;
-using ShareFunction;
-using SolviMex.ALGO;
-using SolviMex.Data;
+using JalsaZo.Extension;
 
 namespace SolviMex
 {
@@ -160,7 +137,7 @@ namespace SolviMex
 										{
 											OnResponseReceived = async responsePBMsg =>
 											{
-												Nexus.TCBus.NXLogin.HeartBitRP heartBitRP = GrpcClientEx.GetBodyModelV2<Nexus.TCBus.NXLogin.HeartBitRP>(responsePBMsg);
+												Nexus.TCBus.NXLogin.HeartBitRP heartBitRP = GrpcClientEx.GetBodyModelV2<Nexus.TCBus.NXLogin.HeartBitRP>(responsePBMsg, responsePBMsg.Header.HL);
 
 												switch (heartBitRP.Type)
 												{

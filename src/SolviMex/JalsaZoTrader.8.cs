@@ -1,44 +1,17 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks; 
-using JalsaZoTraderLite;
-using ObberaZlib;
 using BusinessLogicLayer;
-using Grpc.Core;
 using NX_LiteShareLibrary;
-using NX_LiteShareLibrary.Enum;
-using NX_LiteShareLibrary.JsonModels;
-using GsDataFactory;
 using GrpcConnects;
 using Microsoft.Extensions.Logging;
 
-using Nexus.TCBus;
-using Nexus.TCBus.ServiceHelper;
 using Nexus.TCBus.NXLogin;
-using Nexus.TCBus.NXTrade;
-using Nexus.TCBus.NXTrade.TWSEOrderGift;
-using Nexus.TCBus.NXPositionPortfolio;
-using Nexus.TCBus.NXStockInfo;
-using Nexus.TCBus.NXStockScreening;
-using Nexus.TCBus.NXUserProfile;
-using Google.Protobuf; 
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
 
-using System.Diagnostics.CodeAnalysis;
-using BinaryHeap;
 
-using 新光API封包解析LS_TW.STYPE;
-using static 新光API封包解析LS_TW.封包解析LS;
-using 新光API封包解析LS_TW.XMLSTYPE;
 using System.Threading.Tasks.Dataflow;
+using JalsaZo.Extension;
 
 #pragma warning disable IDE0060 // 基於相容性的考量 移除未使用的參數
 

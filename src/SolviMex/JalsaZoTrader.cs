@@ -1,29 +1,18 @@
 #region 引用函式庫
 using System;
 using BusinessLogicLayer;
-using Grpc.Core;
 using Nexus.TCBus.NXLogin;
-using NX_LiteShareLibrary;
 using System.Text;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
-using System.Diagnostics;
-using System.IO;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
-using static SolviMex.enumKindOfCAP;
 using System.Runtime.InteropServices;
-using static SolviMex.ObberaAPITrader;
-using static ShareFunction.EasyAsync;
 using static APIInfo;
-using static SolviMex.ObberaAPITrader.LoginSVCClientHandle;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using static SolviMex.ObberaAPITrader.AcnoDetail;
-using ObberaCGCrypt;
-using System.Collections.Concurrent;
 using System.Threading.Tasks.Dataflow;
+using JalsaZo.Extension;
 #endregion
 
 namespace SolviMex
@@ -36,7 +25,7 @@ namespace SolviMex
 
         private static GrpcClient grpcClient => BusinessLogicLayer.ModuleHandle<GrpcClient>.Instance;
 
-        internal LoginSVCClientHandle LoginClientHandle = new LoginSVCClientHandle();
+        internal LoginSVCClientHandle LoginClientHandle = null;
 
         private int? LastHash = null;
 
@@ -51,6 +40,8 @@ namespace SolviMex
             BusinessLogicLayer.LogicHandle.RegisterModule<JalsaZoTrader>(() => this, BusinessLogicLayer.RegisterMode.NullRegister);
 
             ConnectState = EasyLocker.CreateLocker(this);
+
+            _ = ResponseRecive();
 
             ReOpenQuoteServer.Execute(x =>
             {
@@ -304,7 +295,7 @@ namespace SolviMex
 
                     Task.Run(async () =>
                     {
-                        
+                        await new gu { doit = this, Mode = Mode }.StartAsync();
                     });
                 }
             }

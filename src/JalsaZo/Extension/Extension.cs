@@ -50,6 +50,11 @@ public static class Extension
         level.LogGroup("", message, caller);
     }
 
+    public static void Log(this string message, LogLevel level, [CallerMemberName] string caller = "")
+    {
+        Log(level, message, caller);
+    }
+
     public static void Log(this LogLevel level, string message, string identify, [CallerMemberName] string caller = "")
     {
         level.LogAllWithNow(identity: identify, message: message, function: caller);

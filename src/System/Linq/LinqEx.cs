@@ -5,6 +5,8 @@ public static class LinqEx
 {
     public static IEnumerable<T> Distinct<T>(this IEnumerable<T> source, Func<T, T, bool> comparer) => source.Distinct(DyEqualityComparer.CreateComparer(comparer));
 
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> source, Func<T, bool> predicate) => source.Where(x => x != null && predicate(x));
+
     public static Dictionary<TKey, TResult> GroupByToDictionary<TSource, TKey, TResult>(this IEnumerable<TSource> source
                                                                                     , Func<TSource, TKey> keySelector
                                                                                     , Func<IGrouping<TKey, TSource>, TResult> resultSelector) => source.GroupBy(keySelector)

@@ -1,0 +1,115 @@
+using System.Collections.Concurrent;
+using Microsoft.Extensions.Configuration;
+using SolviMex;
+using StandIn;
+
+/// <summary>
+/// One stand-in server and one trader for the process: the library keeps the first trader, GrpcClient and
+/// heartbeat handler it registers, so every trader test uses the same one, in one collection.
+/// </summary>
+static class Stand
+{
+    public static IConfigurationRoot Settings;
+    public static StandInHost Host;
+    public static JalsaZoTrader Trader;
+    public static string LogFolder;
+    public static readonly ConcurrentQueue<(int Mark, uint Index, string Str, object Value)> Responses = new();
+    static readonly SemaphoreSlim gate = new(1, 1);
+
+    public static async Task<JalsaZoTrader> StartAsync()
+    {
+        await gate.WaitAsync();
+        try
+        {
+            if (Trader != null)
+                return Trader;
+            Settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["Server:Host"] = "127.0.0.1", ["Server:GatewayPort"] = "0", ["Server:ApiInfoPort"] = "0", ["Server:QuotePort"] = "0",
+                ["Server:QuotePushMilliseconds"] = "200",
+            }).Build();
+            Host = await StandInHost.StartAsync(Settings);
+            BusinessLogicLayer.LogicHandle.Instance.Ini(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["SolviMex:APIInfo:UAT"] = $"http://127.0.0.1:{Host.Gateway.ApiInfoPort}/apiinfo/UAT",
+            }).Build());
+            LogFolder = Path.Combine(Path.GetTempPath(), "trader-tests-" + Guid.NewGuid().ToString("N"), "Log");
+            Trader = new JalsaZoTrader(LogFolder);
+            Trader.OnResponse += (mark, index, str, handle, value) => Responses.Enqueue((mark, index, str, value));
+            return Trader;
+        }
+        finally { gate.Release(); }
+    }
+
+    /// <summary>Waits (bounded) for a response whose text or value matches.</summary>
+    public static async Task<(int Mark, uint Index, string Str, object Value)> WaitFor(Func<(int Mark, uint Index, string Str, object Value), bool> match, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            foreach (var hit in Responses.Where(match))
+                return hit;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("no such response; got: " + string.Join(" | ", Responses.Select(r => $"{r.Mark},{r.Index},{r.Value}")));
+    }
+
+    public static bool Has(string text) => Responses.Any(r => (r.Value as string)?.Contains(text) == true);
+
+    /// <summary>Opens UAT unless already connected.</summary>
+    public static async Task<JalsaZoTrader> OpenAsync()
+    {
+        var trader = await StartAsync();
+        if (trader.IsGsDisconnected)
+        {
+            Responses.Clear();
+            trader.Open(enumEnvironmentMode.UAT);
+            await WaitFor(r => (r.Value as string) == "交易主機 Is Connected!!");
+        }
+        return trader;
+    }
+}
+
+[Collection("trader")]
+public class TraderTests
+{
+    [Fact]
+    public async Task Open_logs_connects_gateway_and_quote_servers_and_posts_the_announcement()
+    {
+        var trader = await Stand.StartAsync();
+        trader.SetLogType(enumLogType.ALL);
+        if (!trader.IsGsDisconnected)
+            trader.Close();
+        Stand.Responses.Clear();
+
+        trader.Open(enumEnvironmentMode.UAT);
+
+        await Stand.WaitFor(r => (r.Value as string) == "交易主機 Is Connected!!");
+        await Stand.WaitFor(r => (r.Value as string)?.StartsWith("[API公告通知] 歡迎使用測試環境") == true);
+        await Stand.WaitFor(r => (r.Value as string)?.Contains("台股報價主機Is Connected!!") == true);
+        Assert.Contains(Directory.GetFiles(Stand.LogFolder), f => Path.GetFileName(f).StartsWith("JalsaZo"));
+    }
+
+    [Fact]
+    public async Task An_expired_version_is_refused_and_told_so()
+    {
+        var trader = await Stand.OpenAsync();
+        trader.Close();
+        Stand.Settings["Server:ApiInfo:EXpireRemindDate"] = DateTime.Today.AddDays(-10).ToString("yyyyMMdd");
+        Stand.Settings["Server:ApiInfo:ExpireDate"] = DateTime.Today.ToString("yyyyMMdd");
+        try
+        {
+            Stand.Responses.Clear();
+            trader.Open(enumEnvironmentMode.UAT);
+            await Stand.WaitFor(r => (r.Value as string)?.Contains("此版本己終止服務!!") == true);
+            await Task.Delay(300);
+            Assert.False(Stand.Has("交易主機 Is Connected!!"));
+            Assert.True(trader.IsGsDisconnected);
+        }
+        finally
+        {
+            Stand.Settings["Server:ApiInfo:EXpireRemindDate"] = null;
+            Stand.Settings["Server:ApiInfo:ExpireDate"] = null;
+        }
+    }
+}
