@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Configuration;
 using SolviMex;
+using SolviMex.Tests;
 using StandIn;
 
 /// <summary>
@@ -55,6 +56,21 @@ static class Stand
     }
 
     public static bool Has(string text) => Responses.Any(r => (r.Value as string)?.Contains(text) == true);
+
+    public const string Stock = "S98A01234567", Futures = "FF000001ABC1234567", Pass = "Pass1234";
+    public static (string Path, string Password) Pfx;
+
+    /// <summary>Opens UAT and logs both accounts in (with the test certificate) unless already done.</summary>
+    public static async Task<JalsaZoTrader> LoginAsync()
+    {
+        var trader = await OpenAsync();
+        if (Pfx.Path == null)
+            Pfx = TestCertificate.Create();
+        foreach (var account in new[] { Stock, Futures })
+            if (!trader.dicAcno.Execute(x => x.ContainsKey(account)))
+                Assert.True(trader.Login(Pfx.Path, Pfx.Password, account, Pass));
+        return trader;
+    }
 
     /// <summary>Opens UAT unless already connected.</summary>
     public static async Task<JalsaZoTrader> OpenAsync()
@@ -111,5 +127,42 @@ public class TraderTests
             Stand.Settings["Server:ApiInfo:EXpireRemindDate"] = null;
             Stand.Settings["Server:ApiInfo:ExpireDate"] = null;
         }
+    }
+
+    [Fact]
+    public async Task Login_of_stock_and_futures_accounts_with_the_rules_it_rests_on()
+    {
+        var trader = await Stand.OpenAsync();
+        if (trader.dicAcno.Execute(x => x.Count) > 0)
+        {
+            trader.LogOut();
+            trader = await Stand.OpenAsync();
+        }
+        var pfx = TestCertificate.Create();
+        Stand.Responses.Clear();
+
+        // no certificate: off Windows the code cannot sign, says so and refuses
+        Assert.False(trader.Login(Stand.Stock, Stand.Pass));
+        await Stand.WaitFor(r => (r.Value as string)?.Contains("輸入的憑證資訊異常") == true);
+        await Stand.WaitFor(r => (r.Value as string)?.Contains("憑證檢核失敗") == true);
+        Assert.False(trader.Login(pfx.Path, pfx.Password, Stand.Futures, "wrong"));
+
+        Assert.True(trader.Login(pfx.Path, pfx.Password, Stand.Stock, Stand.Pass));
+        Assert.True(trader.Login(pfx.Path, pfx.Password, Stand.Futures, Stand.Pass));
+        Assert.False(trader.Login(pfx.Path, pfx.Password, Stand.Stock, Stand.Pass));
+        await Stand.WaitFor(r => (r.Value as string)?.Contains("此帳號己登入過") == true);
+        Assert.Equal(3, Stand.Responses.Count(r => r.Index == 100000 && r.Value is LoginResult));
+
+        // the heartbeat stream answers the login heartbeats
+        var log = Directory.GetFiles(Stand.LogFolder).Single(f => Path.GetFileName(f).StartsWith("JalsaZo"));
+        var until = DateTime.UtcNow.AddSeconds(10);
+        string text;
+        do
+        {
+            await Task.Delay(100);
+            using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            text = reader.ReadToEnd();
+        } while (!text.Contains("Get HeartBeat Msg") && DateTime.UtcNow < until);
+        Assert.Contains("Get HeartBeat Msg", text);
     }
 }

@@ -191,13 +191,12 @@ namespace Nexus.TCBus.ServiceHelper.Verify
     {
         public static long GetNowMillisecond() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-        /// <summary>SHA-256 (hex) over the header without ClientIP and Data, then BodyEnc and the Body bytes.</summary>
+        /// <summary>SHA-256 (hex) over the header without ClientIP, KeyValue and Data, then BodyEnc and the Body bytes.
+        /// KeyValue stays out: GrpcClient.Login adds its entries after the envelope is sealed.</summary>
         public static string CalculateChecksum(ObberaPBMsg msg)
         {
             var h = msg.Header;
             var text = new StringBuilder($"{h.BL}|{h.TrackNO}|{h.Account}|{h.Channel}|{h.Token}|{h.HL}|");
-            foreach (var kv in h.KeyValue.OrderBy(kv => kv.Key, StringComparer.Ordinal))
-                text.Append(kv.Key).Append('=').Append(kv.Value).Append(';');
             text.Append('|').Append(msg.BodyEnc).Append('|').Append(msg.Body?.ToByteString().ToBase64());
             return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToString())));
         }
