@@ -1,5 +1,5 @@
 using EWGW;
-using Nexus.TCBus.StrategyBulkRQ.Types;
+using static Nexus.TCBus.StrategyBulkRQ.Types;
 
 namespace SolviMex;
 
@@ -202,7 +202,7 @@ internal static class Extensions
             eExecQtyType.eExecQtyType_TrigLeaves,
             ss.Direction == 2 ? eOperator.eOperator_le : eOperator.eOperator_ge,
             ss.Value * 10000,
-            new sChgUnitCond { ChangeUnit = eSChangeUnit.eSChangeUnit_Pricetick, Dev = (int)(ss.Value * 10000) }),
+            new sChgUnitCond { ChangeUnit = eSChangeUnit.eSChangeUnit_Pricetick, Dev = (int)Math.Round(ss.Value * 10000) }),
         StrategyCondition1.總量 => (
             eExecPxType.eExecPxType_PrepairEstimated,
             eExecQtyType.eExecQtyType_TotDeals,
@@ -213,13 +213,13 @@ internal static class Extensions
             eExecQtyType.eExecQtyType_TrigLeaves,
             eOperator.eOperator_ge,
             ss.Value * 10000 / 100,
-            new sChgUnitCond { ChangeUnit = eSChangeUnit.eSChangeUnit_Percentage, Dev = (int)(ss.Value * 10000 / 100) }),
+            new sChgUnitCond { ChangeUnit = eSChangeUnit.eSChangeUnit_Percentage, Dev = (int)Math.Round(ss.Value * 10000 / 100) }),
         StrategyCondition1.當日跌幅 => (
             eExecPxType.eExecPxType_RangePriceChgPercentToLastPClose,
             eExecQtyType.eExecQtyType_TrigLeaves,
             eOperator.eOperator_le,
             -Math.Abs(ss.Value * 10000 / 100),
-            new sChgUnitCond { ChangeUnit = eSChangeUnit.eSChangeUnit_Percentage, Dev = (int)(ss.Value * -10000 / 100) }),
+            new sChgUnitCond { ChangeUnit = eSChangeUnit.eSChangeUnit_Percentage, Dev = (int)Math.Round(ss.Value * -10000 / 100) }),
         _ => (eExecPxType.eExecPxType_PrepairEstimated, eExecQtyType.eExecQtyType_TrigLeaves, eOperator.eOperator_ge, ss.Value, new())
     };
 
@@ -228,7 +228,7 @@ internal static class Extensions
     /// </summary>
     internal static (eExecPxType, ulong, int) GetPriceConfig(this IOrderSettings os) => os.PriceType?.ToString() switch
     {
-        "限價" => (eExecPxType.eExecPxType_Limit, (ulong)(os.OrderValue * 10000), 0),
+        "限價" => (eExecPxType.eExecPxType_Limit, (ulong)Math.Round(os.OrderValue * 10000), 0),
         "成交價" => (eExecPxType.eExecPxType_FollowtheDeal, 0, (int)os.OrderValue),
         "漲停" => (eExecPxType.eExecPxType_PriceLimitUp, 0, 0),
         "平盤" => (eExecPxType.eExecPxType_PriceFlat, 0, 0),
@@ -330,7 +330,7 @@ internal static class Extensions
         {
             QtyType = eExecQtyType.eExecQtyType_TotDeals,   //交易量
             QtyROP = pxROP,
-            Qty = (ulong)(ss.Value * 1000)
+            Qty = (ulong)Math.Round(ss.Value * 1000)
         };
     }
     #endregion
@@ -527,7 +527,7 @@ internal static class Extensions
     /// <summary>
     /// 策略起始日及終止日是否介於交易日起算89個日曆日之內
     /// </summary>
-    internal static string CheckDate(DateTime EffTime, DateTime ExpTime)
+    internal static string CheckDate(this DateTime EffTime, DateTime ExpTime)
     {
         if (WorkDayList == null || WorkDayList.Count < 2)
             return "無法取得交易日清單，請重新嘗試";

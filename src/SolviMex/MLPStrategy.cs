@@ -1,4 +1,4 @@
-using Nexus.TCBus.StrategyBulkRQ.Types;
+using static Nexus.TCBus.StrategyBulkRQ.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,14 +49,14 @@ namespace SolviMex
                 EffTime = EffTime.ToString("yyyyMMdd HHmmss"),
                 ExpTime = ExpTime.ToString("yyyyMMdd") + " 235959",
                 MTLTrigPxType = EWGW.eExecPxType.TradePxTicks,
-                MTLLower = (int)(settings.Pullback_Value * -10000),
+                MTLLower = (int)Math.Round(settings.Pullback_Value * -10000),
                 MTLPxType = orderPriceType,
                 MTLPxTicks = pxTicks,
                 MTLExecInst = execInst,
                 MTLOrdQty = (Int64)(orderSettings.OrderQty * 1000),
                 MTLExecPxChgUnit = settings.Pullback_Uint == 1 ? EWGW.eSChangeUnit.Percent : EWGW.eSChangeUnit.Price,
                 MTLStartPxROP = EWGW.eOperator.EqualOrGreater,
-                MTLStartPX = (ulong)(settings.Price * 10000D)
+                MTLStartPX = (ulong)Math.Round(settings.Price * 10000D)
             };
 
             return setRQ;

@@ -1,4 +1,4 @@
-using Nexus.TCBus.StrategyBulkRQ.Types;
+using static Nexus.TCBus.StrategyBulkRQ.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -94,8 +94,8 @@ namespace SolviMex
             setRQ.OCO.SGOCOSetPrice = null;
             setRQ.OCO.SGOCOSetQty = null;
 
-            setRQ.OCO.ApplyCondition(settings1, isTriggerLeg: true);
-            setRQ.OCO.ApplyCondition(settings2, isTriggerLeg: false);
+            setRQ.OCO.ApplyCondition(settings1, isSGO: true);
+            setRQ.OCO.ApplyCondition(settings2, isSGO: false);
 
             return setRQ;
         }
@@ -191,7 +191,7 @@ namespace SolviMex
                 yield return SS1.StkCode != SS2.StkCode ? "條件2商品須與條件1一致，請檢查條件參數" : string.Empty;
 
                 yield return OS1.CheckOrderSettings(stkDic, OS1.StkCode);
-                yield return OS2.CheckOrderSettings(stkDic, OS1.StkCode);
+                yield return OS2.CheckOrderSettings(stkDic, OS2.StkCode);
             }
         }
     }

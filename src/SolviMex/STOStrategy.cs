@@ -1,4 +1,4 @@
-using Nexus.TCBus.StrategyBulkRQ.Types;
+using static Nexus.TCBus.StrategyBulkRQ.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +44,7 @@ namespace SolviMex
                 LITTrigPxType = trigPxType,
                 LITTrigQtyType = trigQtyType,
                 LITTrigOp = trigOp,
-                LITTrigValue = (Int64)trigValue,
+                LITTrigValue = (Int64)Math.Round(trigValue),
                 LITPxType = orderPriceType,
                 LITOrdPx = orderValue,
                 LITExecInst = execInst,
