@@ -30,6 +30,10 @@ static class Stand
                 ["Server:QuotePushMilliseconds"] = "200",
             }).Build();
             Host = await StandInHost.StartAsync(Settings);
+            // small subscription limits for the stock account, so the limit rules can be reached
+            var limits = Host.Gateway.State.Data.Accounts.First(a => a.Account == Stock).Limits;
+            limits.QuoteSubCountForOnce = 3;
+            limits.QuoteSubMax = 3;
             BusinessLogicLayer.LogicHandle.Instance.Ini(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["SolviMex:APIInfo:UAT"] = $"http://127.0.0.1:{Host.Gateway.ApiInfoPort}/apiinfo/UAT",
@@ -52,7 +56,7 @@ static class Stand
                 return hit;
             await Task.Delay(50);
         }
-        throw new TimeoutException("no such response; got: " + string.Join(" | ", Responses.Select(r => $"{r.Mark},{r.Index},{r.Value}")));
+        throw new TimeoutException("no such response; got: " + string.Join(" | ", Responses.Where(r => r.Mark != 2 || r.Value is string).Select(r => $"{r.Mark},{r.Index},{r.Value}")));
     }
 
     public static bool Has(string text) => Responses.Any(r => (r.Value as string)?.Contains(text) == true);
@@ -164,5 +168,44 @@ public class TraderTests
             text = reader.ReadToEnd();
         } while (!text.Contains("Get HeartBeat Msg") && DateTime.UtcNow < until);
         Assert.Contains("Get HeartBeat Msg", text);
+    }
+
+    [Fact]
+    public async Task The_six_subscriptions_push_and_stop_within_the_limits()
+    {
+        var trader = await Stand.LoginAsync();
+        var acno = trader.dicAcno.Execute(x => x[Stand.Stock]);
+        T Q<T>(string code = "2330") where T : QuoteBasic, new() => new T { MarketType = enumMarketType.TWSE, StockCode = code };
+        var watch = new List<Watchlist> { new Watchlist { MarketType = enumMarketType.TWSE, StockCode = "2330", IndexFlag = enumQuoteIndexType.成交價 } };
+        Stand.Responses.Clear();
+
+        trader.SubscribeWatchlist(Stand.Stock, watch);
+        trader.SubscribeWatchlistAll(Stand.Stock, [Q<WatchlistAll>()]);
+        trader.SubscribeStockTick(Stand.Stock, [Q<StockTick>()]);
+        trader.SubscribeFiveTickA(Stand.Stock, [Q<FiveTickA>()]);
+        trader.SubscribeMarketInformation(Stand.Stock, [Q<MarketInformation>()]);
+        trader.SubscribeStockInformation(Stand.Stock, [Q<StockOtherInformation>()]);
+        foreach (var type in new[] { typeof(WatchListResult), typeof(WatchListAllResult), typeof(StockTickResult), typeof(FiveTickAResult), typeof(MarketInfoResult), typeof(StockOtherInfoResult) })
+            await Stand.WaitFor(r => r.Mark == 2 && r.Value?.GetType() == type);
+
+        // more than QuoteSubCountForOnce at once, then past QuoteSubMax in total
+        trader.SubscribeStockTick(Stand.Stock, [Q<StockTick>("2317"), Q<StockTick>("1101"), Q<StockTick>("2603"), Q<StockTick>("2882")]);
+        await Stand.WaitFor(r => (r.Value as string)?.Contains("超過單次訂閱上限3個商品") == true);
+        trader.SubscribeStockTick(Stand.Stock, [Q<StockTick>("2317"), Q<StockTick>("1101"), Q<StockTick>("2603")]);
+        await Stand.WaitFor(r => (r.Value as string)?.Contains("超過訂閱總數上限3個商品") == true);
+
+        trader.UnSubscribeWatchlist(Stand.Stock, watch);
+        trader.UnSubscribeWatchlistAll(Stand.Stock, [Q<WatchlistAll>()]);
+        trader.UnSubscribeStockTick(Stand.Stock, [Q<StockTick>()]);
+        trader.UnSubscribeFiveTickA(Stand.Stock, [Q<FiveTickA>()]);
+        trader.UnSubscribeMarketInformation(Stand.Stock, [Q<MarketInformation>()]);
+        trader.UnSubscribeStockInformation(Stand.Stock, [Q<StockOtherInformation>()]);
+        for (var i = 0; i < 100 && acno.報價訂閱商品表.Execute(x => x.Count) > 0; i++)
+            await Task.Delay(50);
+        Assert.Equal(0, acno.報價訂閱商品表.Execute(x => x.Count));
+        await Task.Delay(400);
+        Stand.Responses.Clear();
+        await Task.Delay(800);
+        Assert.DoesNotContain(Stand.Responses, r => r.Mark == 2);
     }
 }

@@ -154,5 +154,8 @@ public class APIInfo
         public int QuoteSubMax;
         /// <summary> K線查詢每秒限制 </summary>
         public int KLineCount;
+
+        /// <summary> 複本：合併各帳號的上限時不改動帳號自己的 </summary>
+        internal AccountControl Clone() => (AccountControl)MemberwiseClone();
     }
 }

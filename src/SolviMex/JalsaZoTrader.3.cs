@@ -529,7 +529,7 @@ namespace SolviMex
                 {
                     if (x == null)
                     {
-                        apiInfo.AccountControlHandle.Update(accountControl);
+                        apiInfo.AccountControlHandle.Update(accountControl.Clone());
                         return;
                     }
 
