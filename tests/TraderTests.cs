@@ -208,4 +208,32 @@ public class TraderTests
         await Task.Delay(800);
         Assert.DoesNotContain(Stand.Responses, r => r.Mark == 2);
     }
+
+    [Fact]
+    public async Task The_account_queries_answer_from_the_stand_in_data_and_check_their_arguments()
+    {
+        var t = await Stand.LoginAsync();
+        string today = DateTime.Today.ToString("yyyy/MM/dd"), monthAgo = DateTime.Today.AddMonths(-1).ToString("yyyy/MM/dd");
+
+        Assert.Equal(1250000.5, t.GetBankBalanceSync(Stand.Stock).objValue.BankBalanceList.Single().AvailableBalance);
+        Assert.True(t.GetConditionStrategySync(Stand.Stock, 6, "").Success);
+        Assert.True(t.GetHisConditionStrategySync(Stand.Stock, 6, "", monthAgo, today).Success);
+        var combo = t.GetFutDepositOptimumSync(Stand.Futures).objValue.DepositOptimumList.Single();
+        Assert.Equal((202701, "B", 202702, "S", (short)1), (combo.SettlementMonth1, combo.BuySell1, combo.SettlementMonth2, combo.BuySell2, combo.Qty));
+        Assert.Equal(1524000, t.GetFutInterestStoreSync(Stand.Futures, "1", "").objValue.FutInterestStoreList.Single(x => x.Currency == "TWD").Equity);
+        Assert.Empty(t.GetFutSprStoreSync(Stand.Futures).objValue.FutSprStoreList);
+        Assert.Equal([38000, -14000], t.GetFutStoreSummarySync(Stand.Futures).objValue.FutStoreSummaryList.Select(x => (int)x.ProfitLoss));
+        var realized = t.GetHisRealizedGainLossSync(Stand.Stock, monthAgo, today).objValue.RealizedGainLossList.Single();
+        Assert.Equal(("2317", 11514), (realized.StkCode, (int)realized.ProfitLoss));
+
+        // argument and account rules answer with their messages
+        Assert.Equal("GetBankBalance 執行異常，請使用證券帳號執行", t.GetBankBalanceSync(Stand.Futures).ErrorMessage);
+        Assert.Contains("尚未登入", t.GetFutStoreSummarySync("FF000009ABC7654321").ErrorMessage);
+        Assert.Contains("策略類型設定有誤", t.GetConditionStrategySync(Stand.Stock, 7, "").ErrorMessage);
+        Assert.Contains("日期輸入格式有誤", t.GetHisConditionStrategySync(Stand.Stock, 6, "", "2026-12-01", today).ErrorMessage);
+        Assert.Contains("僅提供近兩年", t.GetHisConditionStrategySync(Stand.Stock, 6, "", DateTime.Today.AddYears(-3).ToString("yyyy/MM/dd"), today).ErrorMessage);
+        Assert.Contains("區間僅限一年", t.GetHisConditionStrategySync(Stand.Stock, 6, "", DateTime.Today.AddYears(-1).ToString("yyyy/MM/dd"), today).ErrorMessage);
+        Assert.Contains("僅提供近2年內資料", t.GetHisRealizedGainLossSync(Stand.Stock, DateTime.Today.AddYears(-3).ToString("yyyy/MM/dd"), today).ErrorMessage);
+        Assert.Contains("單次查詢區間不得超過1年", t.GetHisRealizedGainLossSync(Stand.Stock, DateTime.Today.AddYears(-1).AddDays(-1).ToString("yyyy/MM/dd"), today).ErrorMessage);
+    }
 }

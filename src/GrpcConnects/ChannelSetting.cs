@@ -54,6 +54,12 @@ namespace GrpcConnects
                 {
                     if (setting.PendingHosts == null)
                         continue;
+                    // 主機未變更時沿用使用中的連線(其 Switch 已有訂閱者，例如心跳)
+                    if (setting.Handle != null && setting.Handle.Hosts.SequenceEqual(setting.PendingHosts))
+                    {
+                        setting.PendingHosts = null;
+                        continue;
+                    }
                     var old = setting.Handle;
                     setting.Handle = new ChannelHandle(setting.PendingHosts, setting.PendingFactory);
                     setting.PendingHosts = null;
@@ -135,9 +141,11 @@ namespace GrpcConnects
         public class ChannelHandle
         {
             public HostSwitch Switch { get; }
+            internal readonly (string Host, int Port)[] Hosts;
 
             internal ChannelHandle((string Host, int Port)[] hosts, Func<string, int, Task<ChannelBase>> factory)
             {
+                Hosts = hosts;
                 Switch = new HostSwitch(factory, hosts);
             }
         }
