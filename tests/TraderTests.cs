@@ -236,4 +236,35 @@ public class TraderTests
         Assert.Contains("僅提供近2年內資料", t.GetHisRealizedGainLossSync(Stand.Stock, DateTime.Today.AddYears(-3).ToString("yyyy/MM/dd"), today).ErrorMessage);
         Assert.Contains("單次查詢區間不得超過1年", t.GetHisRealizedGainLossSync(Stand.Stock, DateTime.Today.AddYears(-1).AddDays(-1).ToString("yyyy/MM/dd"), today).ErrorMessage);
     }
+
+    [Fact]
+    public async Task LogOut_Close_and_Dispose_end_the_session_and_Open_works_again()
+    {
+        var t = await Stand.LoginAsync();
+        Stand.Responses.Clear();
+
+        Assert.True(t.LogOut());
+        await Stand.WaitFor(r => r.Index == 100006 && (r.Value as string) == "LogOut!!");
+        await Stand.WaitFor(r => (r.Value as string) == "交易主機 Is Disconnected");
+        Assert.Equal(0, t.dicAcno.Execute(x => x.Count));
+        Assert.False(t.Login(Stand.Pfx.Path, Stand.Pfx.Password, Stand.Stock, Stand.Pass));
+        Assert.Null(t.GetBankBalanceSync(Stand.Stock));
+
+        t = await Stand.LoginAsync();
+        Assert.True(t.GetBankBalanceSync(Stand.Stock).Success);
+
+        Stand.Responses.Clear();
+        t.Close();
+        t.Dispose();
+        await Stand.WaitFor(r => (r.Value as string) == "交易主機 Is Disconnected");
+        Assert.Null(t.GetBankBalanceSync(Stand.Stock));
+
+        t = await Stand.LoginAsync();
+        Assert.True(t.GetBankBalanceSync(Stand.Stock).Success);
+        await Stand.WaitFor(r => (r.Value as string)?.Contains("台股報價主機Is Connected!!") == true);
+        var tick = new List<StockTick> { new StockTick { MarketType = enumMarketType.TWSE, StockCode = "2317" } };
+        t.SubscribeStockTick(Stand.Stock, tick);
+        await Stand.WaitFor(r => r.Value is StockTickResult);
+        t.UnSubscribeStockTick(Stand.Stock, tick);
+    }
 }
