@@ -171,7 +171,7 @@ public class TraderTests
     }
 
     [Fact]
-    public async Task The_six_subscriptions_push_and_stop_within_the_limits()
+    public async Task The_six_subscriptions_push_and_stop_within_the_limits_and_order_reports_arrive()
     {
         var trader = await Stand.LoginAsync();
         var acno = trader.dicAcno.Execute(x => x[Stand.Stock]);
@@ -207,6 +207,16 @@ public class TraderTests
         Stand.Responses.Clear();
         await Task.Delay(800);
         Assert.DoesNotContain(Stand.Responses, r => r.Mark == 2);
+
+        // an order the back end records reaches the logged-in account as real-time reports
+        Stand.Host.Gateway.State.Record(new Nexus.TCBus.NXPositionPortfolio.OrderReport
+        {
+            Account = Stand.Stock, Market = "S", OrderNo = "T0001", StkCode = "2330", BuySell = "B", Price = 14500000, OrderQty = 1000,
+            Kind = "O", Status = "委託成功", Time = Google.Protobuf.WellKnownTypes.Timestamp.FromDateTime(DateTime.UtcNow),
+        });
+        var report = (RealReport)(await Stand.WaitFor(r => r.Value is RealReport)).Value;
+        Assert.Equal(("T0001", "B"), (report.委託單號, report.ORDSIDE.Trim('\0')));
+        await Stand.WaitFor(r => r.Value is RealReportMerge m && m.UserID.StartsWith(Stand.Stock));
     }
 
     [Fact]

@@ -27,6 +27,7 @@ public sealed class StandInHost : IAsyncDisposable
         host.parts.Add(host.Quote = QuoteServer.Start(settings, host.Data));
         host.parts.Add(host.Gateway = await StandIn.Gateway.GatewayPart.StartAsync(host));
         host.Gateway.QuotePort = () => host.Quote.Port;
+        RealReports.Attach(host.Gateway.State, host.Quote);
         return host;
     }
 
