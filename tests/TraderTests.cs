@@ -100,11 +100,14 @@ public class TraderTests
         trader.SetLogType(enumLogType.ALL);
         if (!trader.IsGsDisconnected)
             trader.Close();
+        // a gateway host other than the one saved beside the log folder is pointed out once
+        File.WriteAllText(Stand.LogFolder + ".XChangeLog.json", "{\"XChangeLog\":{\"NX_LoginSVCClient\":\"10.0.0.1:443\"}}");
         Stand.Responses.Clear();
 
         trader.Open(enumEnvironmentMode.UAT);
 
         await Stand.WaitFor(r => (r.Value as string) == "交易主機 Is Connected!!");
+        await Stand.WaitFor(r => (r.Value as string)?.StartsWith("提醒！需連線主機127.0.0.1已有異動") == true);
         await Stand.WaitFor(r => (r.Value as string)?.StartsWith("[API公告通知] 歡迎使用測試環境") == true);
         await Stand.WaitFor(r => (r.Value as string)?.Contains("台股報價主機Is Connected!!") == true);
         Assert.Contains(Directory.GetFiles(Stand.LogFolder), f => Path.GetFileName(f).StartsWith("JalsaZo"));
