@@ -54,7 +54,7 @@ namespace SolviMex
         }
 
         /// <summary>
-        /// 依交易主機清單為各 gRPC 用戶端設定主機並啟用，回傳 GrpcClient
+        /// 依交易主機清單為各 gRPC 用戶端設定主機並啟用，回傳 GrpcClient (第一次時建立、註冊並執行)
         /// </summary>
         internal static Task<GrpcClient?> 取得群組連線(List<APIInfo.ServerInfo> serverList, List<APIInfo.ServerInfo> serverListForLog)
         {
@@ -67,7 +67,9 @@ namespace SolviMex
                 LogHandle.WriteTxtLog(enumLogType.System, $"[{nameof(取得群組連線)}] {server.Description}:{server.Host}:{server.Port}");
             ChannelSetting.Merge();
 
-            LogicHandle.RegisterModule<GrpcClient>(() => new GrpcClient(), RegisterMode.NullRegister);
+            var client = new GrpcClient();
+            if (ModuleHandle<GrpcClient>.RegisterModule(() => client, RegisterMode.NullRegister))
+                _ = Task.Run(() => client.Run());
             return Task.FromResult<GrpcClient?>(ModuleHandle<GrpcClient>.Instance);
         }
     }
