@@ -872,12 +872,12 @@ namespace SolviMex
         /// </summary>
         /// <param name="f"></param>
         /// <returns></returns>
-        public List<Nexus.TCBus.NXTradeTW.SendFutureCombinedYoRP> SendFutureCombined(FutureCombinedOrder f)
+        public Nexus.TCBus.NXTradeTW.SendFutureCombinedYoRP SendFutureCombined(AcnoDetail detail, List<DepositOptimum> lstDepositOptimum, string signature)
         {
             NXTradeTW.SendFutureCombinedYoRQ rq = new NXTradeTW.SendFutureCombinedYoRQ();
 
             //展開Result資訊
-            f.FDepositOptimum.ForEach((d) =>
+            lstDepositOptimum.ForEach((d) =>
             {
                 // FutAccountInfo must match the 18-character pattern, because groups[3] is read.
                 List<string> groups = ChangeAccount(d.FutAccountInfo);
@@ -911,7 +911,7 @@ namespace SolviMex
                 });
             });
 
-            return new List<SendFutureCombinedYoRP>();
+            return CallAPI<SendFutureCombinedYoRP>(rq, detail.Account, detail.Token, Trade_TW_SVCClient.SendFutureCombinedYo, Nexus.TCBus.ServiceHelper.Encypt.EncryptType.AesGcm);
         }
 
         /// <summary>
@@ -925,7 +925,7 @@ namespace SolviMex
             AcnoDetail detail = param.Detail;
             List<StrategyBulkRQ.Types.StrategyRQ> lstStrategyRQ = null;
             List<StrategyBulkQRY.Types.Strategy> lstStrategyQry = null;
-            SWEvents.SWEvents.LockObject(detail, (detail) =>
+            var rp = (TW_StkOrderYo_RP)SWEvents.SWEvents.LockObject(detail, (detail) =>
             {
                 var strategyList = param.Data;
                 // Only strategies that are not forced become strategy requests. Forced ones still
@@ -973,15 +973,15 @@ namespace SolviMex
                     });
                 });
 
-                // Only the strategy list is sent to the server here. rq and the response are
-                // handed together to the report that is routed by PlainMode.
+                // The strategy list is sent first; rq and that response are handed together to the
+                // report that is routed by PlainMode, then rq itself is sent.
                 StrategyBulkRP response = Trade_TW_SVCClient.StrategyBulk(new StrategyBulkRQ() { Orders = { lstStrategyRQ } });
                 IReportData rData = SubFunctionHandle.Instance.Get_ReturnModel(null, detail, param, lstStrategyQry, new StockOrderDataModel() { TW_StkOrderYo_RQ = rq, TW_StkOrderYo_RP = response });
                 SubFunctionHandle.Instance.Send_OrderMessage(SubFunctionHandle.Instance.GetRouteName(enumProcessName.PlainEmail, param.PlainMode), rData);
-                return null;
+                return CallAPI<TW_StkOrderYo_RP>(rq, detail.Account, detail.Token, Trade_TW_SVCClient.TWStkOrderYo, Nexus.TCBus.ServiceHelper.Encypt.EncryptType.AesGcm);
             });
 
-            return new List<TW_StkOrderYo_RP>();
+            return rp == null ? null : new List<TW_StkOrderYo_RP> { rp };
         }
 
         /// <summary>
@@ -996,7 +996,7 @@ namespace SolviMex
             AcnoDetail detail = param.Detail;
             List<StrategyBulkRQ.Types.StrategyRQ> lstStrategyRQ = null;
             List<StrategyBulkQRY.Types.Strategy> lstStrategyQry = null;
-            SWEvents.SWEvents.LockObject(detail, (detail) =>
+            var rp = (TWFutureOrderYoRP)SWEvents.SWEvents.LockObject(detail, (detail) =>
             {
                 var strategyList = param.Data;
                 // As in stock orders, forced strategies skip the strategy request but still become
@@ -1054,10 +1054,10 @@ namespace SolviMex
                 TWFutureOrderYoRP response = Trade_TW_SVCClient.TWFutureOrderYo(rq);
                 IReportData rData = SubFunctionHandle.Instance.Get_ReturnModel(null, detail, param, lstStrategyQry, new FutureOrderDataModel() { TWFutureOrderYoRQ = rq, TWFutureOrderYoRP = response });
                 SubFunctionHandle.Instance.Send_OrderMessage(SubFunctionHandle.Instance.GetRouteName(enumProcessName.PlainEmail, param.PlainMode), rData);
-                return null;
+                return response;
             });
 
-            return new List<TW_FutureOrderYo_RP>();
+            return rp?.Result.ToList();
         }
 
         #region BufferBlock

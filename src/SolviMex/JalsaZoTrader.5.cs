@@ -1,28 +1,4 @@
-using AlgoCO;
-using Google.Protobuf;
-using Grpc.Core;
-using Microsoft.Extensions.Logging;
-using Nexus.TCBus.NXAlgoCent;
-using Nexus.TCBus.NXAlgoCO;
-using Nexus.TCBus.NXPositionPortfolio;
-using Nexus.TCBus.NXStockScreening;
-using Nexus.TCBus.NXTrade;
-using Nexus.TCBus.NXUserProfile;
-using Nexus.TCBus.ServiceHelper;
-using Nexus.TCBus.TW;
-using Nexus.TCBus.TW.Info;
-using Nexus.TCBus.TW.Pool;
-using Nexus.TCBus.TW.Trade;
-using Nexus.TCBus.TW.Trade.AlgoTW;
-using OnTimOptimizer;
-using ShareFunction;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Threading.Tasks.Dataflow;
-using static ObberaSparkStrategyBasic.UsStockHelper;
-using static productsubs.Str;
 
 namespace SolviMex
 {

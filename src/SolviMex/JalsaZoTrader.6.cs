@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BusinessLogicLayer;
-using LogProvider;
 using Nexus.TCBus.NXAlgoCO;
 using Nexus.TCBus.NXTradeTW;
 
@@ -102,7 +101,7 @@ namespace SolviMex
             }
             catch (Exception ex)
             {
-                ex.LogException(funcName: nameof(AddDelAlgoCOOdrStrategySync));
+                ex.LogException(functionName: nameof(AddDelAlgoCOOdrStrategySync));
                 return CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常").As<OrderStrategyResult>();
             }
         }
@@ -190,7 +189,7 @@ namespace SolviMex
             }
             catch (Exception ex)
             {
-                ex.LogException(funcName: nameof(SendFutureApartSync));
+                ex.LogException(functionName: nameof(SendFutureApartSync));
                 return CallErrorOnResponse(1, 301002013, "", 0, "SendFutureApart 執行異常").As<FutureApartResult>();
             }
         }
@@ -295,7 +294,7 @@ namespace SolviMex
             }
             catch (Exception ex)
             {
-                ex.LogException(funcName: nameof(SendFutureCombinedSync));
+                ex.LogException(functionName: nameof(SendFutureCombinedSync));
                 return CallErrorOnResponse(1, 201041014, "", 0, "SendFutureCombined 執行異常").As<FutCombinedResult>();
             }
         }
@@ -398,7 +397,7 @@ namespace SolviMex
             }
             catch (Exception ex)
             {
-                ex.LogException(funcName: nameof(SendFutureOrderSync));
+                ex.LogException(functionName: nameof(SendFutureOrderSync));
                 return CallErrorOnResponse(1, 301002024, "", 0, "SendFutureOrder 執行異常").As<FutOrderResult>();
             }
         }
@@ -563,7 +562,7 @@ namespace SolviMex
             }
             catch (Exception ex)
             {
-                ex.LogException(funcName: nameof(SendStockOrderSync));
+                ex.LogException(functionName: nameof(SendStockOrderSync));
                 return CallErrorOnResponse(1, 301001031, "", 0, "SendStockOrder 執行異常").As<StkOrderResult>();
             }
         }

@@ -3,7 +3,7 @@ namespace SolviMex
     /// <summary>
     /// 證券委託
     /// </summary>
-    public class StockOrder
+    public class StockOrder : IOrder
     {
         /// <summary>識別碼</summary>
         public int Identify { get; set; }
@@ -38,7 +38,7 @@ namespace SolviMex
     /// <summary>
     /// 期權委託
     /// </summary>
-    public class FutureOrder
+    public class FutureOrder : IOrder
     {
         /// <summary>識別碼</summary>
         public int Identify { get; set; }

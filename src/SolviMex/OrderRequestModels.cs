@@ -3,40 +3,40 @@ using Nexus.TCBus;
 namespace SolviMex
 {
     /// <summary>
-    /// 委託的共用欄位 (證券與期權)，GrpcClient 展開委託時讀取
+    /// 委託的共用欄位 (證券與期權)，GrpcClient 展開委託時讀取；另一種委託沒有的欄位為預設值
     /// </summary>
     internal interface IOrder
     {
         string Account { get; }
-        short APCode { get; }
-        short TradeKind { get; }
+        short APCode => default;
+        short TradeKind => default;
         string OrderType { get; }
-        string StkCode { get; }
-        string PriceFlag { get; }
+        string StkCode => default;
+        string PriceFlag => default;
         double Price { get; }
-        long OrderQty { get; }
-        string BuySell { get; }
-        string Time_in_force { get; }
+        long OrderQty => default;
+        string BuySell => default;
+        string Time_in_force => default;
         string OrderNo { get; }
         string BasketNo { get; }
-        short FunctionCode { get; }
-        string CommodityID1 { get; }
-        string CallPut1 { get; }
-        int SettlementMonth1 { get; }
-        double StrikePrice1 { get; }
-        short OrderQty1 { get; }
-        string BuySell1 { get; }
-        string CommodityID2 { get; }
-        string CallPut2 { get; }
-        int SettlementMonth2 { get; }
-        double StrikePrice2 { get; }
-        short OrderQty2 { get; }
-        string BuySell2 { get; }
-        string OpenOffsetKind { get; }
-        string DayTradeID { get; }
-        string OrderCond { get; }
-        int SellerNo { get; }
-        string Session { get; }
+        short FunctionCode => default;
+        string CommodityID1 => default;
+        string CallPut1 => default;
+        int SettlementMonth1 => default;
+        double StrikePrice1 => default;
+        short OrderQty1 => default;
+        string BuySell1 => default;
+        string CommodityID2 => default;
+        string CallPut2 => default;
+        int SettlementMonth2 => default;
+        double StrikePrice2 => default;
+        short OrderQty2 => default;
+        string BuySell2 => default;
+        string OpenOffsetKind => default;
+        string DayTradeID => default;
+        string OrderCond => default;
+        int SellerNo => default;
+        string Session => default;
     }
 
     /// <summary> 證券下單的請求 </summary>
@@ -55,12 +55,6 @@ namespace SolviMex
         public PlainModeType PlainMode;
         public List<IStrategy> Data = new List<IStrategy>();
         public List<IOrder> FFutureOrder = new List<IOrder>();
-    }
-
-    /// <summary> 自訂價格組合式訂單的請求 </summary>
-    internal class FutureCombinedOrder
-    {
-        public List<DepositOptimum> FDepositOptimum = new List<DepositOptimum>();
     }
 
     internal static class FunctionHandle
