@@ -5,6 +5,21 @@ using SolviMex.Tests;
 using StandIn;
 
 /// <summary>
+/// The library blocks pool threads while it waits (synchronous gRPC calls, the subscription queue's wait for the
+/// heartbeat answer, the quote side's reconnect delay); with the default minimum of one pool thread per core a
+/// 2-core machine then starves the timers and sockets the tests wait on.
+/// </summary>
+static class PoolThreads
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Raise()
+    {
+        ThreadPool.GetMinThreads(out var worker, out var io);
+        ThreadPool.SetMinThreads(Math.Max(worker, 16), io);
+    }
+}
+
+/// <summary>
 /// One stand-in server and one trader for the process: the library keeps the first trader, GrpcClient and
 /// heartbeat handler it registers, so every trader test uses the same one, in one collection.
 /// </summary>
@@ -76,7 +91,7 @@ static class Stand
         return trader;
     }
 
-    /// <summary>Opens UAT unless already connected.</summary>
+    /// <summary>Opens UAT unless already connected, and waits for the quote side too.</summary>
     public static async Task<JalsaZoTrader> OpenAsync()
     {
         var trader = await StartAsync();
@@ -85,10 +100,16 @@ static class Stand
             Responses.Clear();
             trader.Open(enumEnvironmentMode.UAT);
             await WaitFor(r => (r.Value as string) == "交易主機 Is Connected!!");
+            // Close re-arms the quote side only once its connecting is done
+            await WaitFor(r => (r.Value as string)?.Contains("台股報價主機Is Connected!!") == true);
         }
         return trader;
     }
 }
+
+/// <summary>Run apart from the other tests: the trader's background work would upset their timing.</summary>
+[CollectionDefinition("trader", DisableParallelization = true)]
+public class TraderCollection { }
 
 [Collection("trader")]
 public class TraderTests
@@ -97,7 +118,7 @@ public class TraderTests
     public async Task Open_logs_connects_gateway_and_quote_servers_and_posts_the_announcement()
     {
         var trader = await Stand.StartAsync();
-        trader.SetLogType(enumLogType.ALL);
+        trader.SetLogType(enumLogType.System);
         if (!trader.IsGsDisconnected)
             trader.Close();
         // a gateway host other than the one saved beside the log folder is pointed out once
@@ -146,6 +167,7 @@ public class TraderTests
             trader = await Stand.OpenAsync();
         }
         var pfx = TestCertificate.Create();
+        trader.SetLogType(enumLogType.ALL);
         Stand.Responses.Clear();
 
         // no certificate: off Windows the code cannot sign, says so and refuses
@@ -160,7 +182,7 @@ public class TraderTests
         await Stand.WaitFor(r => (r.Value as string)?.Contains("此帳號己登入過") == true);
         Assert.Equal(3, Stand.Responses.Count(r => r.Index == 100000 && r.Value is LoginResult));
 
-        // the heartbeat stream answers the login heartbeats
+        // the heartbeat stream answers the login heartbeats (logged at level ALL)
         var log = Directory.GetFiles(Stand.LogFolder).Single(f => Path.GetFileName(f).StartsWith("JalsaZo"));
         var until = DateTime.UtcNow.AddSeconds(10);
         string text;
@@ -170,6 +192,7 @@ public class TraderTests
             using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             text = reader.ReadToEnd();
         } while (!text.Contains("Get HeartBeat Msg") && DateTime.UtcNow < until);
+        trader.SetLogType(enumLogType.COMMON);
         Assert.Contains("Get HeartBeat Msg", text);
     }
 
@@ -274,7 +297,6 @@ public class TraderTests
 
         t = await Stand.LoginAsync();
         Assert.True(t.GetBankBalanceSync(Stand.Stock).Success);
-        await Stand.WaitFor(r => (r.Value as string)?.Contains("台股報價主機Is Connected!!") == true);
         var tick = new List<StockTick> { new StockTick { MarketType = enumMarketType.TWSE, StockCode = "2317" } };
         t.SubscribeStockTick(Stand.Stock, tick);
         await Stand.WaitFor(r => r.Value is StockTickResult);
