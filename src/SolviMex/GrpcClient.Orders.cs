@@ -84,15 +84,15 @@ namespace SolviMex
 
         public NXTradeTW.SendFutureSplitYoRP SendFutureApart(AcnoDetail detail, List<FutSprStore> lstFutSprStore, string signature)
         {
-            var rq = new NXTradeTW.SendFutureSplitYoRQ();
+            var rq = new NXTradeTW.SendFutureSplitYoRQ { Signature = signature ?? "" };
             rq.Result.Add(lstFutSprStore.DistinctBy(f => f.SeqNo).Select(mu));
             return CallAPI<NXTradeTW.SendFutureSplitYoRP>(rq, detail.Account, detail.Token, Trade_TW_SVCClient.SendFutureSplitYo, EncryptType.AesGcm);
         }
 
         public List<NXTradeTW.TW_FutureOrderYo_RP> SendFutureOrder(AcnoDetail detail, List<FutureOrder> lstFutureOrder, string strPlainText, string signature)
-            => TWFutureOrderYo(new FutureOrderRequestModel { Detail = detail, PlainMode = PlainModeType.Yes, FFutureOrder = lstFutureOrder.Cast<IOrder>().ToList() });
+            => TWFutureOrderYo(new FutureOrderRequestModel { Detail = detail, PlainMode = PlainModeType.Yes, PlainText = strPlainText, Signature = signature, FFutureOrder = lstFutureOrder.Cast<IOrder>().ToList() });
 
         public List<TW_StkOrderYo_RP> SendStockOrder(AcnoDetail detail, List<StockOrder> lstStockOrder, string strPlainText, string signature)
-            => TW_StkOrderYo(new StockOrderRequestModel { Detail = detail, PlainMode = PlainModeType.Yes, FStockOrder = lstStockOrder.Cast<IOrder>().ToList() });
+            => TW_StkOrderYo(new StockOrderRequestModel { Detail = detail, PlainMode = PlainModeType.Yes, PlainText = strPlainText, Signature = signature, FStockOrder = lstStockOrder.Cast<IOrder>().ToList() });
     }
 }

@@ -874,7 +874,7 @@ namespace SolviMex
         /// <returns></returns>
         public Nexus.TCBus.NXTradeTW.SendFutureCombinedYoRP SendFutureCombined(AcnoDetail detail, List<DepositOptimum> lstDepositOptimum, string signature)
         {
-            NXTradeTW.SendFutureCombinedYoRQ rq = new NXTradeTW.SendFutureCombinedYoRQ();
+            NXTradeTW.SendFutureCombinedYoRQ rq = new NXTradeTW.SendFutureCombinedYoRQ() { Signature = signature ?? "" };
 
             //展開Result資訊
             lstDepositOptimum.ForEach((d) =>
@@ -921,7 +921,7 @@ namespace SolviMex
         /// <returns></returns>
         public List<TW_StkOrderYo_RP> TW_StkOrderYo(StockOrderRequestModel param)
         {
-            TW_StkOrderYo_RQ rq = new TW_StkOrderYo_RQ();
+            TW_StkOrderYo_RQ rq = new TW_StkOrderYo_RQ() { PlainText = param.PlainText ?? "", Signature = param.Signature ?? "" };
             AcnoDetail detail = param.Detail;
             List<StrategyBulkRQ.Types.StrategyRQ> lstStrategyRQ = null;
             List<StrategyBulkQRY.Types.Strategy> lstStrategyQry = null;
@@ -991,7 +991,7 @@ namespace SolviMex
         /// <returns></returns>
         public List<Nexus.TCBus.NXTradeTW.TW_FutureOrderYo_RP> TWFutureOrderYo(FutureOrderRequestModel param)
         {
-            NXTradeTW.TWFutureOrderYoRQ rq = new NXTradeTW.TWFutureOrderYoRQ();
+            NXTradeTW.TWFutureOrderYoRQ rq = new NXTradeTW.TWFutureOrderYoRQ() { PlainText = param.PlainText ?? "", Signature = param.Signature ?? "" };
 
             AcnoDetail detail = param.Detail;
             List<StrategyBulkRQ.Types.StrategyRQ> lstStrategyRQ = null;

@@ -46,6 +46,8 @@ namespace SolviMex
         public PlainModeType PlainMode;
         public List<IStrategy> Data = new List<IStrategy>();
         public List<IOrder> FStockOrder = new List<IOrder>();
+        /// <summary> 加簽原文與簽章 </summary>
+        public string PlainText, Signature;
     }
 
     /// <summary> 期權下單的請求 </summary>
@@ -55,6 +57,8 @@ namespace SolviMex
         public PlainModeType PlainMode;
         public List<IStrategy> Data = new List<IStrategy>();
         public List<IOrder> FFutureOrder = new List<IOrder>();
+        /// <summary> 加簽原文與簽章 </summary>
+        public string PlainText, Signature;
     }
 
     internal static class FunctionHandle

@@ -13,6 +13,9 @@ public sealed class TradeService(GatewayState state) : NX_Trade_TW_SVC.NX_Trade_
 {
     static OrderResult Reply(string orderNo, string code, string msg) => new() { OrderNo = orderNo, RtnCode = code, RtnMsg = msg };
 
+    /// <summary>The account's function needs a signature and none came with the request.</summary>
+    static bool Unsigned(GwAccount account, string function, string signature) => account?.SignFunctions.Contains(function) == true && signature == "";
+
     OrderReport NewOrder(string account, string market, string code, string side, long price, long qty) => new()
     {
         Account = account, Market = market, OrderNo = state.NextNo("A", 5), StkCode = code, BuySell = side, Price = price, OrderQty = qty,
@@ -29,6 +32,8 @@ public sealed class TradeService(GatewayState state) : NX_Trade_TW_SVC.NX_Trade_
                     var account = s.StkAccount.Type + s.StkAccount.Unit + s.StkAccount.Acno + s.StkAccount.SubAcno;
                     if (state.FindAccount(account)?.ID != session.Account.ID)
                         return Reply(s.OrderNo, "4103", "無此帳號權限");
+                    if (Unsigned(session.Account, nameof(TWStkOrderYo), rq.Signature))
+                        return Reply(s.OrderNo, "4104", "缺少簽章");
                     if (s.OrderNo != "")
                         return state.Cancel(account, s.OrderNo) ? Reply(s.OrderNo, "0000", "刪單成功") : Reply(s.OrderNo, "0002", "查無委託");
                     var order = NewOrder(account, "S", s.StkCode, s.BuySell, s.Price, s.OrderQty);
@@ -58,6 +63,8 @@ public sealed class TradeService(GatewayState state) : NX_Trade_TW_SVC.NX_Trade_
                     var rp = new TW_FutureOrderYo_RP { OrderNo = f.OrderNo, RtnCode = "0000", RtnMsg = "委託成功" };
                     if (!state.IsLoggedIn(account))
                         (rp.RtnCode, rp.RtnMsg) = ("2001", "帳號未登入");
+                    else if (Unsigned(state.FindAccount(account), nameof(TWFutureOrderYo), request.Signature))
+                        (rp.RtnCode, rp.RtnMsg) = ("4104", "缺少簽章");
                     else if (f.OrderNo != "")
                         (rp.RtnCode, rp.RtnMsg) = state.Cancel(account, f.OrderNo) ? ("0000", "刪單成功") : ("0002", "查無委託");
                     else
@@ -81,6 +88,8 @@ public sealed class TradeService(GatewayState state) : NX_Trade_TW_SVC.NX_Trade_
                     var account = r.FAccount.Type + r.FAccount.Broker + r.FAccount.IBCode + r.FAccount.Acno;
                     if (state.FindAccount(account)?.ID != session.Account.ID)
                         return Reply("", "4103", "無此帳號權限");
+                    if (Unsigned(session.Account, nameof(SendFutureCombinedYo), rq.Signature))
+                        return Reply("", "4104", "缺少簽章");
                     var combo = new ComboRecord
                     {
                         Account = account, SeqNo = state.NextNo("", 6), Qty = r.Qty1, TradeDate = DateTime.Today,
@@ -106,6 +115,8 @@ public sealed class TradeService(GatewayState state) : NX_Trade_TW_SVC.NX_Trade_
                 rq.Result.Select(r =>
                 {
                     var account = r.FAccount.Type + r.FAccount.Broker + r.FAccount.IBCode + r.FAccount.Acno;
+                    if (Unsigned(session.Account, nameof(SendFutureSplitYo), rq.Signature))
+                        return Reply(r.SeqNo, "4104", "缺少簽章");
                     lock (state.Combos)
                     {
                         var combo = state.Combos.FirstOrDefault(c => c.Account == account && c.SeqNo == r.SeqNo && state.FindAccount(account)?.ID == session.Account.ID);
