@@ -89,6 +89,9 @@ public class ModuleRegistryTests
         var a = ModuleHandle<ICounterModule>.Instance;
         LogicHandle.RegisterModule<ICounterModule>(() => new Counter(), RegisterMode.AlwaysRegister, cfg);
         Assert.NotEqual(a.Id, ModuleHandle<ICounterModule>.Instance.Id);
+        Assert.Same(ModuleHandle<ICounterModule>.Instance, ModuleHandle<ICounterModule>.TryGetInstance(""));
+        LogicHandle.RegisterModule<ICounterModule>("k", () => new Counter(), RegisterMode.AlwaysRegister, cfg);
+        Assert.NotSame(first, ModuleHandle<ICounterModule>.TryGetInstance("k"));
 
         LogicHandle.RemoveModule<ICounterModule>("k");
         Assert.False(ModuleHandle<ICounterModule>.TryGetInstance("k", out _));
@@ -127,6 +130,13 @@ public class LoggingTests
         Assert.Contains("Error|Caller2|structured message||", sink.Lines);
         Assert.Contains(sink.Lines, l => l.StartsWith("EVENT [") && l.EndsWith("Caller2 : structured message"));
         Assert.Contains("Information|Caller3|job message|SYS-JOB|群組", sink.Lines);
+
+        for (int i = 0; i < 10; i++)
+        {
+            string guid = "";
+            JalsaZo.Extension.InOutTrace.StartTrace("trace" + i, ref guid, 300);
+        }
+        await Wait.Until(() => sink.Lines.Count(l => l.StartsWith("Error|InOutTrace|trace") && l.Contains("超時未離開!")) == 10);
     }
 }
 

@@ -504,8 +504,8 @@ public static class InOutTrace
         {
             guid = String.IsNullOrWhiteSpace(guid) ? Guid.NewGuid().ToString() : guid;
             var identifyID = guid;
-            CancellationTokenSource = new CancellationTokenSource(timeOutMs);
             Stopwatch = Stopwatch.StartNew();
+            CancellationTokenSource = new CancellationTokenSource(timeOutMs);
             var inThreadID = Thread.CurrentThread.ManagedThreadId;
 
             CancellationTokenSource.Token.Register(() =>

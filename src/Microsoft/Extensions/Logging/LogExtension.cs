@@ -296,6 +296,11 @@ namespace BusinessLogicLayer
                     _Instance = l;
                 }
 
+                if (registerMode == RegisterMode.AlwaysRegister)
+                {
+                    Multiple[key] = l;
+                    return true;
+                }
                 return Multiple.TryAdd(key, l);
             }
 
