@@ -20,16 +20,23 @@ var pfx = Path.Combine(Path.GetTempPath(), "example.pfx");
 File.WriteAllBytes(pfx, certificate.Export(X509ContentType.Pfx, "example"));
 
 var trader = new JalsaZoTrader(Path.Combine(AppContext.BaseDirectory, "Log"));
-var connected = new TaskCompletionSource();
+// Continuations run apart from the OnResponse handler, so later events are not held back.
+var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+var quoteConnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 trader.OnResponse += (mark, index, text, handle, value) =>
 {
-    Console.WriteLine($"OnResponse {mark} {index} {text}: {value}");
+    if (value is StockTickResult tick)
+        Console.WriteLine($"tick {tick.StkCode} {tick.TradeTime.bytHour:00}:{tick.TradeTime.bytMin:00}:{tick.TradeTime.bytSec:00} price {tick.DealPrice} volume {tick.DealVol}");
+    else
+        Console.WriteLine($"OnResponse {mark} {index} {text}: {value}");
     if (value as string == "交易主機 Is Connected!!")
         connected.TrySetResult();
+    if ((value as string)?.Contains("台股報價主機Is Connected!!") == true)
+        quoteConnected.TrySetResult();
 };
 
 trader.Open(enumEnvironmentMode.UAT);
-await connected.Task.WaitAsync(TimeSpan.FromSeconds(60));
+await Task.WhenAll(connected.Task, quoteConnected.Task).WaitAsync(TimeSpan.FromSeconds(60));
 Console.WriteLine($"Login: {trader.Login(pfx, "example", account, password)}");
 
 var balance = trader.GetBankBalanceSync(account);

@@ -211,6 +211,8 @@ public class OrderQueryTests
         Assert.DoesNotContain(Ok(trader.GetConditionStrategySync(A, 6, "")).ConditionStrategyList, s => numbers.Contains(s.StrategyNo));
         var history = Ok(trader.GetHisConditionStrategySync(A, 6, "", Today, start.ToString("yyyy/MM/dd"))).HisConditionStrategyList;
         Assert.Equal(3, history.Count(s => numbers.Contains(s.StrategyNo) && s.StrategyStatus == EWGW.eSStatus.StrCancel));
+        var unknown = trader.AddDelAlgoCOOdrStrategySync(A, PlainModeType.Delete, [new DeleteStrategy { Account = A, StrategyType = StrategyType.STO, StrategyNo = "99999999" }]);
+        Assert.Equal("查無策略", Ok(unknown).ResultList.Single().Msg);
     }
 
     [Fact]

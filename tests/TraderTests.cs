@@ -174,10 +174,13 @@ public class TraderTests
         Assert.False(trader.Login(Stand.Stock, Stand.Pass));
         await Stand.WaitFor(r => (r.Value as string)?.Contains("輸入的憑證資訊異常") == true);
         await Stand.WaitFor(r => (r.Value as string)?.Contains("憑證檢核失敗") == true);
+        // a refused login keeps the session, also when it is the first and no work-day list is held yet
+        BusinessLogicLayer.ModuleHandle<GrpcClient>.Instance.WorkDayList.Clear();
         Assert.False(trader.Login(pfx.Path, pfx.Password, Stand.Futures, "wrong"));
 
         Assert.True(trader.Login(pfx.Path, pfx.Password, Stand.Stock, Stand.Pass));
         Assert.True(trader.Login(pfx.Path, pfx.Password, Stand.Futures, Stand.Pass));
+        Assert.True(trader.GetBankBalanceSync(Stand.Stock).Success);
         Assert.False(trader.Login(pfx.Path, pfx.Password, Stand.Stock, Stand.Pass));
         await Stand.WaitFor(r => (r.Value as string)?.Contains("此帳號己登入過") == true);
         Assert.Equal(3, Stand.Responses.Count(r => r.Index == 100000 && r.Value is LoginResult));

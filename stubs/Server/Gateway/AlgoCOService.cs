@@ -46,26 +46,25 @@ public sealed class AlgoCOService(GatewayState state) : NX_AlgoCOSVC.NX_AlgoCOSV
             return rp;
         });
 
-    /// <summary>Deletes the working strategies named by StrATSSEQ.</summary>
+    /// <summary>Deletes the working strategies named by StrATSSEQ; a number that is not working refuses the request.</summary>
     public override Task<ObberaPBMsg> DeleteAlgoCOOdrStrategy(ObberaPBMsg request, ServerCallContext context)
         => state.Answer<AlgoCOOdrStrategyMultiRQ>(request, context, (rq, session) =>
         {
             var rp = new AlgoCOOdrStrategyMultiRP();
             lock (state.Strategies)
-                foreach (var s in rq.Strategies)
+            {
+                var found = rq.Strategies.Select(s => state.Strategies.FirstOrDefault(k => k.StrategyNo == s.StrATSSEQ && k.Status == eSStatus.StrWorking
+                                                                 && state.FindAccount(k.Account)?.ID == session.Account.ID)).ToList();
+                if (found.Contains(null))
+                    return new AlgoCOOdrStrategyMultiRP { ReturnCode = "4105", ReturnMessage = "查無策略" };
+                foreach (var kept in found)
                 {
-                    var kept = state.Strategies.FirstOrDefault(k => k.StrategyNo == s.StrATSSEQ && k.Status == eSStatus.StrWorking
-                                                                 && state.FindAccount(k.Account)?.ID == session.Account.ID);
-                    if (kept == null)
-                    {
-                        rp.StrategyInfo.Add(Info(eSStatus.SstError, s.StrATSSEQ, "", "", "查無策略"));
-                        continue;
-                    }
                     kept.Status = eSStatus.StrCancel;
                     kept.EndTime = DateTime.Now;
                     var (eff, exp, _, _, _, _, _) = Order(kept.Request);
                     rp.StrategyInfo.Add(Info(eSStatus.StrCancel, kept.StrategyNo, eff, exp, "刪除成功"));
                 }
+            }
             return rp;
         });
 

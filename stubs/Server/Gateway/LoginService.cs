@@ -84,13 +84,14 @@ public sealed class LoginService(GatewayState state) : NX_LoginSVC.NX_LoginSVCBa
             return rp;
         });
 
+    /// <summary>Answered without a session: the library asks for it after any login reply, before it holds a token.</summary>
     public override Task<ObberaPBMsg> QryWorkDayListYo(ObberaPBMsg request, ServerCallContext context)
         => state.Answer<AccountRQ>(request, context, (rq, session) =>
         {
             var rp = new WorkDayListYoRP();
             rp.WorkDayList.Add(state.WorkDays(DateTime.Today, 2).Select(GatewayState.Stamp));
             return rp;
-        });
+        }, needSession: false);
 
     /// <summary>Heartbeats are answered with JustActive, a subscription count change (Http) with CallOnResponse
     /// carrying the account's total; ForceLogout, sent on each new stream, needs no answer.</summary>
