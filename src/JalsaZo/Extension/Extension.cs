@@ -511,7 +511,7 @@ public static class InOutTrace
             CancellationTokenSource.Token.Register(() =>
             {
                 Stopwatch.Stop();
-                var level = Stopwatch.ElapsedMilliseconds >= timeOutMs ? LogLevel.Error : LogLevel.Trace;
+                var level = EndThreadID.HasValue ? LogLevel.Trace : LogLevel.Error;
                 if (errorOnLog.Equals(false) || level == LogLevel.Error)
                     level.Log(String.Join(Environment.NewLine, IOTrace()), nameof(InOutTrace));
             });
