@@ -213,7 +213,7 @@ public class SwitchTests
         Assert.Equal("s-a", sw.Current.Name);
 
         Client.Healthy["s-a"] = false;
-        await Wait.Until(() => sw.Current?.Name == "s-b");
+        await Wait.Until(() => sw.Current?.Name == "s-b" && changed.Count == 2);
         Assert.Equal(new[] { "s-a", "s-b" }, changed.ToArray());
     }
 }

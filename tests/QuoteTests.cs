@@ -101,6 +101,8 @@ public class QuoteTests
         }
 
         s.PMMServerDispose();
+        // the old socket's pending receive ends first: coming after the reopen, it would close the new connection
+        Thread.Sleep(1000);
         Assert.True(s.PMMServerOpen());
         ev.Next((uint)enumGsEvent.CONNECT_PMMQuote);
         Assert.True(s.ObberaPMMServer.IsReady());
