@@ -247,10 +247,29 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task BlockingCollections_answer_items_still_queued_at_Dispose()
+    {
+        var gate = new ManualResetEventSlim();
+        var waiting = new JalsaZo.Extension.EasyBlockingCollectionWithWaitTask<int>(x => gate.Wait());
+        var answering = new JalsaZo.Extension.EasyBlockingCollectionWithWaitTask<int, int>(x => { gate.Wait(); return x; });
+        var done = Task.WhenAll(waiting.AddAndWait(1), waiting.AddAndWait(2));
+        var answers = Task.WhenAll(answering.AddAndWait(1), answering.AddAndWait(2));
+        waiting.Dispose();
+        answering.Dispose();
+        gate.Set();
+        await done.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(new[] { 1, 2 }, await answers.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public async Task QuickSelect_keeps_the_source_order()
     {
         var r = Enumerable.Range(1, 6).QuickSelect((x, i, c) => { Thread.Sleep((6 - x) * 10); return x * 10 + i; }, parallelCount: 3).ToArray();
         Assert.Equal(new[] { 10, 21, 32, 43, 54, 65 }, r);
+
+        foreach (var parallel in new int?[] { null, 2 })
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Task.Run(() => Enumerable.Range(1, 3)
+                .QuickSelect<int, int>((x, i, c) => x == 2 ? throw new InvalidOperationException("壞") : x, parallelCount: parallel).ToArray()).WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
@@ -260,9 +279,21 @@ public class QueueTests
         var pending = wait.WaitForReceive(7, "request");
         wait.Receive(7, "reply");
         Assert.Equal(("request", "reply"), await pending);
+        pending = wait.WaitForReceive(7, "again");
+        wait.Receive(7, "reply2");
+        Assert.Equal(("again", "reply2"), await pending);
 
         await Assert.ThrowsAsync<OperationCanceledException>(() => wait.WaitForReceive(8, "lost"));
         Assert.Equal(("quiet", null), await wait.WaitForReceive(9, "quiet", false));
+
+        var slow = new EasyWait<int, string, string>(TimeSpan.FromMilliseconds(1000));
+        slow.Receive(1, "first");
+        await slow.WaitForReceive(1, "first");
+        await Task.Delay(500);
+        pending = slow.WaitForReceive(1, "second");
+        await Task.Delay(700);
+        slow.Receive(1, "second reply");
+        Assert.Equal(("second", "second reply"), await pending);
     }
 
     [Fact]

@@ -9,7 +9,7 @@ public sealed class Fix
         Byte[] b = new Byte[4];
         Fix.RNG.GetBytes(b);
 
-        var r = Math.Abs(BitConverter.ToInt32(b, 0));
+        var r = Math.Abs((long)BitConverter.ToInt32(b, 0));
 
         var diff = max - min;
 

@@ -175,7 +175,6 @@ public class EasyBlockingCollectionWithWaitTask<T> : IDisposable
             if (disposing)
             {
                 BlockingCollection.CompleteAdding();
-                BlockingCollection.SafeDispose();
             }
             disposedValue = true;
         }
@@ -222,6 +221,8 @@ public class EasyBlockingCollectionWithWaitTask<T> : IDisposable
                                 taskinfo.TaskCompletionSource.SetException(e);
                             }
                         }
+
+                        BlockingCollection.SafeDispose();
                     }
                     catch (ObjectDisposedException) { }
                     catch (Exception e)
@@ -304,7 +305,6 @@ public class EasyBlockingCollectionWithWaitTask<T, R> : IDisposable
             if (disposing)
             {
                 BlockingCollection.CompleteAdding();
-                BlockingCollection.SafeDispose();
             }
             disposedValue = true;
         }
@@ -347,6 +347,8 @@ public class EasyBlockingCollectionWithWaitTask<T, R> : IDisposable
                                 taskinfo.TaskCompletionSource.SetException(e);
                             }
                         }
+
+                        BlockingCollection.SafeDispose();
                     }
                     catch (ObjectDisposedException) { }
                     catch (Exception e)

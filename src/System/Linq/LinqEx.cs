@@ -21,7 +21,7 @@ public static class LinqEx
         using (EscapeDispose.Escape(() => wait?.SafeDispose()))
         {
 
-            Task.Run(async () =>
+            var run = Task.Run(async () =>
             {
                 Task.Run(() =>
                 {
@@ -80,12 +80,17 @@ public static class LinqEx
                     }
                 });
 
-                foreach (var task in queueTask.GetConsumingEnumerable(cancellationToken))
+                try
                 {
-                    queue.Add(await task);
+                    foreach (var task in queueTask.GetConsumingEnumerable(cancellationToken))
+                    {
+                        queue.Add(await task);
+                    }
                 }
-
-                queue.CompleteAdding();
+                finally
+                {
+                    queue.CompleteAdding();
+                }
             });
 
             foreach (var item in queue.GetConsumingEnumerable(cancellationToken))
@@ -107,6 +112,8 @@ public static class LinqEx
                 }
                 queueTask?.SafeDispose();
             });
+
+            run.GetAwaiter().GetResult();
         }
     }
 

@@ -354,10 +354,10 @@ namespace NX_LiteShareLibrary
         {
             var r = Dic.Execute(x =>
             {
-                if (!x.TryGetValue(key, out var r))
+                if (!x.TryGetValue(key, out var r) || (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted))
                 {
                     r = new();
-                    x.Add(key, r);
+                    x[key] = r;
                 }
                 return r;
             });
@@ -384,7 +384,7 @@ namespace NX_LiteShareLibrary
 
                 if (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted)
                 {
-                    Dic.Execute(x => x.Remove(key));
+                    Dic.Execute(x => x.TryGetValue(key, out var c) && c == r && x.Remove(key));
                 }
 
             });
@@ -418,10 +418,10 @@ namespace NX_LiteShareLibrary
             {
                 var r = Dic.Execute(x =>
                 {
-                    if (!x.TryGetValue(key, out var r))
+                    if (!x.TryGetValue(key, out var r) || (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted))
                     {
                         r = new();
-                        x.Add(key, r);
+                        x[key] = r;
                     }
                     return r;
                 });
@@ -450,7 +450,7 @@ namespace NX_LiteShareLibrary
 
                     if (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted)
                     {
-                        Dic.Execute(x => x.Remove(key));
+                        Dic.Execute(x => x.TryGetValue(key, out var c) && c == r && x.Remove(key));
                     }
 
                 });
