@@ -174,18 +174,20 @@ public class OrderQueryTests
         OrderSettings = new OrderSettings1<OrderType1, OrderPriceType1> { OrderType = OrderType1.現股賣出, PriceType = OrderPriceType1.限價, OrderValue = 1500, OrderQty = 1 },
     };
 
+    static MLPStrategy Mlp(DateTime start) => new()
+    {
+        Account = Stand.Stock, EffTime = start, ExpTime = start, Order = StrategyOrder1.成交就停,
+        StrategySettings = new MLPStrategySettings { MarketType = enumMarketType.TWSE, StkCode = "2317", Price = 240, Pullback_Uint = 1, Pullback_Value = 5 },
+        OrderSettings = new OrderSettings1<OrderType1, OrderPriceType2> { OrderType = OrderType1.現股賣出, PriceType = OrderPriceType2.成交價, OrderValue = 1, OrderQty = 1 },
+    };
+
     [Fact]
     public async Task Strategies_are_added_listed_deleted_and_kept_in_the_history()
     {
         var trader = await Stand.LoginAsync();
         const string A = Stand.Stock;
         var start = Start();
-        var mlp = new MLPStrategy
-        {
-            Account = A, EffTime = start, ExpTime = start, Order = StrategyOrder1.成交就停,
-            StrategySettings = new MLPStrategySettings { MarketType = enumMarketType.TWSE, StkCode = "2317", Price = 240, Pullback_Uint = 1, Pullback_Value = 5 },
-            OrderSettings = new OrderSettings1<OrderType1, OrderPriceType2> { OrderType = OrderType1.現股賣出, PriceType = OrderPriceType2.成交價, OrderValue = 1, OrderQty = 1 },
-        };
+        var mlp = Mlp(start);
         var oco = new OCOStrategy
         {
             Account = A, EffTime = start, ExpTime = start, Order = StrategyOrder1.觸發就停,
@@ -228,6 +230,9 @@ public class OrderQueryTests
         try
         {
             Assert.Equal("SendAlgoCOOdrStrategy 執行異常，無停損單權限", trader.AddDelAlgoCOOdrStrategySync(Stand.Stock, PlainModeType.Add, [Sto(Start())]).ErrorMessage);
+            // a batch is refused when any of its strategies lacks the permission, not only the first
+            List<IStrategy> mixed = [Mlp(Start()), Sto(Start())];
+            Assert.Equal("SendAlgoCOOdrStrategy 執行異常，無停損單權限", trader.AddDelAlgoCOOdrStrategySync(Stand.Stock, PlainModeType.Add, mixed).ErrorMessage);
         }
         finally { permissions.Add(StrategyType.STO); }
     }

@@ -246,6 +246,20 @@ public class TraderTests
         var report = (RealReport)(await Stand.WaitFor(r => r.Value is RealReport)).Value;
         Assert.Equal(("T0001", "B"), (report.委託單號, report.ORDSIDE.Trim('\0')));
         await Stand.WaitFor(r => r.Value is RealReportMerge m && m.UserID.StartsWith(Stand.Stock));
+
+        // an unsubscribe sends only what the account subscribed: another account's subscription keeps pushing
+        bool Tick(object value, string code) => value is StockTickResult t && t.StkCode.StartsWith(code);
+        trader.SubscribeStockTick(Stand.Futures, [Q<StockTick>("2317")]);
+        trader.SubscribeStockTick(Stand.Stock, [Q<StockTick>()]);
+        await Stand.WaitFor(r => Tick(r.Value, "2317"));
+        await Stand.WaitFor(r => Tick(r.Value, "2330"));
+        trader.UnSubscribeStockTick(Stand.Stock, [Q<StockTick>(), Q<StockTick>("2317")]);
+        for (var i = 0; i < 100 && acno.報價訂閱商品表.Execute(x => x.Count) > 0; i++)
+            await Task.Delay(50);
+        await Task.Delay(400);
+        Stand.Responses.Clear();
+        await Stand.WaitFor(r => Tick(r.Value, "2317"));
+        trader.UnSubscribeStockTick(Stand.Futures, [Q<StockTick>("2317")]);
     }
 
     [Fact]
@@ -281,9 +295,23 @@ public class TraderTests
     {
         var t = await Stand.LoginAsync();
         Stand.Responses.Clear();
+        t.SetLogType(enumLogType.COMMON);
+        var log = Directory.GetFiles(Stand.LogFolder).Single(f => Path.GetFileName(f).StartsWith("JalsaZo"));
+        await Task.Delay(500);
+        var logged = new FileInfo(log).Length;
 
         Assert.True(t.LogOut());
         await Stand.WaitFor(r => r.Index == 100006 && (r.Value as string) == "LogOut!!");
+        // both accounts' real-time reports are cancelled in one summary of each kind
+        string text = "";
+        for (var i = 0; i < 100 && !text.Contains("SUBSCRIBE_REMOVE:C80A0A1B;46"); i++)
+        {
+            await Task.Delay(50);
+            using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            reader.BaseStream.Seek(logged, SeekOrigin.Begin);
+            text = reader.ReadToEnd();
+        }
+        Assert.Equal((1, 1), (text.Split("即時訂閱_C80A0A1A").Length - 1, text.Split("即時訂閱_C80A0A1B").Length - 1));
         await Stand.WaitFor(r => (r.Value as string) == "交易主機 Is Disconnected");
         Assert.Equal(0, t.dicAcno.Execute(x => x.Count));
         Assert.False(t.Login(Stand.Pfx.Path, Stand.Pfx.Password, Stand.Stock, Stand.Pass));

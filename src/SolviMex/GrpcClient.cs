@@ -1097,7 +1097,7 @@ namespace SolviMex
                 }
                 set
                 {
-                    BlockUntil = value.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                    BlockUntil = value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
                 }
             }
             [System.Runtime.Serialization.DataMember]

@@ -226,7 +226,10 @@ namespace SolviMex
         /// </summary>
         public void Clear()
         {
-            qOutputData.Clear();
+            lock (this)
+            {
+                qOutputData.Clear();
+            }
         }
         private Dictionary<object, object> qOutputData = new Dictionary<object, object>();
     }

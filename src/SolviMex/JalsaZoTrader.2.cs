@@ -364,6 +364,7 @@ namespace SolviMex
                     return bolResult;
                 }
 
+                bolResult = true;
                 for (int i = 0; i < LstServerInfo.Count; i++)
                 {
                     if (LstServerInfo[i].ObberaPMMServer == null || LstServerInfo[i].ObberaPMMServer.IsReady() == false)
@@ -379,6 +380,7 @@ namespace SolviMex
 
                         if (LstServerInfo[i].PMMServerOpen() == false)
                         {
+                            bolResult = false;
                             strServerName = string.Format("無法取得{0}主機資訊", LstServerInfo[i].Description);
                             CallOnResponse(0, 0, "", 0, strServerName);
 

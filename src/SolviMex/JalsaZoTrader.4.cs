@@ -160,7 +160,7 @@ namespace SolviMex
 
                                 ObberaMsg msgInfo = null;
                                 APIHandle.GetPMMServer(ref lstQuoteServerInfo, out msgInfo, "TW");
-                                if (msgInfo != null)
+                                if (msgInfo != null && acnoInfo.Key == LstAcno.Keys.Last()) //彙總：所有帳號都加入後才送出
                                 {
                                     msgInfo.DibRqSb(2024, 1, qry.GetFunctionID, 0, enc.GetBytes(acnoInfo.Value.HeaderAccount), enc.GetBytes(acnoInfo.Value.HeaderPass), qry.GetInputData());
                                     msgInfo.DibRqSb(2024, 1, reg.GetFunctionID, 0, enc.GetBytes(acnoInfo.Value.HeaderAccount), enc.GetBytes(acnoInfo.Value.HeaderPass), reg.GetInputData());

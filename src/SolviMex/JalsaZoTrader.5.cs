@@ -74,14 +74,14 @@ namespace SolviMex
                     var 當日查詢日期區間_起始 = !isKlineForDay ? DateTime.Now.AddYears(-可查年數) : DateTime.Now.AddDays(-可查天數); //五分線/日線
 
                     const string 回覆訊息最終格式 = "GetKLine {0} 執行異常，{1}";
-                    var 回覆訊息= $"僅提供近{可查天數}{( isKlineForDay ? "天" : "年")}查詢";
+                    var 回覆訊息= $"僅提供近{(isKlineForDay ? 可查天數 : 可查年數)}{( isKlineForDay ? "天" : "年")}查詢";
 
                     if (startDate < 當日查詢日期區間_起始)
                         return (CallErrorOnResponse(1, 500017, "", 0, string.Format(回覆訊息最終格式, 查詢單位, 回覆訊息)).As<KLineResult>());
 
 
                     var 搜尋日期區間 = isKlineForDay ? startDate.AddDays(可查天數) : startDate.AddYears(可查年數);
-                    回覆訊息 = $"單次查詢最多{可查天數}{( isKlineForDay ? "天" : "年")}";
+                    回覆訊息 = $"單次查詢最多{(isKlineForDay ? 可查天數 : 可查年數)}{( isKlineForDay ? "天" : "年")}";
                     
                     if (endDate >= 搜尋日期區間)
                         return (CallErrorOnResponse(1, 500017, "", 0, string.Format(回覆訊息最終格式, 查詢單位, 回覆訊息)).As<KLineResult>());

@@ -65,7 +65,7 @@ namespace SolviMex
                 {
                     if (acno is not null)
                     {
-                        var permissionType = lstStrategy.First().StrategyType;
+                        var permissionType = lstStrategy.Select(s => s.StrategyType).FirstOrDefault(t => !acno.AcnoDetail.StrategyPermissions.Contains(t), lstStrategy.First().StrategyType);
 
 
                         if (acno.AcnoDetail.StrategyPermissions.Contains(permissionType) == false)

@@ -103,7 +103,7 @@ namespace SolviMex
 
 										NX_LoginSVCClient Client = new NX_LoginSVCClient(current.Channel);
 
-										AsyncDuplexStreamingCall<ObberaPBMsg, ObberaPBMsg> duplex = Client.QryHeartBit();
+										using AsyncDuplexStreamingCall<ObberaPBMsg, ObberaPBMsg> duplex = Client.QryHeartBit();
 
 										_ = Task.Run(async () =>
 										{

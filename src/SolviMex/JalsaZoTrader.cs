@@ -547,7 +547,7 @@ namespace SolviMex
 
                         //呼叫查詢封包打包
                         Task.WaitAll(
-                        lstQuote.GroupBy(x => Convert.ToByte(x.MarketType)).Select(x => (lstQuoteServerInfo.FirstOrDefault(s => s.LstMarket.Contains(x.Key) && lstMaxMarket.Contains(x.Key)), x)).Where(x => x.Item1 != null).Select(x =>
+                        lstAnsyc.GroupBy(x => Convert.ToByte(x.MarketType)).Select(x => (lstQuoteServerInfo.FirstOrDefault(s => s.LstMarket.Contains(x.Key) && lstMaxMarket.Contains(x.Key)), x)).Where(x => x.Item1 != null).Select(x =>
                             Task.Run(() =>
                             {
                                 try
