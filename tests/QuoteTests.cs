@@ -216,6 +216,36 @@ public class QuoteTests
         }
     }
 
+    /// <summary>The binary helpers: a loaded input stream, Big5 byte widths, unsigned 16-bit fields, parse defaults.</summary>
+    [Fact]
+    public void Helpers_LoadedStream_Big5Widths_UnsignedFields_ParseDefaults()
+    {
+        using (var dh = new ObberaDataHelper())
+        {
+            dh.SetAllInputDataMemoryStream(new MemoryStream());
+            dh.SetUInt(7);
+            Assert.Equal(new byte[] { 0, 0, 0, 7 }, dh.GetInputData());
+        }
+
+        var share = new ObberaShareFunction();
+        Assert.Equal("台積  ", share.FillSpace("台積", 6));
+        Assert.Equal("台積\0\0", share.FillBreakChar("台積", 6));
+        byte[] rows = [2, 0, 0, 0, .. Big5.GetBytes("2330台積")];
+        Assert.Equal(rows, share.RepeatFilter(["2330", "台積", "台積"], 4));
+
+        var sh = new StructHelper("", Big5, 0);
+        Assert.Equal(BinaryPrimitives.ReverseEndianness((ushort)50000), sh.FormatUInt16("50000"));
+        Assert.Equal("50000", sh.GetValue(BinaryPrimitives.ReverseEndianness((ushort)50000)));
+
+        Assert.Equal(7m, Strings.GetDecimal("abc", 7));
+        Assert.Equal("", Strings.Number("abc", 2, false, false, false));
+        Assert.Equal(7d, Strings.GetDouble("abc", 7));
+        Assert.Equal(7L, Strings.GetInt64("abc", 7));
+        Assert.Equal(7, Strings.GetInt32("abc", 7));
+        Assert.Equal((short)7, Strings.GetInt16("abc", 7));
+        Assert.Equal((byte)7, Strings.GetByte("abc", 7));
+    }
+
     [Fact]
     public void LogHandle_WritesJalsaZoFile_FilteredByLogType()
     {

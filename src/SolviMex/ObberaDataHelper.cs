@@ -655,6 +655,7 @@ namespace SolviMex
                 inputdata.Position = 0;
                 //指定全局變數
                 memInput = inputdata;
+                binWriter = new BinaryWriter(memInput);
             }
             catch
             {

@@ -554,9 +554,12 @@ namespace SolviMex
                 // 將帳號位元組轉換為字串進行驗證
                 strAcno = enc.GetString(abyAccount).Replace("\0", "").Trim();
                 // 確認帳號存在於清單
-                if ((strAcno != null) && (strAcno != "") && HeaderAcnoList.Contains(strAcno))
+                lock (HeaderAcnoList)
                 {
-                    return true;
+                    if ((strAcno != null) && (strAcno != "") && HeaderAcnoList.Contains(strAcno))
+                    {
+                        return true;
+                    }
                 }
                 return false;
             }
@@ -718,7 +721,9 @@ namespace SolviMex
                         strRealKey = GetRealKey(uintReplyFunctionID, abyKeyBytes);
 
                         // 只轉發訂閱過的即時回報
-                        if (qHandle.Contains(strRealKey))
+                        bool bolSubscribed;
+                        lock (qHandle) bolSubscribed = qHandle.Contains(strRealKey);
+                        if (bolSubscribed)
                         {
                             try
                             {
@@ -943,6 +948,12 @@ namespace SolviMex
                                             DataControlWorker(abyRealData);
                                         }
                                     } while ((bolResults == true) && (intCnt < intErrorRetryCount));
+                                    // Bytes left after the last allowed call are carried over like an incomplete tail.
+                                    if ((bolResults == true) && (memReceiveData.Position < memReceiveData.Length))
+                                    {
+                                        abyBalance = new byte[memReceiveData.Length - memReceiveData.Position];
+                                        memReceiveData.Read(abyBalance, 0, abyBalance.Length);
+                                    }
 
                                     // 初始化緩衝區
                                     if (abyFunctionData != null)
@@ -1101,9 +1112,12 @@ namespace SolviMex
                     // in HeaderAcnoList. Only ClearAllList empties that list.
                     strAcno = enc.GetString(abyAccount).Replace("\0", "").Trim();
                     // 同一帳號只需記錄一次
-                    if ((strAcno != null) && (strAcno != "") && (HeaderAcnoList.Contains(strAcno) == false))
+                    lock (HeaderAcnoList)
                     {
-                        HeaderAcnoList.Add(strAcno);
+                        if ((strAcno != null) && (strAcno != "") && (HeaderAcnoList.Contains(strAcno) == false))
+                        {
+                            HeaderAcnoList.Add(strAcno);
+                        }
                     }
                 }
 

@@ -188,7 +188,7 @@ namespace SolviMex
             //UTF將中文轉換成JB 簡體
             byte[] inputbyte = Encoding.GetEncoding("gb2312").GetBytes(lines);
             byte[] outputbyte = new byte[inputbyte.Length];
-            LCMapString(0x0804, LCMAP_SIMPLIFIED_CHINESE, inputbyte, -1, outputbyte, inputbyte.Length);
+            LCMapString(0x0804, LCMAP_SIMPLIFIED_CHINESE, inputbyte, inputbyte.Length, outputbyte, inputbyte.Length);
             return outputbyte;
         }
 
@@ -346,7 +346,7 @@ namespace SolviMex
             if (Encoding.GetEncoding("Big5").GetByteCount(strData) < intLen)
             {
                 StringBuilder strTmp = new StringBuilder(strData);
-                strTmp.Insert(0, "0", intLen - strData.Length);
+                strTmp.Insert(0, "0", intLen - Encoding.GetEncoding("Big5").GetByteCount(strData));
                 return strTmp.ToString();
             }
             return strData;
@@ -360,7 +360,7 @@ namespace SolviMex
             if (Encoding.GetEncoding("Big5").GetByteCount(strData) < intLen)
             {
                 StringBuilder strTmp = new StringBuilder(strData);
-                strTmp.Append(' ', intLen - strData.Length);
+                strTmp.Append(' ', intLen - Encoding.GetEncoding("Big5").GetByteCount(strData));
                 return strTmp.ToString();
             }
             return strData;
@@ -392,7 +392,7 @@ namespace SolviMex
             byte[] abyResult = null;
             try
             {
-                if (abySource.Length > 0 && abySource[0].Length == intRowLength)
+                if (abySource.Length > 0 && Encoding.GetEncoding("Big5").GetByteCount(abySource[0]) == intRowLength)
                 {
                     int intCountRow = 1;
                     int intRowTotal = abySource.Length;
@@ -400,15 +400,15 @@ namespace SolviMex
                     Array.Sort(abySource);
                     MemoryStream memTmp = new MemoryStream(Marshal.SizeOf(intCountRow.GetType()) + intRowTotal * intRowLength);
                     memTmp.Position = Marshal.SizeOf(intCountRow.GetType());
-                    memTmp.Write(BigEncode.GetBytes(abySource[0]), 0, abySource[0].Length);
+                    memTmp.Write(BigEncode.GetBytes(abySource[0]), 0, intRowLength);
                     for (int intSourceIndex = 0; intSourceIndex < intRowTotal; intSourceIndex++)
                     {
                         if (intSourceIndex + 1 < intRowTotal && abySource[intSourceIndex + 1] != abySource[intSourceIndex])
                         {
-                            if (abySource[intSourceIndex].Length == intRowLength)
+                            if (BigEncode.GetByteCount(abySource[intSourceIndex]) == intRowLength)
                             {
                                 intCountRow++;
-                                memTmp.Write(BigEncode.GetBytes(abySource[intSourceIndex + 1]), 0, abySource[intSourceIndex + 1].Length);
+                                memTmp.Write(BigEncode.GetBytes(abySource[intSourceIndex + 1]), 0, intRowLength);
                             }
                             else
                                 return null;
@@ -449,7 +449,8 @@ namespace SolviMex
         public string FilterBreakChar(byte[] abyData)
         {
             GCHandle gch = GCHandle.Alloc(abyData, GCHandleType.Pinned);
-            string strTemp = Marshal.PtrToStringAnsi(gch.AddrOfPinnedObject());
+            int intLen = Array.IndexOf(abyData, (byte)0);
+            string strTemp = Marshal.PtrToStringAnsi(gch.AddrOfPinnedObject(), intLen < 0 ? abyData.Length : intLen);
             gch.Free();
             return strTemp;
         }
@@ -462,7 +463,7 @@ namespace SolviMex
             if (Encoding.GetEncoding("Big5").GetByteCount(strData) < intLen)
             {
                 StringBuilder strTmp = new StringBuilder(strData);
-                strTmp.Append('\0', intLen - strData.Length);
+                strTmp.Append('\0', intLen - Encoding.GetEncoding("Big5").GetByteCount(strData));
                 return strTmp.ToString();
             }
             return strData;

@@ -446,7 +446,7 @@ namespace SolviMex
         {
             if (!String.IsNullOrEmpty(value))
             {
-                Decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out defaultValue);
+                defaultValue = Decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result) ? result : defaultValue;
             }
             return defaultValue;
         }
@@ -455,7 +455,7 @@ namespace SolviMex
         {
             if (!String.IsNullOrEmpty(value))
             {
-                Double.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out defaultValue);
+                defaultValue = Double.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out double result) ? result : defaultValue;
             }
             return defaultValue;
         }
@@ -467,15 +467,15 @@ namespace SolviMex
         {
             if (!String.IsNullOrEmpty(value))
             {
-                Int64.TryParse(
+                defaultValue = Int64.TryParse(
                     value,
                     NumberStyles.AllowLeadingWhite |
                     NumberStyles.AllowTrailingWhite |
                     NumberStyles.AllowLeadingSign |
                     NumberStyles.AllowThousands,
                     CultureInfo.InvariantCulture,
-                    out defaultValue
-                );
+                    out long result
+                ) ? result : defaultValue;
             }
             return defaultValue;
         }
@@ -487,15 +487,15 @@ namespace SolviMex
         {
             if (!String.IsNullOrEmpty(value))
             {
-                Int32.TryParse(
+                defaultValue = Int32.TryParse(
                     value,
                     NumberStyles.AllowLeadingWhite |
                     NumberStyles.AllowTrailingWhite |
                     NumberStyles.AllowLeadingSign |
                     NumberStyles.AllowThousands,
                     CultureInfo.InvariantCulture,
-                    out defaultValue
-                );
+                    out int result
+                ) ? result : defaultValue;
             }
             return defaultValue;
         }
@@ -507,15 +507,15 @@ namespace SolviMex
         {
             if (!String.IsNullOrEmpty(value))
             {
-                Int16.TryParse(
+                defaultValue = Int16.TryParse(
                     value,
                     NumberStyles.AllowLeadingWhite |
                     NumberStyles.AllowTrailingWhite |
                     NumberStyles.AllowLeadingSign |
                     NumberStyles.AllowThousands,
                     CultureInfo.InvariantCulture,
-                    out defaultValue
-                );
+                    out short result
+                ) ? result : defaultValue;
             }
             return defaultValue;
         }
@@ -527,15 +527,15 @@ namespace SolviMex
         {
             if (!String.IsNullOrEmpty(value))
             {
-                Byte.TryParse(
+                defaultValue = Byte.TryParse(
                     value,
                     NumberStyles.AllowLeadingWhite |
                     NumberStyles.AllowTrailingWhite |
                     NumberStyles.AllowLeadingSign |
                     NumberStyles.AllowThousands,
                     CultureInfo.InvariantCulture,
-                    out defaultValue
-                );
+                    out byte result
+                ) ? result : defaultValue;
             }
             return defaultValue;
         }

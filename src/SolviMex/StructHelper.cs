@@ -131,11 +131,11 @@ namespace SolviMex
 
         internal ushort FormatUInt16(string input_data)
         {
-            short iTmpValue = 0;
-            if (!short.TryParse(input_data, out iTmpValue))
+            ushort iTmpValue = 0;
+            if (!ushort.TryParse(input_data, out iTmpValue))
                 throw new Exception(string.Format("FormatUInt16資料異常，input_data:{0}", input_data));
 
-            return (ushort)IPAddress.HostToNetworkOrder(iTmpValue);
+            return (ushort)IPAddress.HostToNetworkOrder((short)iTmpValue);
         }
 
         internal long FormatInt64(string input_data)
@@ -149,11 +149,11 @@ namespace SolviMex
 
         internal ulong FormatUInt64(string input_data)
         {
-            long iTmpValue = 0;
-            if (!long.TryParse(input_data, out iTmpValue))
+            ulong iTmpValue = 0;
+            if (!ulong.TryParse(input_data, out iTmpValue))
                 throw new Exception(string.Format("FormatUInt64資料異常，input_data:{0}", input_data));
 
-            return (ulong)IPAddress.HostToNetworkOrder(iTmpValue);
+            return (ulong)IPAddress.HostToNetworkOrder((long)iTmpValue);
         }
 
         internal DateTime FormatDateTime(string input_data)
@@ -615,7 +615,7 @@ namespace SolviMex
             var tmpValue = "";
             try
             {
-                tmpValue = IPAddress.NetworkToHostOrder((short)value).ToString();
+                tmpValue = ((ushort)IPAddress.NetworkToHostOrder((short)value)).ToString();
             }
             catch (Exception ex)
             {
@@ -632,7 +632,7 @@ namespace SolviMex
             var tmpValue = "";
             try
             {
-                tmpValue = IPAddress.NetworkToHostOrder((long)value).ToString();
+                tmpValue = ((ulong)IPAddress.NetworkToHostOrder((long)value)).ToString();
             }
             catch (Exception ex)
             {
