@@ -30,8 +30,10 @@ public class LocalLogTests
         var dir = Directory.CreateTempSubdirectory().FullName;
         var old = Path.Combine(dir, $"trade_{DateTime.Today.AddDays(-10):MM_dd}.txt");
         var kept = Path.Combine(dir, $"trade_{DateTime.Today.AddDays(-1):MM_dd}.txt");
+        var other = Path.Combine(dir, $"trade_x_{DateTime.Today:MM_dd}.txt");
         File.WriteAllText(old, "old");
         File.WriteAllText(kept, "kept");
+        File.WriteAllText(other, "another log's file");
 
         using (var log = new NX_LiteShareLibrary.LocalLog.LocalLog("trade", 3, dir))
         {
@@ -43,6 +45,18 @@ public class LocalLogTests
         }
         Assert.False(File.Exists(old));
         Assert.True(File.Exists(kept));
+        Assert.True(File.Exists(other));
+    }
+
+    [Fact]
+    public async Task A_disposed_LocalLog_no_longer_changes_file_at_its_reset_time()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var reset = DateTime.Now.AddSeconds(3);
+        new NX_LiteShareLibrary.LocalLog.LocalLog("reset", 3, dir, reset.TimeOfDay).Dispose();
+        var afterReset = Path.Combine(dir, $"reset_{reset:MM_dd}.txt");
+        await Task.Delay(reset.AddSeconds(4) - DateTime.Now);
+        Assert.False(File.Exists(afterReset));
     }
 
     [Fact]
@@ -52,6 +66,13 @@ public class LocalLogTests
         NX_LiteShareLibrary.LocalLog.EasyLocalLog.Log(name, "hello easy log");
         var dir = Path.Combine(AppContext.BaseDirectory, "Log");
         await Wait.Until(() => Directory.Exists(dir) && Directory.GetFiles(dir, name + "_*.txt").Any(f => ReadShared(f).Contains("hello easy log")));
+
+        // Dispose writes what is still queued (EasyLocalLog stays disposed for the rest of the run)
+        var lines = Enumerable.Range(0, 200).Select(i => $"queued line {i}").ToList();
+        lines.ForEach(l => NX_LiteShareLibrary.LocalLog.EasyLocalLog.Log("q" + name, l));
+        NX_LiteShareLibrary.LocalLog.EasyLocalLog.Dispose();
+        var text = string.Concat(Directory.GetFiles(dir, "q" + name + "_*.txt").Select(ReadShared));
+        Assert.All(lines, l => Assert.Contains(l + Environment.NewLine, text));
     }
 
     internal static string ReadShared(string path)
@@ -182,6 +203,31 @@ public class ScheduleTests
         cts.Cancel();
         Assert.Equal(1, most);
     }
+
+    [Fact]
+    public async Task PerTimeSpan_with_a_past_benchmark_runs_from_the_next_slot_not_every_missed_one()
+    {
+        int count = 0, withExclude = 0;
+        var benchmark = DateTime.Now.AddSeconds(-30.5);
+        var cts = Schedule.CreatePerTimeSpanSchedule("p", TimeSpan.FromSeconds(1), () => Interlocked.Increment(ref count), executeFirst: false, benchmark: benchmark);
+        var cts2 = Schedule.CreatePerTimeSpanSchedule("q", TimeSpan.FromSeconds(1), Array.Empty<KeyValuePair<TimeSpan, TimeSpan>>(), () => Interlocked.Increment(ref withExclude), executeFirst: false, benchmark: benchmark);
+        await Wait.Until(() => count >= 1 && withExclude >= 1, 10000);
+        await Task.Delay(500);
+        cts.Cancel();
+        cts2.Cancel();
+        Assert.InRange(count, 1, 9);
+        Assert.InRange(withExclude, 1, 9);
+    }
+
+    [Fact]
+    public void PerTimeSpan_past_midnight_skips_an_early_morning_exclusion()
+    {
+        var perTimeSpan = typeof(Schedule).GetMethod("PerTimeSpanSchedule", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        var day = DateTime.Today.AddDays(2);
+        var exclude = new[] { new KeyValuePair<TimeSpan, TimeSpan>(TimeSpan.Zero, TimeSpan.FromHours(6)) };
+        var times = (IEnumerable<DateTime>)perTimeSpan.Invoke(null, new object[] { TimeSpan.FromHours(1), exclude, day.AddHours(23.5), false });
+        Assert.Equal(new[] { day.AddDays(1).AddHours(6), day.AddDays(1).AddHours(7) }, times.Take(2));
+    }
 }
 
 public class SwitchTests
@@ -190,15 +236,25 @@ public class SwitchTests
     {
         public string Name;
         public static readonly ConcurrentDictionary<string, bool> Healthy = new();
+        public static readonly ConcurrentDictionary<string, int> DelayMs = new(), Throws = new();
         public double Rate => 0.1;
-        public Task<bool> CheckAsync() => Task.FromResult(Healthy[Name]);
+        public async Task<bool> CheckAsync()
+        {
+            await Task.Delay(DelayMs.GetValueOrDefault(Name));
+            if (Throws.TryGetValue(Name, out var n) && n > 0)
+            {
+                Throws[Name] = n - 1;
+                throw new IOException("check failed");
+            }
+            return Healthy[Name];
+        }
         public void Dispose() { }
     }
 
     class ClientSwitch : Switch<Client, string>
     {
         public ClientSwitch(params string[] names) : base(names) { }
-        protected override Client CreateClient(string config) => new Client { Name = config };
+        protected override Client CreateClient(string config) => config == "s-null" ? null : new Client { Name = config };
     }
 
     [Fact]
@@ -215,6 +271,34 @@ public class SwitchTests
         Client.Healthy["s-a"] = false;
         await Wait.Until(() => sw.Current?.Name == "s-b" && changed.Count == 2);
         Assert.Equal(new[] { "s-a", "s-b" }, changed.ToArray());
+    }
+
+    [Fact]
+    public async Task Start_answers_once_a_client_is_usable_or_none_is()
+    {
+        Client.Healthy["s-slow"] = true;
+        Client.DelayMs["s-slow"] = 1000;
+        using (var sw = new ClientSwitch("s-slow"))
+        {
+            Assert.True(await sw.Start().WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal("s-slow", sw.Current?.Name);
+        }
+        Client.Healthy["s-down"] = false;
+        using (var sw = new ClientSwitch("s-down"))
+            Assert.False(await sw.Start().WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task StartForFirst_answers_when_no_client_is_made_and_a_throwing_check_is_retried()
+    {
+        using (var sw = new ClientSwitch("s-null"))
+            Assert.False(await sw.StartForFirst().WaitAsync(TimeSpan.FromSeconds(10)));
+
+        Client.Healthy["s-throw"] = true;
+        Client.Throws["s-throw"] = 1;
+        using var retried = new ClientSwitch("s-throw");
+        Assert.False(await retried.StartForFirst().WaitAsync(TimeSpan.FromSeconds(10)));
+        await Wait.Until(() => retried.Current?.Name == "s-throw", 10000);
     }
 }
 

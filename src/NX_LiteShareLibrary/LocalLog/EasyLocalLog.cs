@@ -29,16 +29,22 @@ namespace NX_LiteShareLibrary.LocalLog
         }
 
         private static readonly Dictionary<string, LocalLog> LogCol = new Dictionary<string, LocalLog>();
+        private static readonly System.Threading.ManualResetEventSlim Drained = new System.Threading.ManualResetEventSlim();
 
         private static readonly EasyBlockingCollection<(string logName, string log)> Buffer = new EasyBlockingCollection<(string logName, string log)>(tuple =>
         {
+            if (tuple.logName == null)
+            {
+                Drained.Set();
+                return;
+            }
             if (!LogCol.TryGetValue(tuple.logName, out var writeLog))
             {
                 writeLog = new LocalLog(tuple.logName, 5, DefaultPath);
                 LogCol.Add(tuple.logName, writeLog);
             }
 
-            Log(writeLog, tuple.log);
+            writeLog.Write(tuple.log);
         });
 
         private static bool IsDisposeing = false;
@@ -52,7 +58,9 @@ namespace NX_LiteShareLibrary.LocalLog
 
             IsDisposeing = true;
             DefaultLog.SafeDispose();
+            Buffer.Add((null, null));
             Buffer.SafeDispose();
+            Drained.Wait();
             foreach(var log in LogCol.Values)
             {
                 log.SafeDispose();

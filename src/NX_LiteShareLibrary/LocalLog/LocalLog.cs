@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using FortifyFix;
 using JalsaZo.Extension;
 using Microsoft.Extensions.Logging;
@@ -15,6 +17,9 @@ namespace NX_LiteShareLibrary.LocalLog
         public readonly string FilePath;
         private readonly TimeSpan ResetTime;
         private EasyBlockingCollection<byte[]> FileBuffer;
+        private readonly CancellationTokenSource ResetSchedule;
+        private static readonly byte[] EndMark = new byte[0];
+        private readonly ManualResetEventSlim Drained = new ManualResetEventSlim();
 
         private EasyLocker<FileStream> FileStream { get; set; } = new EasyLocker<FileStream>(null);
         public string FileName { get; private set; }
@@ -93,10 +98,13 @@ namespace NX_LiteShareLibrary.LocalLog
                 FindSeq();
             }
             UpdateRawDataFile();
-            Schedule.Schedule.CreateAtTimePerDaySchedule($"{fileName} UpdateRawDataFile", resetTime, () =>
+            ResetSchedule = Schedule.Schedule.CreateAtTimePerDaySchedule($"{fileName} UpdateRawDataFile", resetTime, () =>
             {
-                FileSeq = 0;
-                UpdateRawDataFile();
+                FileStream.Execute(_ =>
+                {
+                    FileSeq = 0;
+                    UpdateRawDataFile();
+                });
             }, logLevel: LogLevel.Information);
 
             FileBuffer = new EasyBlockingCollection<byte[]>(ProcessData);
@@ -134,6 +142,11 @@ namespace NX_LiteShareLibrary.LocalLog
         }
         protected void ProcessData(byte[] data)
         {
+            if (data == EndMark)
+            {
+                Drained.Set();
+                return;
+            }
             long position = FileStream.Execute(stream =>
             {
                 ProcessData(stream, data);
@@ -144,7 +157,7 @@ namespace NX_LiteShareLibrary.LocalLog
             {
                 if (position > FileMaxSize)
                 {
-                    UpdateRawDataFile();
+                    FileStream.Execute(_ => UpdateRawDataFile());
                 }
             }
         }
@@ -170,7 +183,8 @@ namespace NX_LiteShareLibrary.LocalLog
             {
                 LogLevel.Information.SysLogGroup(Identify, $"Start Delete Obsolete File, [{KeepFileDays}] Days");
                 var keepFileName = Enumerable.Range(0, KeepFileDays).Select(x => $"{Identify}_{fileDate.AddDays(-x):MM_dd}").ToList();
-                foreach (var filePath in Directory.GetFiles(FilePath, Identify + "_*.txt").Where(x => !keepFileName.Any(n =>
+                var ownFileName = new Regex($@"^{Regex.Escape(Identify)}_\d\d_\d\d(\[\d+\])?\.txt$");
+                foreach (var filePath in Directory.GetFiles(FilePath, Identify + "_*.txt").Where(x => ownFileName.IsMatch(Path.GetFileName(x)) && !keepFileName.Any(n =>
                  {
                      var fileName = Path.GetFileName(x);
                      return fileName.StartsWith(n);
@@ -230,8 +244,10 @@ namespace NX_LiteShareLibrary.LocalLog
             {
                 if (disposing)
                 {
-
+                    ResetSchedule.SafeDispose(() => ResetSchedule.Cancel());
+                    FileBuffer.Add(EndMark);
                     FileBuffer.SafeDispose();
+                    Drained.Wait();
                     FileBuffer = null;
                     FileStream.Execute(stream =>
                     {

@@ -106,6 +106,8 @@ namespace NX_LiteShareLibrary.Schedule
             IEnumerable<DateTime> perTimeSpan()
             {
                 DateTime now = benchmark ?? DateTime.Now;
+                if (benchmark < DateTime.Now)
+                    now = now.AddTicks((DateTime.Now - now).Ticks / timeSpan.Ticks * timeSpan.Ticks);
                 while (true)
                 {
                     now = now.Add(timeSpan);
@@ -232,9 +234,12 @@ namespace NX_LiteShareLibrary.Schedule
             IEnumerable<DateTime> nextExeTime()
             {
                 DateTime now = benchmark ?? DateTime.Now;
+                if (benchmark < DateTime.Now)
+                    now = now.AddTicks((DateTime.Now - now).Ticks / timeSpan.Ticks * timeSpan.Ticks);
                 while (true)
                 {
-                    var target = (executeFirstIfInExecuteRange ? now: now.Add(timeSpan)) - now.Date;
+                    var next = executeFirstIfInExecuteRange ? now : now.Add(timeSpan);
+                    var target = next - next.Date;
                     executeFirstIfInExecuteRange=false;
                     var excludes = exclude
                                     .Select(x =>
@@ -264,7 +269,7 @@ namespace NX_LiteShareLibrary.Schedule
                         Logger.Log(LogLevel.Warning, "排除時間重疊! 請重新確認排除時間設定!", "PerTimeSpanSchedule");
                     }
 
-                    now = now.Date+(excludes.Count > 0 ? excludes[0].Value : target);
+                    now = next.Date+(excludes.Count > 0 ? excludes[0].Value : target);
                     yield return now;
                 }
             }
@@ -372,7 +377,6 @@ namespace NX_LiteShareLibrary.Schedule
                 }
                 finally
                 {
-                    cancellationTokenSource.SafeDispose();
                     logLevel?.SysLog($"End Schedule, Name : [{scheduleName}]", scheduleName);
                 }
             }
@@ -389,7 +393,7 @@ namespace NX_LiteShareLibrary.Schedule
                 }
                 finally
                 {
-                    logLevel?.SysLog($"[{scheduleName}] ExecuteTimes : [{++exeTimes}]", scheduleName);
+                    logLevel?.SysLog($"[{scheduleName}] ExecuteTimes : [{Interlocked.Increment(ref exeTimes)}]", scheduleName);
                 }
             }
             Task task = new Task(doWork, cancellationTokenSource.Token);

@@ -50,12 +50,12 @@ namespace NX_LiteShareLibrary.Switch
 
         public Task<bool> Start()
         {
-            _ = Task.Run(() =>
+            _ = Task.Run(async () =>
             {
                 try
                 {
-                    Handles.ForEach(x => x.Start(ScheduleLogLevel));
-                    First.TrySetResult(true);
+                    await Task.WhenAll(Handles.Select(x => x.Start(ScheduleLogLevel)));
+                    First.TrySetResult(Current != null);
                 }
                 catch (Exception e)
                 {
@@ -225,7 +225,10 @@ namespace NX_LiteShareLibrary.Switch
                     Client.SafeDispose();
                     Client = GetClient?.Invoke();
                     if (Client == null)
+                    {
+                        failRecord?.TrySetResult(true);
                         return;
+                    }
                     if (await Client?.CheckAsync())
                     {
                         CanUse = true;
@@ -281,6 +284,8 @@ namespace NX_LiteShareLibrary.Switch
                 {
                     failRecord?.TrySetResult(true);
                     LogEx.LogException(e, "[" + HandleID + "]");
+                    if (Client != null)
+                        CheckFail(logLevel);
                 }
             }
             void CheckFail(LogLevel? logLevel)
