@@ -298,19 +298,13 @@ public class TraderTests
         t.SetLogType(enumLogType.COMMON);
         var log = Directory.GetFiles(Stand.LogFolder).Single(f => Path.GetFileName(f).StartsWith("JalsaZo"));
         await Task.Delay(500);
-        var logged = new FileInfo(log).Length;
+        var logged = LocalLogTests.ReadShared(log).Length;
 
         Assert.True(t.LogOut());
         await Stand.WaitFor(r => r.Index == 100006 && (r.Value as string) == "LogOut!!");
         // both accounts' real-time reports are cancelled in one summary of each kind
-        string text = "";
-        for (var i = 0; i < 100 && !text.Contains("SUBSCRIBE_REMOVE:C80A0A1B;46"); i++)
-        {
-            await Task.Delay(50);
-            using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            reader.BaseStream.Seek(logged, SeekOrigin.Begin);
-            text = reader.ReadToEnd();
-        }
+        await Wait.Until(() => LocalLogTests.ReadShared(log)[logged..].Contains("SUBSCRIBE_REMOVE:C80A0A1B;46"));
+        var text = LocalLogTests.ReadShared(log)[logged..];
         Assert.Equal((1, 1), (text.Split("即時訂閱_C80A0A1A").Length - 1, text.Split("即時訂閱_C80A0A1B").Length - 1));
         await Stand.WaitFor(r => (r.Value as string) == "交易主機 Is Disconnected");
         Assert.Equal(0, t.dicAcno.Execute(x => x.Count));
