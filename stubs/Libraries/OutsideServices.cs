@@ -1,4 +1,4 @@
-// Stand-ins for the outside services that the JalsaZoTrader constructor starts (JalsaZoTrader.2.cs):
+// Stand-ins for the outside services that the JalsaZoTrader constructor starts (JalsaZoTrader.StateAndChecks.cs):
 // the plug-in loader ModuleHelper with the notification client interface INotification, the remote error-mapping
 // rules service (RuleJson) with the installer of its mapping (XMsgEx), and the in-memory proxy/cache (memProxy).
 // Called unqualified, so they live in the global namespace. None of them reaches the network.

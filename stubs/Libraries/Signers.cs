@@ -1,4 +1,4 @@
-// Stand-ins for the certificate signers that JalsaZoTrader.CheckSign calls (JalsaZoTrader.3.cs): the native
+// Stand-ins for the certificate signers that JalsaZoTrader.CheckSign calls (JalsaZoTrader.ServerEventsAndLogin.cs): the native
 // PKCS#12-file signer libCGCrypt.CGCrypt (Linux), its macOS P/Invoke wrapper SolviMex.Comm.CGCryptWrapper, and the
 // Windows certificate-store signer FSCAPI_Base. All three sign for real with System.Security.Cryptography.Pkcs.
 // Signature format: base64 of a DER CMS/PKCS#7 SignedData with the content attached (the Big5 bytes of the plain
