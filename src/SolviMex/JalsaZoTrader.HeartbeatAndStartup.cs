@@ -204,8 +204,7 @@ namespace SolviMex
 												Type = HeartBitType.ForceLogout
 											};
 											heartBitRQ.KeyValue.Add("Account", account);
-											var activeAccount = heartBitRQ;
-											JalsaZoTrader.grpcClient.ShareQryHeartBit(account, activeAccount);
+											JalsaZoTrader.grpcClient.ShareQryHeartBit(account, heartBitRQ);
 										}
 
 										await task;

@@ -54,8 +54,7 @@ namespace SolviMex
                     byte[] bytPack = null;
                     StringBuilder sbCombinedStrategyStr = new StringBuilder();
 
-                    IEnumerable<string> strategyPlainTexts = null;
-                    strategyPlainTexts = lstStrategy.Select(s => s.ToPlainText());
+                    IEnumerable<string> strategyPlainTexts = lstStrategy.Select(s => s.ToPlainText());
 
                     sbCombinedStrategyStr.AppendJoin(Environment.NewLine, strategyPlainTexts);
                     Encoding big5Encoding = Encoding.GetEncoding("BIG5");
@@ -74,7 +73,7 @@ namespace SolviMex
                             return CallErrorOnResponse(1, funcCode, "", 0, $"{funcName} 執行異常，無{EnumEx.GetDescriptionName(permissionType)}權限").As<OrderStrategyResult>();
                         }
                         //風控檢查(權限、範圍)，通過後才發送策略委託。
-                        if ((modeType == PlainModeType.Add))
+                        if (modeType == PlainModeType.Add)
                         {
                             //集合競價股票檢查
                             var quotes = lstStrategy.SelectMany(s => s.GetSettingsStock()).DistinctBy(s => (s.StockCode, s.MarketType)).ToList();
@@ -114,8 +113,7 @@ namespace SolviMex
         /// <returns>true:成功,false:失敗</returns>
         public bool SendAlgoCOOdrStrategy<T>(string Account, List<T> lstStrategy, enumLangType lng = enumLangType.NORMAL) where T : IStrategy
         {
-            var result = AddDelAlgoCOOdrStrategySync(Account, PlainModeType.Add, lstStrategy, lng);
-            return result?.Success ?? false;
+            return AddDelAlgoCOOdrStrategySync(Account, PlainModeType.Add, lstStrategy, lng)?.Success ?? false;
         }
         /// <summary>
         /// 刪除策略單
@@ -125,8 +123,7 @@ namespace SolviMex
         /// <param name="lng">行情顯示語系</param>
         public bool DeleteAlgoCOOdrStrategy(string Account, List<DeleteStrategy> lstStrategy, enumLangType lng = enumLangType.NORMAL)
         {
-            var result = AddDelAlgoCOOdrStrategySync(Account, PlainModeType.Delete, lstStrategy, lng);
-            return result?.Success ?? false;
+            return AddDelAlgoCOOdrStrategySync(Account, PlainModeType.Delete, lstStrategy, lng)?.Success ?? false;
         }
         #endregion
         #region 期貨組合式委託類
@@ -200,8 +197,7 @@ namespace SolviMex
         /// <param name="lstFutSprStore">期貨組合式委託集合</param>
         public bool SendFutureApart(string LoginAcno, List<FutSprStore> lstFutSprStore, enumLangType lng = enumLangType.NORMAL)
         {
-            var result = SendFutureApartSync(LoginAcno, lstFutSprStore, lng);
-            return result?.Success ?? false;
+            return SendFutureApartSync(LoginAcno, lstFutSprStore, lng)?.Success ?? false;
         }
         /// <summary>
         /// 期貨組合式單式委託最佳五檔(依資料佇列寫入方式)
@@ -306,8 +302,7 @@ namespace SolviMex
         /// <param name="lng">顯示語系</param>
         public bool SendFutureCombined(string LoginAcno, List<DepositOptimum> lstDepositOptimum, enumLangType lng = enumLangType.NORMAL)
         {
-            var result = SendFutureCombinedSync(LoginAcno, lstDepositOptimum, lng);
-            return result?.Success ?? false;
+            return SendFutureCombinedSync(LoginAcno, lstDepositOptimum, lng)?.Success ?? false;
         }
         #endregion
         #region 期貨單式
@@ -408,8 +403,7 @@ namespace SolviMex
         /// <param name="lstFutureOrder">期貨下單物件集合</param>
         public bool SendFutureOrder(string LoginAcno, List<FutureOrder> lstFutureOrder, enumLangType lng = enumLangType.NORMAL)
         {
-            var result = SendFutureOrderSync(LoginAcno, lstFutureOrder, lng);
-            return result?.Success ?? false;
+            return SendFutureOrderSync(LoginAcno, lstFutureOrder, lng)?.Success ?? false;
         }
         #endregion
         #region 證券單式委託類
@@ -573,8 +567,7 @@ namespace SolviMex
         /// <param name="lstStockOrder">股票下單物件集合</param>
         public bool SendStockOrder(string LoginAcno, List<StockOrder> lstStockOrder, enumLangType lng = enumLangType.NORMAL)
         {
-            OnResponse<StkOrderResult> result = SendStockOrderSync(LoginAcno, lstStockOrder, lng);
-            return result?.Success ?? false;
+            return SendStockOrderSync(LoginAcno, lstStockOrder, lng)?.Success ?? false;
         }
         #endregion
     }

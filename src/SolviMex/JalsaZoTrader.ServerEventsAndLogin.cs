@@ -15,9 +15,7 @@ namespace SolviMex
         {
             var functionName = ObberaShareFunction.GetFunctionName(e.GetFunctionID);
             var errMsg = ErrMsgDis.ContainsKey(e.GetReturnCode) ? ErrMsgDis[e.GetReturnCode] : $"RtnCode:{e.GetReturnCode}";
-            uint type = e.GetEventType;
-
-            switch (type)
+            switch (e.GetEventType)
             {
                 case (uint)enumGsEvent.SOCKET_DATA:
                     var functionID = string.Format("{0:X8}", e.GetFunctionID);
@@ -108,8 +106,7 @@ namespace SolviMex
                     APIHandle.GetPMMServer(ref lstTradeServerInfo, out tradeApi, "RQRP");
                     if (tradeApi != null && tradeApi.IsReady())
                     {
-                        var info = "lstTradeServerInfo";
-                        tradeApi.SendEcho(info);
+                        tradeApi.SendEcho("lstTradeServerInfo");
                     }
 
                     break;
@@ -128,8 +125,7 @@ namespace SolviMex
                     APIHandle.GetPMMServer(ref lstQuoteServerInfo, out quoteApi, quoteCode);
                     if (quoteApi != null && quoteApi.IsReady())
                     {
-                        var info = quoteCode.PadRight(8) + "ServerInfo";
-                        quoteApi.SendEcho(info);
+                        quoteApi.SendEcho(quoteCode.PadRight(8) + "ServerInfo");
                     }
 
                     CallOnResponse((int)enumResponseType.MsgInfo_Callbeck, (uint)enumInfoMessageId.Connect, "", intHandle, string.Format("{0}Is Connected!!", quoteName));

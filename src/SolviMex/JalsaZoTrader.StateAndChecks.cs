@@ -407,8 +407,7 @@ namespace SolviMex
                     {
                         var newTask = new ConnectTask();
                         ReOpenQuoteServer.Update(newTask);
-                        var servers = lstQuoteServerInfo;
-                        連線流程(newTask, servers);
+                        連線流程(newTask, lstQuoteServerInfo);
                     }
                 });
             }

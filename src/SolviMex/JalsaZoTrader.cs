@@ -49,9 +49,7 @@ namespace SolviMex
 
                 ReOpenQuoteServer.Update(r);
 
-                var temp = lstQuoteServerInfo;
-
-                連線流程(r, temp);
+                連線流程(r, lstQuoteServerInfo);
             });
 
             RqSbExecuteQueue = new EasyActionBlock<Action>((action) =>
@@ -117,7 +115,7 @@ namespace SolviMex
                     return resp.As<T>();
 
                 var oReturn = func(acno.AcnoDetail);
-                if ((object)oReturn != null)
+                if (oReturn != null)
                 {
                     return CallOnResponseWithResponse<T>(1, dwIndex, functionName, 0, oReturn);
                 }
@@ -189,7 +187,7 @@ namespace SolviMex
                     return resp.As<T>();
 
                 var oReturn = func(acno.AcnoDetail, DigestUserNameWithServerTime, bySendByte.Item2);
-                if ((object)oReturn != null)
+                if (oReturn != null)
                 {
                     return CallOnResponseWithResponse<T>(1, dwIndex, functionName, 0, oReturn);
                 }
