@@ -162,8 +162,8 @@ namespace SolviMex
                                 APIHandle.GetPMMServer(ref lstQuoteServerInfo, out msgInfo, "TW");
                                 if (msgInfo != null && acnoInfo.Key == LstAcno.Keys.Last()) //彙總：所有帳號都加入後才送出
                                 {
-                                    msgInfo.DibRqSb(2024, 1, qry.GetFunctionID, 0, enc.GetBytes(acnoInfo.Value.HeaderAccount), enc.GetBytes(acnoInfo.Value.HeaderPass), qry.GetInputData());
-                                    msgInfo.DibRqSb(2024, 1, reg.GetFunctionID, 0, enc.GetBytes(acnoInfo.Value.HeaderAccount), enc.GetBytes(acnoInfo.Value.HeaderPass), reg.GetInputData());
+                                    msgInfo.DibRqSb((uint)enumBaseId.QuoteRhlSecondFlow, ObberaConst.SUBSCRIBE_REMOVE, qry.GetFunctionID, 0, enc.GetBytes(acnoInfo.Value.HeaderAccount), enc.GetBytes(acnoInfo.Value.HeaderPass), qry.GetInputData());
+                                    msgInfo.DibRqSb((uint)enumBaseId.QuoteRhlSecondFlow, ObberaConst.SUBSCRIBE_REMOVE, reg.GetFunctionID, 0, enc.GetBytes(acnoInfo.Value.HeaderAccount), enc.GetBytes(acnoInfo.Value.HeaderPass), reg.GetInputData());
                                 }
                             }
                             catch (Exception ex)
@@ -204,7 +204,7 @@ namespace SolviMex
         /// <param name="Lng">語言編號</param>
         public void SubscribeWatchlist(string LoginAcno, List<Watchlist> LstWatchlist, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 0, 1000, LoginAcno, enumQuoteType.Watchlist, LstWatchlist, Lng, x => x.IndexFlag, (dataSetter, data) =>
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_ADD, 1000, LoginAcno, enumQuoteType.Watchlist, LstWatchlist, Lng, x => x.IndexFlag, (dataSetter, data) =>
             {
                 dataSetter.SetByte(Convert.ToByte(data.IndexFlag));
                 dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -214,7 +214,7 @@ namespace SolviMex
 
         public void SubscribeWatchlistAll(string LoginAcno, List<WatchlistAll> LstWatchlistAll, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 0, 1000, LoginAcno, enumQuoteType.WatchlistAll, LstWatchlistAll, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_ADD, 1000, LoginAcno, enumQuoteType.WatchlistAll, LstWatchlistAll, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -224,7 +224,7 @@ namespace SolviMex
 
         public void SubscribeStockTick(string LoginAcno, List<StockTick> LstStocktick, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 0, 1000, LoginAcno, enumQuoteType.StockTick, LstStocktick, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_ADD, 1000, LoginAcno, enumQuoteType.StockTick, LstStocktick, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -234,7 +234,7 @@ namespace SolviMex
 
         public void SubscribeFiveTickA(string LoginAcno, List<FiveTickA> LstFiveTickA, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 0, 1000, LoginAcno, enumQuoteType.FiveTickA, LstFiveTickA, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_ADD, 1000, LoginAcno, enumQuoteType.FiveTickA, LstFiveTickA, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -245,7 +245,7 @@ namespace SolviMex
         public void SubscribeMarketInformation(string LoginAcno, List<MarketInformation> LstMarketInfo, enumLangType Lng = enumLangType.NORMAL)
         {
 
-            RqSb(2024, 0, 1000, LoginAcno, enumQuoteType.MarketInformation, LstMarketInfo, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_ADD, 1000, LoginAcno, enumQuoteType.MarketInformation, LstMarketInfo, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -255,7 +255,7 @@ namespace SolviMex
 
         public void SubscribeStockInformation(string LoginAcno, List<StockOtherInformation> LstStockInfo, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 0, 1000, LoginAcno, enumQuoteType.StockInformation, LstStockInfo, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_ADD, 1000, LoginAcno, enumQuoteType.StockInformation, LstStockInfo, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -269,7 +269,7 @@ namespace SolviMex
 
         public void UnSubscribeFiveTickA(string LoginAcno, List<FiveTickA> LstFiveTickA, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 1, 1000, LoginAcno, enumQuoteType.FiveTickA, LstFiveTickA, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_REMOVE, 1000, LoginAcno, enumQuoteType.FiveTickA, LstFiveTickA, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -279,7 +279,7 @@ namespace SolviMex
 
         public void UnSubscribeStockTick(string LoginAcno, List<StockTick> LstStockTick, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 1, 1000, LoginAcno, enumQuoteType.StockTick, LstStockTick, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_REMOVE, 1000, LoginAcno, enumQuoteType.StockTick, LstStockTick, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -289,7 +289,7 @@ namespace SolviMex
 
         public void UnSubscribeWatchlist(string LoginAcno, List<Watchlist> LstWatchlist, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 1, 1000, LoginAcno, enumQuoteType.Watchlist, LstWatchlist, Lng, x => x.IndexFlag, (dataSetter, data) =>
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_REMOVE, 1000, LoginAcno, enumQuoteType.Watchlist, LstWatchlist, Lng, x => x.IndexFlag, (dataSetter, data) =>
             {
                 dataSetter.SetByte(Convert.ToByte(data.IndexFlag));
                 dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -299,7 +299,7 @@ namespace SolviMex
 
         public void UnSubscribeWatchlistAll(string LoginAcno, List<WatchlistAll> LstWatchlistAll, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 1, 1000, LoginAcno, enumQuoteType.WatchlistAll, LstWatchlistAll, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_REMOVE, 1000, LoginAcno, enumQuoteType.WatchlistAll, LstWatchlistAll, Lng, x => enumQuoteIndexType.開盤,
                 (dataSetter, data) =>
                 {
                     dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -309,7 +309,7 @@ namespace SolviMex
 
         public void UnSubscribeMarketInformation(string LoginAcno, List<MarketInformation> LstMarketInfo, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 1, 1000, LoginAcno, enumQuoteType.MarketInformation, LstMarketInfo, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_REMOVE, 1000, LoginAcno, enumQuoteType.MarketInformation, LstMarketInfo, Lng, x => enumQuoteIndexType.開盤,
                  (dataSetter, data) =>
                  {
                      dataSetter.SetByte(Convert.ToByte(data.MarketType));
@@ -319,7 +319,7 @@ namespace SolviMex
 
         public void UnSubscribeStockInformation(string LoginAcno, List<StockOtherInformation> LstStockInfo, enumLangType Lng = enumLangType.NORMAL)
         {
-            RqSb(2024, 1, 1000, LoginAcno, enumQuoteType.StockInformation, LstStockInfo, Lng, x => enumQuoteIndexType.開盤,
+            RqSb(ObberaConst.WM_OBBERA_SB, ObberaConst.SUBSCRIBE_REMOVE, 1000, LoginAcno, enumQuoteType.StockInformation, LstStockInfo, Lng, x => enumQuoteIndexType.開盤,
                  (dataSetter, data) =>
                  {
                      dataSetter.SetByte(Convert.ToByte(data.MarketType));

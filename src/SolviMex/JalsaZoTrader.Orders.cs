@@ -382,7 +382,7 @@ namespace SolviMex
                         dataSource.SetTByte(prod.OrderNo, Marshal.SizeOf(ms.abyOrderNo));
                         dataSource.SetTObberaDate(Convert.ToUInt16(prod.TradeDate.Split('/')[0]), Convert.ToByte(prod.TradeDate.Split('/')[1]), Convert.ToByte(prod.TradeDate.Split('/')[2]));
                         dataSource.SetTByte(prod.BasketNo, Marshal.SizeOf(ms.abyBasketNo));
-                        dataSource.SetTByte("79", Marshal.SizeOf(ms.abyChannel));
+                        dataSource.SetTByte(ObberaConst.API_CHANNEL, Marshal.SizeOf(ms.abyChannel));
                         dataSource.SetTByte(prod.Session, Marshal.SizeOf(ms.abySession));
                     }
                     byte[] bytPack = dataSource.GetInputData();
@@ -478,7 +478,7 @@ namespace SolviMex
                             dataSource.SetTByte(prod.OrderNo, Marshal.SizeOf(ms.abyOrderNo));
                             dataSource.SetTObberaDate(Convert.ToUInt16(prod.TradeDate.Split('/')[0]), Convert.ToByte(prod.TradeDate.Split('/')[1]), Convert.ToByte(prod.TradeDate.Split('/')[2]));
                             dataSource.SetTByte(prod.BasketNo, Marshal.SizeOf(ms.abyBasketNo));
-                            dataSource.SetTByte("79", Marshal.SizeOf(ms.abyChannel));
+                            dataSource.SetTByte(ObberaConst.API_CHANNEL, Marshal.SizeOf(ms.abyChannel));
                             dataSource.SetTByte(prod.Time_in_force, Marshal.SizeOf(ms.abyTime_in_force));
                             switch (prod.APCode)
                             {

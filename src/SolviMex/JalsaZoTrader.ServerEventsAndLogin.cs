@@ -563,7 +563,7 @@ namespace SolviMex
                     dh.SetTByte(Account, 22);
                     if (quoteApi != null)
                     {
-                        quoteApi.DibRqSb((uint)enumBaseId.QuoteRhlSecondFlow, 0, dh.GetFunctionID, 0, enc.GetBytes(Account), enc.GetBytes(Pass), dh.GetInputData());
+                        quoteApi.DibRqSb((uint)enumBaseId.QuoteRhlSecondFlow, ObberaConst.SUBSCRIBE_ADD, dh.GetFunctionID, 0, enc.GetBytes(Account), enc.GetBytes(Pass), dh.GetInputData());
                     }
 
                     using (var dh1 = new ObberaDataHelper(enumLangType.NORMAL))
@@ -574,7 +574,7 @@ namespace SolviMex
 
                         if (quoteApi != null)
                         {
-                            quoteApi.DibRqSb((uint)enumBaseId.QuoteRhlSecondFlow, 0, dh1.GetFunctionID, 0, enc.GetBytes(Account), enc.GetBytes(Pass), dh1.GetInputData());
+                            quoteApi.DibRqSb((uint)enumBaseId.QuoteRhlSecondFlow, ObberaConst.SUBSCRIBE_ADD, dh1.GetFunctionID, 0, enc.GetBytes(Account), enc.GetBytes(Pass), dh1.GetInputData());
                         }
 
                         dicAcno.Execute(x =>

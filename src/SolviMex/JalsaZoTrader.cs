@@ -484,7 +484,7 @@ namespace SolviMex
                         }
 
                         var accountControl = acno != null ? acno.AccountControl : apiInfo.AccountControlHandle.Execute(x => x);
-                        if (apiInfo.SecurityControl && lstQuote.Count > accountControl.QuoteSubCountForOnce && bySubscribeFlag == 0)
+                        if (apiInfo.SecurityControl && lstQuote.Count > accountControl.QuoteSubCountForOnce && bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD)
                         {
                             strMessageContent = APIHandle.ShowLimitMessage(enumQueryErrorType.OverSBOnceLimit, strFunctionName, accountControl.QuoteSubCountForOnce);
                             CallOnResponse(2, 1, "", intHandle, strMessageContent);
@@ -495,7 +495,7 @@ namespace SolviMex
                         var (lstAnsyc, intOldCount) = 已報價訂閱商品明細表.Execute(x =>
                         {
                             IEnumerable<T> by = null;
-                            if (bySubscribeFlag == 0)
+                            if (bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD)
                             {
                                 //待訂閱
                                 by = lstQuote.Where(q => !(x.TryGetValue(q.GetUnQuoteIndex(), out var set) && set.Contains($"{QuoteType}|{getQuoteIndexType(q)}")));
@@ -510,7 +510,7 @@ namespace SolviMex
                         if (lstAnsyc.Count == 0)
                             return;
 
-                        if (apiInfo.SecurityControl && bySubscribeFlag == 0 && lstAnsyc.Count + intOldCount > accountControl.QuoteSubMax)
+                        if (apiInfo.SecurityControl && bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD && lstAnsyc.Count + intOldCount > accountControl.QuoteSubMax)
                         {
                             strMessageContent = APIHandle.ShowLimitMessage(enumQueryErrorType.OverSBTotalLimit, strFunctionName, accountControl.QuoteSubMax);
                             CallOnResponse(2, 1, "", intHandle, strMessageContent);
@@ -521,7 +521,7 @@ namespace SolviMex
                         var payload = Guid.NewGuid().ToString();
                         var req = new HeartBitRQ() { Type = HeartBitType.Http };
                         req.KeyValue.Add("Account", LoginAcno);
-                        req.KeyValue.Add("Count", (lstAnsyc.Count * (bySubscribeFlag == 0 ? 1 : -1)).ToString());
+                        req.KeyValue.Add("Count", (lstAnsyc.Count * (bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD ? 1 : -1)).ToString());
                         req.KeyValue.Add("payload", payload);
 
                         //滿足條件List<XXX>(商品清單)
@@ -563,7 +563,7 @@ namespace SolviMex
                                         }
                                         if (x.Item1.ObberaPMMServer.DibRqSb(uintEventType, bySubscribeFlag, uintFunctionID, uintScreenID, enc.GetBytes(acno.HeaderAccount), enc.GetBytes(acno.HeaderPass), dataHelper.GetInputData()))
                                         {
-                                            if (bySubscribeFlag == 0)
+                                            if (bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD)
                                             {
 
                                                 已報價訂閱商品明細表.Execute(a =>
