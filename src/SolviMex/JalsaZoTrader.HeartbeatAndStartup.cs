@@ -162,10 +162,10 @@ namespace SolviMex
 																!string.IsNullOrWhiteSpace(value))
 															{
 																GrpcClient.BlockResponse blockResponse = new GrpcClient.BlockResponse();
-																using (MemoryStream stream1 = new MemoryStream(Encoding.Unicode.GetBytes(value)))
+																using (MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(value)))
 																{
 																	var serializer = new DataContractJsonSerializer(typeof(GrpcClient.BlockResponse));
-																	blockResponse = (GrpcClient.BlockResponse)serializer.ReadObject(stream1);
+																	blockResponse = (GrpcClient.BlockResponse)serializer.ReadObject(stream);
 																}
 
 																blockResponse.BlockList.ForEach(b =>
@@ -253,7 +253,7 @@ namespace SolviMex
 			}
 		}
 
-		internal static string GetWatchListManagerKey<T>(QuoteBasic y) where T : QuoteBasic => $"{y.MarketType}|{y.StockCode}";
+		internal static string GetWatchListManagerKey<T>(QuoteBasic quote) where T : QuoteBasic => $"{quote.MarketType}|{quote.StockCode}";
 
 		private static List<string> ISSVCNameList = new List<string>();
 		private async Task ResponseRecive()
@@ -262,8 +262,8 @@ namespace SolviMex
 			{
 				try
 				{
-					var (id, code, message, obj, __) = await ResponseBuffer.ReceiveAsync();
-					OnResponse?.Invoke(id, code, message, obj, __);
+					var (intMark, dwIndex, strIndex, objHandle, objValue) = await ResponseBuffer.ReceiveAsync();
+					OnResponse?.Invoke(intMark, dwIndex, strIndex, objHandle, objValue);
 				}
 				catch (Exception e)
 				{

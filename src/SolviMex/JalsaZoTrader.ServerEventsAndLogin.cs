@@ -48,8 +48,8 @@ namespace SolviMex
                     }
                     return;
                 case (uint)enumGsEvent.SOCKET_DATA_SUB:
-                    var subData = ObberaShareFunction.GetFunctionID(e.GetFunctionID);
-                    switch (subData)
+                    var subFunctionID = ObberaShareFunction.GetFunctionID(e.GetFunctionID);
+                    switch (subFunctionID)
                     {
                         case "200.10.10.26":
                             CallOnResponse((int)enumResponseType.DataSub_Callbeck, e.GetFunctionID, functionName, intHandle, new RealReport(e.GetData));
@@ -460,19 +460,19 @@ namespace SolviMex
                     acno.LstFCodeRight = rsGetAPIPermissions.FuncPermissionList.Select(f => new FCodeRight
                     { FCode = f.FuncName, IsSignature = f.IsSignature, Desc = f.Desc, IsEnabled = f.IsEnabled }).ToList();
 
-                    var result1 = rsGetAPIPermissions.PermissionList.FirstOrDefault();
+                    var permission = rsGetAPIPermissions.PermissionList.FirstOrDefault();
                     
                     accountControl = new APIInfo.AccountControl
                     {
                         Account = rsGetAPIPermissions.Account,
-                        BATCHCount = result1.BATCHCount,
-                        OrderRQRPSCount = result1.OrderRQRPSCount,
-                        AccountRQRPSCount = result1.AccountRQRPSCount,
-                        QuoteRQRPSCount = result1.QuoteRQRPSCount,
-                        QuoteSubCount = result1.QuoteSubCount,
-                        QuoteSubCountForOnce = result1.QuoteSubCountForOnce,
-                        QuoteSubMax = result1.QuoteSubMax,
-                        KLineCount = result1.KLineCount,
+                        BATCHCount = permission.BATCHCount,
+                        OrderRQRPSCount = permission.OrderRQRPSCount,
+                        AccountRQRPSCount = permission.AccountRQRPSCount,
+                        QuoteRQRPSCount = permission.QuoteRQRPSCount,
+                        QuoteSubCount = permission.QuoteSubCount,
+                        QuoteSubCountForOnce = permission.QuoteSubCountForOnce,
+                        QuoteSubMax = permission.QuoteSubMax,
+                        KLineCount = permission.KLineCount,
                     };
                 }
                 else

@@ -304,7 +304,7 @@ namespace SolviMex
                 return false;
             }
             OnResponse response = null;
-            bool b = grpcClient.AccountBlockData.Execute(dic =>
+            bool notBlocked = grpcClient.AccountBlockData.Execute(dic =>
             {
                 if (dic.TryGetValue(Account, out var value))
                 {
@@ -322,7 +322,7 @@ namespace SolviMex
                 return true;
             });
             errorResponse = response;
-            return b;
+            return notBlocked;
         }
 
         private bool CheckGRPCandBlock(string Account, string funcName, string clientName)

@@ -45,11 +45,11 @@ namespace SolviMex
 
             ReOpenQuoteServer.Execute(x =>
             {
-                var r = new ConnectTask();
+                var newTask = new ConnectTask();
 
-                ReOpenQuoteServer.Update(r);
+                ReOpenQuoteServer.Update(newTask);
 
-                連線流程(r, lstQuoteServerInfo);
+                連線流程(newTask, lstQuoteServerInfo);
             });
 
             RqSbExecuteQueue = new EasyActionBlock<Action>((action) =>
@@ -310,24 +310,24 @@ namespace SolviMex
         /// <summary>
         /// 使用非同步的方式先中斷舊的報價主機連線，取得AP主機清單後開啟報價主機連線。
         /// </summary>
-        private void 連線流程(ConnectTask r, List<ServerInfo> temp)
+        private void 連線流程(ConnectTask connectTask, List<ServerInfo> lstQuoteServer)
         {
             Task.Run(async () =>
             {
                 //1.斷線
-                if (temp != null)
+                if (lstQuoteServer != null)
                 {
-                    for (int i = 0; i < temp.Count; i++)
+                    for (int i = 0; i < lstQuoteServer.Count; i++)
                     {
-                        temp[i].PMMServerDisconnect();
+                        lstQuoteServer[i].PMMServerDisconnect();
                     }
                 }
 
-                await r.允許連線.Task;
+                await connectTask.允許連線.Task;
                 try
                 {
                     //如果取消連線事件沒有被呼叫就走取得AP流程
-                    if (!r.取消連線.IsCancellationRequested)
+                    if (!connectTask.取消連線.IsCancellationRequested)
                     {
                         try
                         {
@@ -337,8 +337,8 @@ namespace SolviMex
                                  json = await APIHandle.GetAPIInfoForJson(EnvMode.Value);
                                  apiInfo = APIHandle.GetAPIInfo(json);
                             }
-                            List<APIInfo.ServerInfo> lstQuote;
-                            apiInfo.GenericServer(EnvMode.ToString(), out lstQuote, out temp);
+                            List<APIInfo.ServerInfo> lstGrpcServer;
+                            apiInfo.GenericServer(EnvMode.ToString(), out lstGrpcServer, out lstQuoteServer);
                         }
                         catch (System.Exception ex)
                         {
@@ -347,10 +347,10 @@ namespace SolviMex
                         }
                     }
 
-                    if (r.取消連線.IsCancellationRequested)
+                    if (connectTask.取消連線.IsCancellationRequested)
                         return;
 
-                    lstQuoteServerInfo = temp;
+                    lstQuoteServerInfo = lstQuoteServer;
                     OpenQuoteServer();
                 }
                 catch (System.Exception ex)
@@ -359,7 +359,7 @@ namespace SolviMex
                 }
                 finally
                 {
-                    r.連線完成.TrySetResult();
+                    connectTask.連線完成.TrySetResult();
                 }
             });
         }
@@ -492,25 +492,25 @@ namespace SolviMex
                             return;
                         }
                         var 已報價訂閱商品明細表 = acno.報價訂閱商品表;
-                        var (lstAnsyc, intOldCount) = 已報價訂閱商品明細表.Execute(x =>
+                        var (lstToSend, intOldCount) = 已報價訂閱商品明細表.Execute(x =>
                         {
-                            IEnumerable<T> by = null;
+                            IEnumerable<T> toSend = null;
                             if (bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD)
                             {
                                 //待訂閱
-                                by = lstQuote.Where(q => !(x.TryGetValue(q.GetUnQuoteIndex(), out var set) && set.Contains($"{QuoteType}|{getQuoteIndexType(q)}")));
+                                toSend = lstQuote.Where(q => !(x.TryGetValue(q.GetUnQuoteIndex(), out var set) && set.Contains($"{QuoteType}|{getQuoteIndexType(q)}")));
                             }
                             else
                             {
-                                by = lstQuote.Where(q => x.TryGetValue(q.GetUnQuoteIndex(), out var set) && set.Contains($"{QuoteType}|{getQuoteIndexType(q)}"));
+                                toSend = lstQuote.Where(q => x.TryGetValue(q.GetUnQuoteIndex(), out var set) && set.Contains($"{QuoteType}|{getQuoteIndexType(q)}"));
                             }
 
-                            return (by.ToList(), x.Count);
+                            return (toSend.ToList(), x.Count);
                         });
-                        if (lstAnsyc.Count == 0)
+                        if (lstToSend.Count == 0)
                             return;
 
-                        if (apiInfo.SecurityControl && bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD && lstAnsyc.Count + intOldCount > accountControl.QuoteSubMax)
+                        if (apiInfo.SecurityControl && bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD && lstToSend.Count + intOldCount > accountControl.QuoteSubMax)
                         {
                             strMessageContent = APIHandle.ShowLimitMessage(enumQueryErrorType.OverSBTotalLimit, strFunctionName, accountControl.QuoteSubMax);
                             CallOnResponse(2, 1, "", intHandle, strMessageContent);
@@ -521,7 +521,7 @@ namespace SolviMex
                         var payload = Guid.NewGuid().ToString();
                         var req = new HeartBitRQ() { Type = HeartBitType.Http };
                         req.KeyValue.Add("Account", LoginAcno);
-                        req.KeyValue.Add("Count", (lstAnsyc.Count * (bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD ? 1 : -1)).ToString());
+                        req.KeyValue.Add("Count", (lstToSend.Count * (bySubscribeFlag == ObberaConst.SUBSCRIBE_ADD ? 1 : -1)).ToString());
                         req.KeyValue.Add("payload", payload);
 
                         //滿足條件List<XXX>(商品清單)
@@ -545,7 +545,7 @@ namespace SolviMex
 
                         //呼叫查詢封包打包
                         Task.WaitAll(
-                        lstAnsyc.GroupBy(x => Convert.ToByte(x.MarketType)).Select(x => (lstQuoteServerInfo.FirstOrDefault(s => s.LstMarket.Contains(x.Key) && lstMaxMarket.Contains(x.Key)), x)).Where(x => x.Item1 != null).Select(x =>
+                        lstToSend.GroupBy(x => Convert.ToByte(x.MarketType)).Select(x => (lstQuoteServerInfo.FirstOrDefault(s => s.LstMarket.Contains(x.Key) && lstMaxMarket.Contains(x.Key)), x)).Where(x => x.Item1 != null).Select(x =>
                             Task.Run(() =>
                             {
                                 try
