@@ -85,7 +85,7 @@ namespace SolviMex
         public NXTradeTW.SendFutureSplitYoRP SendFutureApart(AcnoDetail detail, List<FutSprStore> lstFutSprStore, string signature)
         {
             var rq = new NXTradeTW.SendFutureSplitYoRQ { Signature = signature ?? "" };
-            rq.Result.Add(lstFutSprStore.DistinctBy(f => f.SeqNo).Select(mu));
+            rq.Result.Add(lstFutSprStore.DistinctBy(f => f.SeqNo).Select(ToFutureSplitResult));
             return CallAPI<NXTradeTW.SendFutureSplitYoRP>(rq, detail.Account, detail.Token, Trade_TW_SVCClient.SendFutureSplitYo, EncryptType.AesGcm);
         }
 

@@ -577,13 +577,13 @@ namespace SolviMex
 
                     if (match.Success)
                     {
-                        string pt5 = match.Groups[2].Value;
-                        string pt2 = match.Groups[3].Value;
-                        string pt1 = match.Groups[4].Value;
+                        string strBroker = match.Groups[2].Value;
+                        string strIBCode = match.Groups[3].Value;
+                        string strAcno = match.Groups[4].Value;
 
-                        res.Add(pt5);
-                        res.Add(pt2);
-                        res.Add(pt1);
+                        res.Add(strBroker);
+                        res.Add(strIBCode);
+                        res.Add(strAcno);
                     }
                 }
             }
@@ -607,7 +607,6 @@ namespace SolviMex
         {
             // Only "0000" counts as success. Every other path returns false after the side effects
             // below. PbMsg and its Header must be non-null.
-            var res = false;
             var resCode = PbMsg.Header.SysCode;
 
             if (resCode == "0000")
@@ -636,7 +635,7 @@ namespace SolviMex
             }
 
             LogHandle.WriteTxtLog(enumLogType.System, $"[{nameof(GrpcClient)}] {FuncName} Msg：" + $"Header.SysCode={resCode}");
-            return res;
+            return false;
         }
 
         #endregion
@@ -679,8 +678,6 @@ namespace SolviMex
                 if (bl)
                 {
                     //驗證是否登入成功
-                    var sb = new StringBuilder();
-
                     var Result = GetBodyModelV2<NXLogin.SgnAPILoginYoRP>(grpcResult, grpcResult.Header.HL);
                     if (Result != null)
                     {
@@ -757,8 +754,6 @@ namespace SolviMex
                 if (bl)
                 {
                     //驗證是否登入成功
-                    var sb = new StringBuilder();
-
                     var Result = GetBodyModelV2<NXLogin.SgnFutFCMLoginRP>(grpcResult, grpcResult.Header.HL);
                     if (Result != null)
                     {
@@ -839,15 +834,14 @@ namespace SolviMex
         #endregion
 
         #region NXTradeTW/NX_Trade_TW_SVC.proto
-        private NXTradeTW.SendFutureSplitYoRQ.Types.Result mu(FutSprStore f)
+        private NXTradeTW.SendFutureSplitYoRQ.Types.Result ToFutureSplitResult(FutSprStore f)
         {
 
             List<string> groups = ChangeAccount(f.FutAccount);
 
             // The trade date is taken as local midnight, then converted to UTC. In a UTC+8 zone
             // this becomes 16:00 UTC on the previous day. Qty is truncated to int.
-            NXTradeTW.SendFutureSplitYoRQ.Types.Result _Result =
-                  new NXTradeTW.SendFutureSplitYoRQ.Types.Result
+            return new NXTradeTW.SendFutureSplitYoRQ.Types.Result
                   {
                       Identify = 1,
                       FAccount = new FutAccountV2()
@@ -862,8 +856,6 @@ namespace SolviMex
                       TRID = f.Trid,
                       Qty = (int)f.Qty
                   };
-
-            return _Result;
         }
         #endregion
 
