@@ -25,17 +25,14 @@ namespace SolviMex
         /// <returns>Nexus.TCBus.StrategyBulkRQ.Types.StrategyRQ.</returns>
         public StrategyRQ ToStrategyRQ(StrategyRQ sampleRQ)
         {
-            var orderSettings = OrderSettings;
-            var settings = StrategySettings;
-
-            var (trigPxType, trigQtyType, trigOp, trigValue, _) = settings.ToTrigConfig();
-            var (orderPriceType, orderValue, pxTicks) = orderSettings.GetPriceConfig();
+            var (trigPxType, trigQtyType, trigOp, trigValue, _) = StrategySettings.ToTrigConfig();
+            var (orderPriceType, orderValue, pxTicks) = OrderSettings.GetPriceConfig();
             var execInst = Order.ToEwgwExecInst();
 
             var setRQ = sampleRQ.Clone();
 
             // 共用欄位
-            setRQ.FillCommonFields(settings, orderSettings, EWGW.eStrategy.STO, "smart-54");
+            setRQ.FillCommonFields(StrategySettings, OrderSettings, EWGW.eStrategy.STO, "smart-54");
 
             setRQ.LIT = new StrategyRQ.Types.Cond_LmtIfTouch()
             {
@@ -48,7 +45,7 @@ namespace SolviMex
                 LITPxType = orderPriceType,
                 LITOrdPx = orderValue,
                 LITExecInst = execInst,
-                LITOrdQty = (Int64)(orderSettings.OrderQty * 1000),
+                LITOrdQty = OrderSettings.OrderQty * 1000,
                 LITPxTicks = pxTicks,
             };
 
@@ -61,19 +58,11 @@ namespace SolviMex
         /// <returns>System.String.</returns>
         public string ToPlainText()
         {
-            var settings = StrategySettings;
-            var account = Account;
-            var stkCode = settings.StkCode;
-            var strategyType = StrategyType;
-            var effTime = EffTime;
-            var expTime = ExpTime;
-            var order = Order;
-            var outputStrategyType = EnumEx.GetDescriptionName(strategyType);
-            var orderSettings = OrderSettings;
+            var outputStrategyType = EnumEx.GetDescriptionName(StrategyType);
 
-            return $"日期:{DateTime.Now.ToString("yyyy/MM/dd")},帳號{account.AccountText()},商品名稱:{stkCode},策略種類:{outputStrategyType}," +
-                $"起日:{effTime.ToString("yyyy/MM/dd")},迄日:{expTime.ToString("yyyy/MM/dd")},買賣類型:整股,{EnumEx.GetDescriptionName(orderSettings.OrderType)},下單種類:{orderSettings.TimeInforce.TimeInforceText()}," +
-                $"價格類別:{orderSettings.PriceType},價格:{orderSettings.FormatPriceText()},單位:{orderSettings.OrderQty}({orderSettings.OrderQty * 1000}股),下單方式:{order},觸發種類:{settings.FormatConditionText()}," +
+            return $"日期:{DateTime.Now.ToString("yyyy/MM/dd")},帳號{Account.AccountText()},商品名稱:{StrategySettings.StkCode},策略種類:{outputStrategyType}," +
+                $"起日:{EffTime.ToString("yyyy/MM/dd")},迄日:{ExpTime.ToString("yyyy/MM/dd")},買賣類型:整股,{EnumEx.GetDescriptionName(OrderSettings.OrderType)},下單種類:{OrderSettings.TimeInforce.TimeInforceText()}," +
+                $"價格類別:{OrderSettings.PriceType},價格:{OrderSettings.FormatPriceText()},單位:{OrderSettings.OrderQty}({OrderSettings.OrderQty * 1000}股),下單方式:{Order},觸發種類:{StrategySettings.FormatConditionText()}," +
                 $"自動拆單:OFF,自動鋪單:OFF,";
         }
 
@@ -83,16 +72,14 @@ namespace SolviMex
         /// <returns>System.Collections.Generic.List&lt;Quote&gt;.</returns>
         public List<Quote> GetSettingsStock()
         {
-            var allStkCode = new List<Quote>
+            return new List<Quote>
             {
                 new Quote
                 {
                     MarketType = StrategySettings.MarketType,
                     StockCode = StrategySettings.StkCode
                 }
-            }
-            .ToList();
-            return allStkCode;
+            };
         }
 
         /// <summary>
@@ -102,17 +89,13 @@ namespace SolviMex
         /// <returns>System.String.</returns>
         public string CheckStrategyContents(Dictionary<string, double> stkDic)
         {
-            var s = this;
-            var SS = s.StrategySettings;
-            var OS = s.OrderSettings;
-
             return GetErr().FirstOrDefault(x => !x.IsNullOrWhiteSpace());
 
             IEnumerable<string> GetErr()
             {
-                yield return s.EffTime.CheckDate(s.ExpTime);
-                yield return SS.CheckStrategySettings(stkDic);
-                yield return OS.CheckOrderSettings(stkDic, s.StrategySettings.StkCode);
+                yield return EffTime.CheckDate(ExpTime);
+                yield return StrategySettings.CheckStrategySettings(stkDic);
+                yield return OrderSettings.CheckOrderSettings(stkDic, StrategySettings.StkCode);
             }
         }
     }
