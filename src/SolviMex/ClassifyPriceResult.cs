@@ -33,7 +33,7 @@ namespace SolviMex
         {
             ClassifyPriceList = classifyPriceRP.Result.Select(c =>
             {
-                MarketNo = (enumMarketType)(byte)c.MarketNo;
+                MarketNo = (enumMarketType)c.MarketNo;
                 StockCode = c.StockID;
 
                 return new ClassifyPrice

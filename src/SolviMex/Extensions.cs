@@ -137,8 +137,7 @@ internal static class Extensions
     internal static string TrigGrammarListText(this List<SpiderStrategySettings> list, int Eligible)
     {
         string op = Eligible == 1 ? "or" : "and";
-        var text = string.Join($" {op} ", list.Select(ss => TrigGrammarText(ss)));
-        return text;
+        return string.Join($" {op} ", list.Select(ss => TrigGrammarText(ss)));
     }
 
     /// <summary>
@@ -552,11 +551,11 @@ internal static class Extensions
         if (WorkDayList == null || WorkDayList.Count < 2)
             return "無法取得交易日清單，請重新嘗試";
 
-        bool endofday = DateTime.Now.TimeOfDay < new TimeSpan(13, 30, 0);
-        DateTime targetDate = endofday
+        bool beforeClose = DateTime.Now.TimeOfDay < new TimeSpan(13, 30, 0);
+        DateTime targetDate = beforeClose
             ? WorkDayList[0]
             : WorkDayList[1];
-        string txtTargetDay = endofday ? "當日" : "下一交易日當日";
+        string txtTargetDay = beforeClose ? "當日" : "下一交易日當日";
 
         if (EffTime.Date != targetDate.Date)
             return $"策略起始日僅限{txtTargetDay}有效，請檢查條件參數";

@@ -149,7 +149,6 @@ namespace SolviMex
         /// <returns></returns>
         public bool HasHandle(object oKey, object oHandle)
         {
-            bool exist = false;
             object oReturn = null;
             lock (this)
             {
@@ -163,7 +162,7 @@ namespace SolviMex
                     }
                 }
             }
-            return exist;
+            return false;
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace SolviMex
             Nexus.TCBus.TW.KLineYoRP.Types.Result result = rp.Result.FirstOrDefault();
             if (result != null)
             {
-                this.MarketNo = (enumMarketType)(byte)result.MarketNo;
+                this.MarketNo = (enumMarketType)result.MarketNo;
                 this.StockCode = result.StockID;
                 double multiple = Math.Pow(10, result.Decimal);
 

@@ -37,7 +37,7 @@ namespace SolviMex
             this.Ignore = Ignore;
             this.QueryWatchList = rp.Result.Select(q => new QueryWatchList
             {
-                MarketNo = (enumMarketType)(byte)q.MarketNo,
+                MarketNo = (enumMarketType)q.MarketNo,
                 StkCode = q.StockID,
                 OpenRefPrice = q.OpenRefPrice / 10000d,
                 DealPrice = q.DealPrice / 10000d,

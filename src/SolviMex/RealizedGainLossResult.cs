@@ -34,7 +34,7 @@ namespace SolviMex
             this.RealizedGainLossList = gainLossYoRP.RealizedGainLossList.Select(r => new RealizedGainLoss
             {
                 Account = $"{r.SAccount.Type}{r.SAccount.Unit}{r.SAccount.Acno} {r.SAccount.SubAcno}".TrimEnd('\0'),
-                MarketNo = (enumMarketType)(byte)r.MarketNo,
+                MarketNo = (enumMarketType)r.MarketNo,
                 StkCode = r.StkCode,
                 TradeDate = new ShareFunc().ChangeTaiwanDateTime(r.TradeDate).ToString("yyyy/MM/dd"),
                 TradeKind = r.TradeKindCL,

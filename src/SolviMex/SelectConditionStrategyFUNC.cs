@@ -6,8 +6,8 @@ namespace SolviMex
     {
         internal string GetOrderKind(EWGW.eTxnType TxnType, EWGW.eTIF tIF, EWGW.eSide side)
         {
-            string sRs, sTmp;
-            sTmp = side == EWGW.eSide.Buy ? "買" : "賣";
+            string sRs, sSide;
+            sSide = side == EWGW.eSide.Buy ? "買" : "賣";
 
             switch (tIF)
             {
@@ -28,13 +28,13 @@ namespace SolviMex
             switch (TxnType)
             {
                 case EWGW.eTxnType.Cash:
-                    sRs = "現" + sTmp + sRs;
+                    sRs = "現" + sSide + sRs;
                     break;
                 case EWGW.eTxnType.MarginPurchase:
-                    sRs = "融" + sTmp + sRs;
+                    sRs = "融" + sSide + sRs;
                     break;
                 case EWGW.eTxnType.ShortSell:
-                    sRs = "劵" + sTmp + sRs;
+                    sRs = "劵" + sSide + sRs;
                     break;
                 case EWGW.eTxnType.SBL:
                     if (side == EWGW.eSide.Sell)

@@ -23,7 +23,7 @@ namespace SolviMex
                 case enumStkTickSelectType.區間查詢:
                     StickDetailList = stkTickDetailRP.Result.SelectMany(s =>
                     {
-                        MarketNo = (enumMarketType)(byte)s.MarketNo;
+                        MarketNo = (enumMarketType)s.MarketNo;
                         StockCode = s.StockID;
                         return s.StockTick.Select(ss =>
                         {

@@ -31,7 +31,7 @@ namespace SolviMex
         {
             this.StkInformationList = rp.Result.Select(s => new StkInformation
             {
-                MarketNo = (enumMarketType)(byte)s.MarketNo,
+                MarketNo = (enumMarketType)s.MarketNo,
                 StockCode = s.StockID,
                 StkName = s.StkName,
                 RefPrice = s.RefPrice / 10000d,

@@ -36,7 +36,7 @@ namespace SolviMex
             this.StoreSummaryList = rp.Result.Select(s => new StoreSummary
             {
                 Account = $"{s.SAccount.Type}{s.SAccount.Unit}{s.SAccount.Acno} {s.SAccount.SubAcno}".TrimEnd(),
-                MarketNo = (enumMarketType)(byte)s.MarketNo,
+                MarketNo = (enumMarketType)s.MarketNo,
                 StkCode = s.StkCode,
                 TradeKind = s.TradeKind,
                 Qty = s.Qty,

@@ -32,7 +32,7 @@ namespace SolviMex
             {
                 Account = $"{s.SAccount.Type}{s.SAccount.Unit}{s.SAccount.Acno} {s.SAccount.SubAcno}".TrimEnd('\0'),
                 TradeKind = s.TradeKind,
-                MarketNo = (enumMarketType)(byte)s.MarketNo,
+                MarketNo = (enumMarketType)s.MarketNo,
                 StkCode = s.StkCode,
                 StockQty = s.StockNos,
                 Price = s.Price / multiple,
