@@ -34,7 +34,7 @@ namespace SolviMex
         /// <summary> 語言編碼 </summary>
         byte byLanguage = 0;
         /// <summary> 語言編碼暫存區 </summary>
-        byte byLanguage_tmp = 0;
+        byte bySavedLanguage = 0;
         /// <summary> 標記 Header 的起始碼（固定值） </summary>
         byte byHeaderStart = 6;
         /// <summary> 處理封包失敗時的重試迴圈次數上限 </summary>
@@ -42,7 +42,7 @@ namespace SolviMex
         /// <summary> 用來表示交易伺服器的IP或URL </summary>
         string strTradeServer = "";
         /// <summary> 連線使用的通訊埠 </summary>
-        int intPort = 443;
+        int intPort = ObberaConst.OBBERA_SERVER_PORT_SSL;
         /// <summary> Socket 緩衝區大小 </summary>
         int intBufferSize = 8192 * 2;
         /// <summary> 是否啟用除錯模式 </summary>
@@ -438,8 +438,8 @@ namespace SolviMex
                                         strDescription, nameof(OpenConnection));
                 byte[] abyErr = this.enc.GetBytes(this.printObj("OpenConnection:", ex));
                 // A connection failure is reported with the disconnect event of this key, as
-                // CloseConnection does: 2029 for RQRP, 2040 for a subscription server.
-                SendEventDelegate(GetServerKey() == "RQRP" ? 2029u : 2040u, null, null, uint.MaxValue, uint.MaxValue, abyErr);
+                // CloseConnection does: WM_OBBERA_DISCONNECT for RQRP, WM_OBBERA_QUOTEDISCONNECT for a subscription server.
+                SendEventDelegate(GetServerKey() == "RQRP" ? ObberaConst.WM_OBBERA_DISCONNECT : ObberaConst.WM_OBBERA_QUOTEDISCONNECT, null, null, uint.MaxValue, uint.MaxValue, abyErr);
             }
         }
 
@@ -460,8 +460,8 @@ namespace SolviMex
                 struConnectedDateTime = default(TObberaDateTime);
 
                 // The language is saved and zeroed here. Handshake completion in DataControlWorker
-                // copies it back from byLanguage_tmp.
-                byLanguage_tmp = byLanguage;
+                // copies it back from bySavedLanguage.
+                bySavedLanguage = byLanguage;
                 byLanguage = Convert.ToByte(0);
                 intConnectionStatus = 0;
                 abyBalance = null;
@@ -479,16 +479,17 @@ namespace SolviMex
                     lngMemoryStreamPosition = 0;
                     memReceiveData.SetLength(0);
 
-                    byte[] abyErr9 = enc.GetBytes(GetDescption());
-                    // The RQRP connection reports 2029 and subscription connections report 2040,
-                    // matching the 2028 and 2039 events raised on handshake completion.
+                    byte[] abyDescription = enc.GetBytes(GetDescption());
+                    // The RQRP connection reports WM_OBBERA_DISCONNECT and subscription connections
+                    // report WM_OBBERA_QUOTEDISCONNECT, matching the WM_OBBERA_CONNECT and
+                    // WM_OBBERA_QUOTECONNECT events raised on handshake completion.
                     if (GetServerKey() == "RQRP")
                     {
-                        SendEventDelegate(2029, null, null, uint.MaxValue, uint.MaxValue, abyErr9);
+                        SendEventDelegate(ObberaConst.WM_OBBERA_DISCONNECT, null, null, uint.MaxValue, uint.MaxValue, abyDescription);
                     }
                     else
                     {
-                        SendEventDelegate(2040, null, null, uint.MaxValue, uint.MaxValue, abyErr9);
+                        SendEventDelegate(ObberaConst.WM_OBBERA_QUOTEDISCONNECT, null, null, uint.MaxValue, uint.MaxValue, abyDescription);
                     }
                 }
 
@@ -675,7 +676,7 @@ namespace SolviMex
                 switch (e.GetEventType)
                 {
                     #region RQ 請求回應
-                    case 2027:
+                    case ObberaConst.WM_OBBERA_RP:
                         // 記錄最後有效封包時間（用於 Alive 檢查）
                         _LastEffectivePacketTime = DateTime.Now;
                         // Because of the short-circuit &&, chkHandle runs only when the account
@@ -684,7 +685,7 @@ namespace SolviMex
                         try
                         {
                             // 驗證帳號與 Handle，確保只轉發合法的回應
-                            if ((chkHeaderAcno(e.GetReturnCode, e.GetAccount) && chkHandle(e.GetHandle)) || e.GetFunctionID == 21)
+                            if ((chkHeaderAcno(e.GetReturnCode, e.GetAccount) && chkHandle(e.GetHandle)) || e.GetFunctionID == ObberaConst.OBBERA_MSG_ECHO)
                             {
                                 OnReply(this, e);
                             }
@@ -700,7 +701,7 @@ namespace SolviMex
                     #endregion RQ 請求回應
 
                     #region 即時回報推送
-                    case 2026:
+                    case ObberaConst.WM_OBBERA_PB:
                         // 記錄最後有效封包時間
                         _LastEffectivePacketTime = DateTime.Now;
                         byte[] abyKeyBytes = null;
@@ -764,15 +765,15 @@ namespace SolviMex
                     #region 系統事件
                     // These events refresh the alive timestamp too, including the heartbeat 2031
                     // and the 1280, 2029 and 2040 events raised locally.
-                    case 1280:
-                    case 2028:
-                    case 2029:
-                    case 2030:
-                    case 2031:
-                    case 2032:
-                    case 2033:
-                    case 2039:
-                    case 2040:
+                    case ObberaConst.WM_OBBERA_INTERNAL_ERROR:
+                    case ObberaConst.WM_OBBERA_CONNECT:
+                    case ObberaConst.WM_OBBERA_DISCONNECT:
+                    case ObberaConst.WM_OBBERA_CLOSE:
+                    case ObberaConst.WM_OBBERA_HEARTBIT:
+                    case ObberaConst.WM_OBBERA_SBFAILED:
+                    case ObberaConst.WM_OBBERA_SENDFAIL:
+                    case ObberaConst.WM_OBBERA_QUOTECONNECT:
+                    case ObberaConst.WM_OBBERA_QUOTEDISCONNECT:
                         // 記錄最後有效封包時間並轉發事件
                         _LastEffectivePacketTime = DateTime.Now;
                         OnReply(this, e);
@@ -781,7 +782,7 @@ namespace SolviMex
 
                     // Events 2034 to 2038 are neither forwarded nor counted as activity for
                     // CheckAlive.
-                    case 2034:
+                    case ObberaConst.WM_OBBERA_SB_EX:
                         //Nothing
                         break;
 
@@ -793,7 +794,7 @@ namespace SolviMex
                         //Nothing
                         break;
 
-                    case 2037:
+                    case ObberaConst.WM_OBBERA_NOTIFY:
                         //Nothing
                         break;
 
@@ -1030,7 +1031,7 @@ namespace SolviMex
             uint uintHandle = 0;
             // This is used only for logging and is printed high byte first. On a little-endian
             // host, FunctionID 0x01020304 appears as 1.2.3.4.
-            byte[] abyTmp = BitConverter.GetBytes(uintFunctionID);
+            byte[] abyFunctionID = BitConverter.GetBytes(uintFunctionID);
             string strEventType = "";
 
             try
@@ -1038,10 +1039,10 @@ namespace SolviMex
                 // 根據事件類型設置日誌標記
                 switch (uintEventType)
                 {
-                    case 2025:
+                    case ObberaConst.WM_OBBERA_RQ:
                         strEventType = string.Format("[{0}]", "RQ");
                         break;
-                    case 2024:
+                    case ObberaConst.WM_OBBERA_SB:
                         strEventType = string.Format("[{0}]", "SB");
                         break;
                     default:
@@ -1057,7 +1058,7 @@ namespace SolviMex
 
                 // 為 RQ 請求分配唯一 Handle（用於追蹤此請求的回應）
                 // 例外：FunctionID=0 與 FunctionID=30 不需要 Handle
-                if ((uintEventType == 2025) && (uintFunctionID != 0) && (uintFunctionID != 30))
+                if ((uintEventType == ObberaConst.WM_OBBERA_RQ) && (uintFunctionID != ObberaConst.OBBERA_START_COMMUNICATION) && (uintFunctionID != ObberaConst.OBBERA_MSG_HANDSHAKE))
                 {
                     // Handle 0 stands for "no handle", so the loop runs at least once and retries
                     // until the value is non-zero and not already pending. The handle stays in
@@ -1076,11 +1077,11 @@ namespace SolviMex
                                         string.Format("[{0}] Msg={1}",
                                                                         nameof(DibRqSb),
                                                                         string.Format("uintHandle={0},uintEventType={1},bySubscribeFlag={2},uintFunctionID={3},uintScreenID={4}",
-                                                                                                        uintHandle, strEventType, bySubscribeFlag, string.Format("{0}.{1}.{2}.{3}", abyTmp[3], abyTmp[2], abyTmp[1], abyTmp[0]), uintScreenID)),
+                                                                                                        uintHandle, strEventType, bySubscribeFlag, string.Format("{0}.{1}.{2}.{3}", abyFunctionID[3], abyFunctionID[2], abyFunctionID[1], abyFunctionID[0]), uintScreenID)),
                                         strDescription, nameof(DibRqSb));
 
                 // 處理訂閱請求（SB）：轉換訂閱鍵列表為訂閱封包資料
-                if (uintEventType == 2024)
+                if (uintEventType == ObberaConst.WM_OBBERA_SB)
                 {
                     LogHandle.WriteTxtLog(enumLogType.System,
                                             string.Format("[{0}] Msg=[即時訂閱_{1}]",
@@ -1125,8 +1126,8 @@ namespace SolviMex
                 // - 連線狀態 5：已完成握手，可正常收送封包
                 // - FunctionID=21、10、30、0：任何狀態都可送
                 if ((intConnectionStatus == 5) ||
-                    (uintFunctionID == 21) || (uintFunctionID == 10) ||
-                    (uintFunctionID == 30) || (uintFunctionID == 0))
+                    (uintFunctionID == ObberaConst.OBBERA_MSG_ECHO) || (uintFunctionID == ObberaConst.OBBERA_END_COMMUNICATION) ||
+                    (uintFunctionID == ObberaConst.OBBERA_MSG_HANDSHAKE) || (uintFunctionID == ObberaConst.OBBERA_START_COMMUNICATION))
                 {
                     // Before status 5, only FunctionIDs 0, 30, 10 and 21 may go out. Anything else
                     // is logged and the method returns false.
@@ -1209,7 +1210,7 @@ namespace SolviMex
                 // Port 0 means the default port, 443.
                 if (intPortNum == 0)
                 {
-                    intPort = 443;
+                    intPort = ObberaConst.OBBERA_SERVER_PORT_SSL;
                 }
                 else
                 {
@@ -1453,7 +1454,7 @@ namespace SolviMex
                 {
                     // With no connected socket, this is reported as event 1280 and the method
                     // returns false.
-                    SendEventDelegate(1280, null, null, uint.MaxValue, uint.MaxValue, enc.GetBytes("Socket尚未連線"));
+                    SendEventDelegate(ObberaConst.WM_OBBERA_INTERNAL_ERROR, null, null, uint.MaxValue, uint.MaxValue, enc.GetBytes("Socket尚未連線"));
                 }
 
                 int intLogLevel = 1;
@@ -1471,7 +1472,7 @@ namespace SolviMex
                 // Failures in PackagedContent land here and are reported as event 1280, carrying
                 // the request's FunctionID and ScreenID.
                 byte[] abyErr = enc.GetBytes(printObj("OutputSocketWorker:intConnectionRetryCount:" + intConnectionRetryCount.ToString(), ex));
-                SendEventDelegate(1280, null, null,
+                SendEventDelegate(ObberaConst.WM_OBBERA_INTERNAL_ERROR, null, null,
                                   objE != null ? objE.GetFunctionID : uint.MaxValue,
                                   objE != null ? objE.GetScreenID : uint.MaxValue,
                                   abyErr);
@@ -1561,8 +1562,8 @@ namespace SolviMex
                                         FunctionListParser(abyFunctionList);
                                         if (!bolIsFirstLogin)
                                         {
-                                            byLanguage = byLanguage_tmp;
-                                            byLanguage_tmp = Convert.ToByte(0);
+                                            byLanguage = bySavedLanguage;
+                                            bySavedLanguage = Convert.ToByte(0);
                                         }
                                         bolIsHandShakeCompleted = true;
                                         // A completed handshake resets the retry counter that
@@ -1571,11 +1572,11 @@ namespace SolviMex
                                         bolIsFirstLogin = false;
                                         if (GetServerKey() == "RQRP")
                                         {
-                                            SendEventDelegate(2028, null, null, uint.MaxValue, uint.MaxValue, enc.GetBytes(GetDescption()));
+                                            SendEventDelegate(ObberaConst.WM_OBBERA_CONNECT, null, null, uint.MaxValue, uint.MaxValue, enc.GetBytes(GetDescption()));
                                         }
                                         else
                                         {
-                                            SendEventDelegate(2039, null, null, uint.MaxValue, uint.MaxValue, enc.GetBytes(GetDescption()));
+                                            SendEventDelegate(ObberaConst.WM_OBBERA_QUOTECONNECT, null, null, uint.MaxValue, uint.MaxValue, enc.GetBytes(GetDescption()));
                                         }
                                         LogHandle.WriteTxtLog(enumLogType.System,
                                                                 string.Format("[{0}] Msg={1}", nameof(DataControlWorker), "Handshake Completed"),
@@ -1596,13 +1597,13 @@ namespace SolviMex
                                             // not parse throws outside the CryptException catch
                                             // and is reported as event 1280 by the outer catch.
                                             int intResultNo = Convert.ToInt32(objShareFunc.FilterBreakChar(enc.GetString(strucHeader.abyResultNo.abyByte, 0, strucHeader.abyResultNo.abyByte.Length)));
-                                            byte[] abyTmp = BitConverter.GetBytes(strucHeader.dwFunctionID);
+                                            byte[] abyFunctionID = BitConverter.GetBytes(strucHeader.dwFunctionID);
                                             LogHandle.WriteTxtLog(enumLogType.System,
                                                                     string.Format("[{0}] Msg={1}",
                                                                                   nameof(DataControlWorker),
                                                                                   string.Format("[RP]=ResultNo={0},FunctionID={1},Handle={2}",
                                                                                                 intResultNo,
-                                                                                                string.Format("{0}.{1}.{2}.{3}", abyTmp[3], abyTmp[2], abyTmp[1], abyTmp[0]),
+                                                                                                string.Format("{0}.{1}.{2}.{3}", abyFunctionID[3], abyFunctionID[2], abyFunctionID[1], abyFunctionID[0]),
                                                                                                 uintHandle)),
                                                                     strDescription, nameof(DataControlWorker));
                                             // Only result 1 carries an account block and a
@@ -1612,22 +1613,22 @@ namespace SolviMex
                                             {
                                                 HeaderAcnoStruct strucHeaderAcno = new HeaderAcnoStruct();
                                                 abyRPData = RQRPPackageParser(ref memIn, ref strucHeaderAcno, strucHeader);
-                                                objE = new MessageReceivedEventArgs(uintHandle, 2027, strucHeaderAcno.abyAccount.abyByte, strucHeaderAcno.abyPWD.abyByte, (uint)strucHeader.dwFunctionID, (uint)strucHeader.dwScreenID, abyRPData, intResultNo);
+                                                objE = new MessageReceivedEventArgs(uintHandle, ObberaConst.WM_OBBERA_RP, strucHeaderAcno.abyAccount.abyByte, strucHeaderAcno.abyPWD.abyByte, (uint)strucHeader.dwFunctionID, (uint)strucHeader.dwScreenID, abyRPData, intResultNo);
                                             }
                                             else
                                             {
                                                 abyRPData = new byte[0];
-                                                objE = new MessageReceivedEventArgs(uintHandle, 2027, null, null, (uint)strucHeader.dwFunctionID, (uint)strucHeader.dwScreenID, abyRPData, intResultNo);
+                                                objE = new MessageReceivedEventArgs(uintHandle, ObberaConst.WM_OBBERA_RP, null, null, (uint)strucHeader.dwFunctionID, (uint)strucHeader.dwScreenID, abyRPData, intResultNo);
                                             }
                                         }
                                         catch (CryptException)
                                         {
                                             // On a decompression or decryption failure the reply
                                             // is still forwarded, with empty data and result code
-                                            // 913. Because that code is not 1, chkHandle still
+                                            // ERRPMMZIPDRYPT. Because that code is not 1, chkHandle still
                                             // consumes the pending handle.
                                             abyRPData = new byte[0];
-                                            objE = new MessageReceivedEventArgs(uintHandle, 2027, null, null, (uint)strucHeader.dwFunctionID, (uint)strucHeader.dwScreenID, abyRPData, 913);
+                                            objE = new MessageReceivedEventArgs(uintHandle, ObberaConst.WM_OBBERA_RP, null, null, (uint)strucHeader.dwFunctionID, (uint)strucHeader.dwScreenID, abyRPData, (int)ObberaConst.ERRPMMZIPDRYPT);
                                         }
                                         break;
                                     }
@@ -1639,11 +1640,11 @@ namespace SolviMex
                             RealHeaderStruct strucRealHeader = GetRealHeaderStruct(ref brIn);
                             // FunctionID 20 is the heartbeat. It becomes event 2031, which
                             // OnMessageReceived counts as an effective packet for CheckAlive.
-                            if (strucRealHeader.dwFunctionID == 20)
+                            if (strucRealHeader.dwFunctionID == ObberaConst.OBBERA_MSG_HEARTBIT)
                             {
                                 byte[] abyHeartBeat = null;
                                 abyHeartBeat = RealPackagePaser(ref memIn, strucRealHeader);
-                                objE = new MessageReceivedEventArgs(0, 2031, null, null, (uint)strucRealHeader.dwFunctionID, 0, abyHeartBeat, 1);
+                                objE = new MessageReceivedEventArgs(0, ObberaConst.WM_OBBERA_HEARTBIT, null, null, (uint)strucRealHeader.dwFunctionID, 0, abyHeartBeat, 1);
                                 int intLogLevel = 4;
                                 LogHandle.WriteTxtLog((enumLogType)intLogLevel,
                                                       "[DataControlWorker] HeartBitTime=" + DateTime.Now.ToString("HH:mm:ss.fff"),
@@ -1655,7 +1656,7 @@ namespace SolviMex
                                 abyRealData = RealPackagePaser(ref memIn, strucRealHeader);
                                 // Real-time data has no handle, so 0 is used and OnMessageReceived
                                 // filters it by subscription key instead.
-                                objE = new MessageReceivedEventArgs(0, 2026, null, null, (uint)strucRealHeader.dwFunctionID, 0, abyRealData, 1);
+                                objE = new MessageReceivedEventArgs(0, ObberaConst.WM_OBBERA_PB, null, null, (uint)strucRealHeader.dwFunctionID, 0, abyRealData, 1);
                             }
                             break;
                         }
@@ -1675,7 +1676,7 @@ namespace SolviMex
                                         strDescription, nameof(DataControlWorker));
                 byte[] abyErr = enc.GetBytes(printObj("DataControlWorker Exception :", ex));
                 // Any parse failure here is reported as event 1280 and the packet is dropped.
-                SendEventDelegate(1280, null, null,
+                SendEventDelegate(ObberaConst.WM_OBBERA_INTERNAL_ERROR, null, null,
                                   objE != null ? objE.GetFunctionID : uint.MaxValue,
                                   objE != null ? objE.GetScreenID : uint.MaxValue,
                                   abyErr);
@@ -1713,7 +1714,7 @@ namespace SolviMex
 
                 // FunctionID 21 gets a handle, but OnMessageReceived forwards its reply even when
                 // the handle does not match.
-                DibRqSb(2025, 0, 21, 0, null, null, enc.GetBytes(ServerInfo));
+                DibRqSb(ObberaConst.WM_OBBERA_RQ, 0, ObberaConst.OBBERA_MSG_ECHO, 0, null, null, enc.GetBytes(ServerInfo));
             }
             catch (Exception ex)
             {
@@ -1722,8 +1723,8 @@ namespace SolviMex
                                                                         nameof(SendEchoPackage),
                                                                         ex.Message),
                                         strDescription, nameof(SendEchoPackage));
-                byte[] abyErr18 = enc.GetBytes(printObj(nameof(SendEchoPackage) + ":", ex));
-                SendEventDelegate(1280, null, null, uint.MaxValue, uint.MaxValue, abyErr18);
+                byte[] abyErr = enc.GetBytes(printObj(nameof(SendEchoPackage) + ":", ex));
+                SendEventDelegate(ObberaConst.WM_OBBERA_INTERNAL_ERROR, null, null, uint.MaxValue, uint.MaxValue, abyErr);
             }
         }
 
@@ -1742,7 +1743,7 @@ namespace SolviMex
 
                 // FunctionID 0 goes out without a handle and without encryption, since the
                 // handshake has not completed yet.
-                DibRqSb(2025, 0, 0, 0, null, null, new byte[0]);
+                DibRqSb(ObberaConst.WM_OBBERA_RQ, 0, ObberaConst.OBBERA_START_COMMUNICATION, 0, null, null, new byte[0]);
             }
             catch (Exception ex)
             {
@@ -1751,8 +1752,8 @@ namespace SolviMex
                                                                         nameof(SendStartPackage),
                                                                         ex.Message),
                                         strDescription, nameof(SendStartPackage));
-                byte[] abyErr38 = enc.GetBytes(printObj(nameof(SendStartPackage) + ":", ex));
-                SendEventDelegate(1280, null, null, uint.MaxValue, uint.MaxValue, abyErr38);
+                byte[] abyErr = enc.GetBytes(printObj(nameof(SendStartPackage) + ":", ex));
+                SendEventDelegate(ObberaConst.WM_OBBERA_INTERNAL_ERROR, null, null, uint.MaxValue, uint.MaxValue, abyErr);
             }
         }
 
@@ -1772,7 +1773,7 @@ namespace SolviMex
                 // The status is set to 3 before sending, because DibRqSb allows FunctionID 30 in
                 // any status.
                 intConnectionStatus = 3;
-                DibRqSb(2025, 0, 30, 0, null, null, abyAESKey);
+                DibRqSb(ObberaConst.WM_OBBERA_RQ, 0, ObberaConst.OBBERA_MSG_HANDSHAKE, 0, null, null, abyAESKey);
             }
             catch (Exception ex)
             {
@@ -1781,8 +1782,8 @@ namespace SolviMex
                                                                         nameof(SendHandShakePackage),
                                                                         ex.Message),
                                         strDescription, nameof(SendHandShakePackage));
-                byte[] abyErr69 = enc.GetBytes(printObj(nameof(SendHandShakePackage) + ":", ex));
-                SendEventDelegate(1280, null, null, uint.MaxValue, uint.MaxValue, abyErr69);
+                byte[] abyErr = enc.GetBytes(printObj(nameof(SendHandShakePackage) + ":", ex));
+                SendEventDelegate(ObberaConst.WM_OBBERA_INTERNAL_ERROR, null, null, uint.MaxValue, uint.MaxValue, abyErr);
             }
         }
 
@@ -1799,7 +1800,7 @@ namespace SolviMex
                                                                         ""),
                                         strDescription, nameof(SendClosePackage));
 
-                DibRqSb(2025, 0, 10, 0, null, null, new byte[0]);
+                DibRqSb(ObberaConst.WM_OBBERA_RQ, 0, ObberaConst.OBBERA_END_COMMUNICATION, 0, null, null, new byte[0]);
             }
             catch (Exception ex)
             {
@@ -1808,8 +1809,8 @@ namespace SolviMex
                                                                         nameof(SendClosePackage),
                                                                         ex.Message),
                                         strDescription, nameof(SendClosePackage));
-                byte[] abyErr114 = enc.GetBytes(printObj(nameof(SendClosePackage) + ":", ex));
-                SendEventDelegate(1280, null, null, uint.MaxValue, uint.MaxValue, abyErr114);
+                byte[] abyErr = enc.GetBytes(printObj(nameof(SendClosePackage) + ":", ex));
+                SendEventDelegate(ObberaConst.WM_OBBERA_INTERNAL_ERROR, null, null, uint.MaxValue, uint.MaxValue, abyErr);
             }
         }
 
@@ -1836,18 +1837,18 @@ namespace SolviMex
             try
             {
                 // 提取封包主體資料
-                abyOut = new byte[memIn.Length - 40];
+                abyOut = new byte[memIn.Length - ObberaConst.HEADER_SIZE];
                 objShareFunc.MemoryToByteArray(ref memIn, ref abyOut);
 
-                UInt32 Fucnid = (UInt32)strucHeader.dwFunctionID;
+                UInt32 uintFunctionID = (UInt32)strucHeader.dwFunctionID;
                 // 握手完成後預設解密與解壓縮，再依 FunctionID 列表調整
                 if ((aesKey != null) && bolIsHandShakeCompleted)
                 {
                     bolZip = true; bolCrypt = true;
-                    if (dnFunctioList.ContainsKey(Fucnid))
+                    if (dnFunctioList.ContainsKey(uintFunctionID))
                     {
                         // 依照伺服器傳回的 FunctionID 列表確認是否需要解密/解壓縮
-                        FunctionIDStruct strucFunListID = dnFunctioList[Fucnid];
+                        FunctionIDStruct strucFunListID = dnFunctioList[uintFunctionID];
                         if (strucFunListID.byGetCrypt != 1)
                         {
                             bolCrypt = false;
@@ -1943,16 +1944,16 @@ namespace SolviMex
             byte[] abyOut = null;
             try
             {
-                abyOut = new byte[memIn.Length - 12];
+                abyOut = new byte[memIn.Length - ObberaConst.REAL_HEADER_SIZE];
                 objShareFunc.MemoryToByteArray(ref memIn, ref abyOut);
 
-                UInt32 Fucnid = (UInt32)strucRealHeader.dwFunctionID;
+                UInt32 uintFunctionID = (UInt32)strucRealHeader.dwFunctionID;
 
                 // 判斷FunctionID是否需要解密或解壓縮
-                if ((aesKey != null) && bolIsHandShakeCompleted && (20 != strucRealHeader.dwFunctionID) && dnFunctioList.ContainsKey(Fucnid))
+                if ((aesKey != null) && bolIsHandShakeCompleted && (ObberaConst.OBBERA_MSG_HEARTBIT != strucRealHeader.dwFunctionID) && dnFunctioList.ContainsKey(uintFunctionID))
                 {
                     // 根據 FunctionID 列表決定是否需要解密/解壓縮
-                    FunctionIDStruct strucFunListID = dnFunctioList[Fucnid];
+                    FunctionIDStruct strucFunListID = dnFunctioList[uintFunctionID];
                     if (strucFunListID.byGetCrypt == 1)
                     {
                         bolCrypt = true;
@@ -2255,7 +2256,7 @@ namespace SolviMex
                 intAcnoLength = objE.GetData.Length;
                 // This is only an initial capacity; the stream grows as the header and data are
                 // written.
-                memOut = new MemoryStream(40 + intAcnoLength);
+                memOut = new MemoryStream(ObberaConst.HEADER_SIZE + intAcnoLength);
 
                 // 依欄位順序寫入 Header（40 bytes）
                 memOut.Position = 0;
@@ -2333,7 +2334,7 @@ namespace SolviMex
                 strucRTN.byStart = byStart;
                 // Event type 2025 (RQ) produces header type 0. Every other event type, 2024
                 // subscriptions included, produces type 1.
-                strucRTN.byHeaderType = (byte)(uintEventType == 2025 ? 0 : 1);
+                strucRTN.byHeaderType = (byte)(uintEventType == ObberaConst.WM_OBBERA_RQ ? 0 : 1);
                 strucRTN.byChannel = byChannel;
 
                 DateTime objNow = DateTime.Now;
@@ -2555,7 +2556,7 @@ namespace SolviMex
                         case 0:
                             HeaderStruct strucHeader = new HeaderStruct();
                             brHeader = new BinaryReader(memData);
-                            int intHeaderSize = 40;
+                            int intHeaderSize = ObberaConst.HEADER_SIZE;
                             // This needs strictly more than 40 bytes in the buffer before the
                             // header is read. With 40 or fewer, everything left goes to abyBalance
                             // and waits for the next receive, and that includes a packet that is
@@ -2647,7 +2648,7 @@ namespace SolviMex
                             // The real-time header is 12 bytes: the start, type and flag bytes,
                             // then FunctionID and data length at 4 bytes each, then the checksum
                             // byte.
-                            int intRealHeaderSize = 12; //數字隨電文內容調整
+                            int intRealHeaderSize = ObberaConst.REAL_HEADER_SIZE; //數字隨電文內容調整
                             // The same strict rule as in the RQRP case applies: more than 12 bytes
                             // must be in the buffer before the header is read.
                             if ((memData.Length - memData.Position) > intRealHeaderSize)
@@ -2768,9 +2769,9 @@ namespace SolviMex
         public void SetLanguage(byte byLanguage)
         {
             // This value goes into reserve byte 5 of every packet. CloseConnection zeroes it, and
-            // handshake completion copies it back from byLanguage_tmp when bolIsFirstLogin is
+            // handshake completion copies it back from bySavedLanguage when bolIsFirstLogin is
             // false.
-            this.byLanguage = byLanguage_tmp = byLanguage;
+            this.byLanguage = bySavedLanguage = byLanguage;
         }
 
         /// <summary>
@@ -2862,8 +2863,8 @@ namespace SolviMex
                         memData.Write(abyData, 0, abyData.Length);
                         memData.Position = 0;
                         strucRealReportInput = GetTObberaRealReportInput(ref brData);
-                        int intCnt2 = IPAddress.NetworkToHostOrder((Int32)strucRealReportInput.dwCnt);
-                        for (int i = 0; i < intCnt2; i++)
+                        int intKeyCount = IPAddress.NetworkToHostOrder((Int32)strucRealReportInput.dwCnt);
+                        for (int i = 0; i < intKeyCount; i++)
                         {
                             TObberaSubscribeKeyClient strucSubscribeKey = new TObberaSubscribeKeyClient();
                             strucSubscribeKey = GetTObberaSubscribeKey(ref brData);
@@ -2909,7 +2910,7 @@ namespace SolviMex
                                                                                  MethodBase.GetCurrentMethod().Name, string.Format("SUBSCRIBE_ADD:{0}", strCheck)),
                                                                   strDescription, nameof(SubscribeController));
                                             if (strucTempSubscribeKey.struRealTimeKey.abyByte != null)
-                                                new MessageReceivedEventArgs(uintHandle, 2024, null, null, uintFunctionID, 0, strucTempSubscribeKey.struRealTimeKey.abyByte, 0);
+                                                new MessageReceivedEventArgs(uintHandle, ObberaConst.WM_OBBERA_SB, null, null, uintFunctionID, 0, strucTempSubscribeKey.struRealTimeKey.abyByte, 0);
                                         }
                                     }
                                 }
