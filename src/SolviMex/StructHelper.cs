@@ -944,14 +944,12 @@ namespace SolviMex
 
         internal string getStringFromStruct(object obj, Encoding enc)
         {
-            var strBld = new StringBuilder();
             var formatString = getTmpStringFromStruct(obj, enc);
 
             var newString = formatString.Replace("\n\n", "\r\n")
                 .Replace("\n", "\r\n")
                 .Replace("\r\r", "\r");
 
-            strBld.ToString();
             return newString;
         }
 
@@ -968,41 +966,41 @@ namespace SolviMex
                     string strFlagValue;
                     if (fldInfo.FieldType.IsPrimitive)
                     {
-                        var obj1 = fldInfo.GetValue(obj).ToString();
+                        var strValue = fldInfo.GetValue(obj).ToString();
 
-                        var tvp = fldInfo.FieldType.Name.ToUpper().Trim();
-                        switch (tvp)
+                        var strTypeName = fldInfo.FieldType.Name.ToUpper().Trim();
+                        switch (strTypeName)
                         {
                             case "INT32":
-                                var intInt2 = IPAddress.NetworkToHostOrder(Convert.ToInt32(obj1));
-                                strFlagValue = intInt2.ToString();
+                                var intValue = IPAddress.NetworkToHostOrder(Convert.ToInt32(strValue));
+                                strFlagValue = intValue.ToString();
                                 break;
                             case "INT16":
-                                strFlagValue = IPAddress.NetworkToHostOrder(Convert.ToInt16(obj1)).ToString();
+                                strFlagValue = IPAddress.NetworkToHostOrder(Convert.ToInt16(strValue)).ToString();
                                 break;
                             case "INT64":
-                                strFlagValue = IPAddress.NetworkToHostOrder(Convert.ToInt64(obj1)).ToString();
+                                strFlagValue = IPAddress.NetworkToHostOrder(Convert.ToInt64(strValue)).ToString();
                                 break;
                             case "UINT32":
-                                byte[] bte = null;
-                                bte = BitConverter.GetBytes(Convert.ToUInt32(obj1));
-                                Array.Reverse(bte);
-                                strFlagValue = string.Format("{0}", BitConverter.ToUInt32(bte, 0));
+                                byte[] abyUInt32 = null;
+                                abyUInt32 = BitConverter.GetBytes(Convert.ToUInt32(strValue));
+                                Array.Reverse(abyUInt32);
+                                strFlagValue = string.Format("{0}", BitConverter.ToUInt32(abyUInt32, 0));
                                 break;
                             case "UINT16":
-                                byte[] bte1 = null;
-                                bte1 = BitConverter.GetBytes(Convert.ToUInt16(obj1));
-                                Array.Reverse(bte1);
-                                strFlagValue = string.Format("{0}", BitConverter.ToUInt16(bte1, 0));
+                                byte[] abyUInt16 = null;
+                                abyUInt16 = BitConverter.GetBytes(Convert.ToUInt16(strValue));
+                                Array.Reverse(abyUInt16);
+                                strFlagValue = string.Format("{0}", BitConverter.ToUInt16(abyUInt16, 0));
                                 break;
                             case "UINT64":
-                                byte[] bte2 = null;
-                                bte2 = BitConverter.GetBytes(Convert.ToUInt64(obj1));
-                                Array.Reverse(bte2);
-                                strFlagValue = string.Format("{0}", BitConverter.ToUInt64(bte2, 0));
+                                byte[] abyUInt64 = null;
+                                abyUInt64 = BitConverter.GetBytes(Convert.ToUInt64(strValue));
+                                Array.Reverse(abyUInt64);
+                                strFlagValue = string.Format("{0}", BitConverter.ToUInt64(abyUInt64, 0));
                                 break;
                             case "BYTE":
-                                strFlagValue = Convert.ToString(obj1);
+                                strFlagValue = Convert.ToString(strValue);
                                 break;
                             default:
                                 strFlagValue = "";
@@ -1011,71 +1009,71 @@ namespace SolviMex
                     }
                     else
                     {
-                        var obj1 = fldInfo.GetValue(obj);
+                        var objValue = fldInfo.GetValue(obj);
                         if (fldInfo.FieldType.Name.ToUpper().Contains("TBYTE"))
                         {
-                            strFlagValue = getTmpStringFromStruct(obj1, enc);
+                            strFlagValue = getTmpStringFromStruct(objValue, enc);
                         }
                         else
                         {
                             switch (fldInfo.FieldType.Name)
                             {
                                 case "TObberaStkAccount":
-                                    var bytefromStruct = StructToBinary(obj1);
-                                    var objstru = BinaryToStruct<TObberaStkAccount>(bytefromStruct);
+                                    var byteStkAccount = StructToBinary(objValue);
+                                    var objStruStkAccount = BinaryToStruct<TObberaStkAccount>(byteStkAccount);
                                     strFlagValue = string.Format("{0}-{1}-{2}-{3}-{4}",
-                                        enc.GetString(objstru.abyType.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru.abyUnit.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru.abyAcno.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru.abySubAcno.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru.abyReserve.abyByte).Replace("\0", " "));
+                                        enc.GetString(objStruStkAccount.abyType.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruStkAccount.abyUnit.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruStkAccount.abyAcno.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruStkAccount.abySubAcno.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruStkAccount.abyReserve.abyByte).Replace("\0", " "));
                                     break;
                                 case "TObberaFutAccount":
-                                    var bytes = StructToBinary(obj1);
-                                    var objstru1 = BinaryToStruct<TObberaFutAccount>(bytes);
+                                    var byteFutAccount = StructToBinary(objValue);
+                                    var objStruFutAccount = BinaryToStruct<TObberaFutAccount>(byteFutAccount);
                                     strFlagValue = string.Format("{0}-{1}-{2}-{3}-{4}-{5}",
-                                        enc.GetString(objstru1.abyType.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru1.abyBroker.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru1.abyIBCode.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru1.abyAcno.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru1.abySubAcno.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru1.abyReserve.abyByte).Replace("\0", " "));
+                                        enc.GetString(objStruFutAccount.abyType.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruFutAccount.abyBroker.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruFutAccount.abyIBCode.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruFutAccount.abyAcno.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruFutAccount.abySubAcno.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruFutAccount.abyReserve.abyByte).Replace("\0", " "));
                                     break;
                                 case "TObberaDate":
-                                    var byteDate = StructToBinary(obj1);
+                                    var byteDate = StructToBinary(objValue);
                                     var objStruDate = BinaryToStruct<TObberaDate>(byteDate);
                                     strFlagValue = string.Format("{0}/{1}/{2}",
                                         IPAddress.NetworkToHostOrder((short)objStruDate.ushtYear),
                                         objStruDate.bytMon, objStruDate.bytDay);
                                     break;
                                 case "TObberaTime":
-                                    var byteTime = StructToBinary(obj1);
+                                    var byteTime = StructToBinary(objValue);
                                     var objStruTime = BinaryToStruct<TObberaTime>(byteTime);
                                     strFlagValue = string.Format("{0}:{1}:{2}.{3}", objStruTime.bytHour,
                                         objStruTime.bytMin, objStruTime.bytSec,
                                         IPAddress.NetworkToHostOrder((short)objStruTime.ushtMSec));
                                     break;
                                 case "Byte[]":
-                                    var abyreserve = (byte[])obj1;
-                                    strFlagValue = enc.GetString(abyreserve).Replace("\0", "");
+                                    var abyReserve = (byte[])objValue;
+                                    strFlagValue = enc.GetString(abyReserve).Replace("\0", "");
                                     break;
                                 case "TObberaIDAccount":
-                                    var bytes1 = StructToBinary(obj1);
-                                    var objstru3 = BinaryToStruct<TObberaIDAccount>(bytes1);
+                                    var byteIDAccount = StructToBinary(objValue);
+                                    var objStruIDAccount = BinaryToStruct<TObberaIDAccount>(byteIDAccount);
                                     strFlagValue = string.Format("{0}-{1}-{2}",
-                                        enc.GetString(objstru3.abyType.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru3.abyIDCode.abyByte).Replace("\0", " "),
-                                        enc.GetString(objstru3.abyReserve.abyByte).Replace("\0", " "));
+                                        enc.GetString(objStruIDAccount.abyType.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruIDAccount.abyIDCode.abyByte).Replace("\0", " "),
+                                        enc.GetString(objStruIDAccount.abyReserve.abyByte).Replace("\0", " "));
                                     break;
                                 case "TObberaDateTime":
-                                    var byte1 = StructToBinary(obj1);
-                                    var objstru5 = BinaryToStruct<TObberaDateTime>(byte1);
+                                    var byteDateTime = StructToBinary(objValue);
+                                    var objStruDateTime = BinaryToStruct<TObberaDateTime>(byteDateTime);
                                     strFlagValue = string.Format("{0}/{1}/{2} {3}:{4}:{5}.{6}",
-                                        IPAddress.NetworkToHostOrder((short)objstru5.struDate.ushtYear),
-                                        objstru5.struDate.bytMon, objstru5.struDate.bytDay,
-                                        objstru5.struTime.bytHour, objstru5.struTime.bytMin,
-                                        objstru5.struTime.bytSec,
-                                        IPAddress.NetworkToHostOrder((short)objstru5.struTime.ushtMSec));
+                                        IPAddress.NetworkToHostOrder((short)objStruDateTime.struDate.ushtYear),
+                                        objStruDateTime.struDate.bytMon, objStruDateTime.struDate.bytDay,
+                                        objStruDateTime.struTime.bytHour, objStruDateTime.struTime.bytMin,
+                                        objStruDateTime.struTime.bytSec,
+                                        IPAddress.NetworkToHostOrder((short)objStruDateTime.struTime.ushtMSec));
                                     break;
                                 default:
                                     strFlagValue = "";
@@ -1091,7 +1089,6 @@ namespace SolviMex
                 }
                 catch (Exception ex)
                 {
-                    var x = ex.Message;
                 }
 
                 strBld.Append("\n");
