@@ -202,7 +202,7 @@ namespace SolviMex
         public string ToSimplified(String source)
         {
             String target = new String(' ', source.Length);
-            int tmp = LCMapString(LocaleSystemDefault, LCMAP_SIMPLIFIED_CHINESE, source, source.Length, target, source.Length);
+            LCMapString(LocaleSystemDefault, LCMAP_SIMPLIFIED_CHINESE, source, source.Length, target, source.Length);
             return target;
         }
 
@@ -214,7 +214,7 @@ namespace SolviMex
         public string ToTraditional(String source)
         {
             String target = new String(' ', source.Length);
-            int tmp = LCMapString(LocaleSystemDefault, LCMAP_TRADITIONAL_CHINESE, source, source.Length, target, source.Length);
+            LCMapString(LocaleSystemDefault, LCMAP_TRADITIONAL_CHINESE, source, source.Length, target, source.Length);
             return target;
         }
 

@@ -5,21 +5,21 @@ namespace SolviMex
 {
     public static class RNG //RDG General Classes
     {
-        static RNGCryptoServiceProvider rngp = new();
-        static byte[] rb = new byte[4];
+        static RNGCryptoServiceProvider rngProvider = new();
+        static byte[] abyRandom = new byte[4];
 
         public static int Next()
         {
-            rngp.GetBytes(rb);
-            var value = BitConverter.ToInt32(rb, 0);
+            rngProvider.GetBytes(abyRandom);
+            var value = BitConverter.ToInt32(abyRandom, 0);
             if (value < 0) value = -value;
             return value;
         }
 
         public static int Next(int max)
         {
-            rngp.GetBytes(rb);
-            var value = BitConverter.ToInt32(rb, 0);
+            rngProvider.GetBytes(abyRandom);
+            var value = BitConverter.ToInt32(abyRandom, 0);
             // Gives 0 to max inclusive. Next(5) yields 0..5, and Next(2, 5) yields 2..5.
             value %= (max + 1);
             if (value < 0) value = -value;

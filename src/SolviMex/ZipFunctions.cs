@@ -7,13 +7,11 @@ namespace SolviMex
     {
         public static byte[] CompressByteArray(byte[] abySendData)
         {
-            abySendData = new ObberaZlib.Zlib().compressByteArray(abySendData);
-            return abySendData;
+            return new ObberaZlib.Zlib().compressByteArray(abySendData);
         }
         public static byte[] DeCompressByteArray(byte[] abySendData)
         {
-            abySendData = new ObberaZlib.Zlib().decompressByteArray(abySendData);
-            return abySendData;
+            return new ObberaZlib.Zlib().decompressByteArray(abySendData);
         }
         public static bool CompressFile(string InFileName, string OutFilename)
         {
