@@ -275,33 +275,33 @@ namespace BusinessLogicLayer
         internal static bool RegisterModule(string key, Func<T> creater, RegisterMode registerMode = RegisterMode.AlwaysRegister,
                                    IConfiguration? configuration = null)
         {
-            if (registerMode == RegisterMode.AlwaysRegister || !Multiple.TryGetValue(key, out var l1))
+            if (registerMode == RegisterMode.AlwaysRegister || !Multiple.TryGetValue(key, out _))
             {
-                Lazy<T> l = new(() =>
+                Lazy<T> lazyModule = new(() =>
                 {
-                    var t = creater();
+                    var module = creater();
                     if (configuration == null)
                     {
-                        t.Ini(LogicHandle.Instance.Configuration!);
+                        module.Ini(LogicHandle.Instance.Configuration!);
                     }
                     else
                     {
-                        t.Ini(configuration);
+                        module.Ini(configuration);
                     }
-                    return t;
+                    return module;
                 }, System.Threading.LazyThreadSafetyMode.ExecutionAndPublication);
 
                 if (string.IsNullOrWhiteSpace(key))
                 {
-                    _Instance = l;
+                    _Instance = lazyModule;
                 }
 
                 if (registerMode == RegisterMode.AlwaysRegister)
                 {
-                    Multiple[key] = l;
+                    Multiple[key] = lazyModule;
                     return true;
                 }
-                return Multiple.TryAdd(key, l);
+                return Multiple.TryAdd(key, lazyModule);
             }
 
             return false;
@@ -352,14 +352,14 @@ namespace NX_LiteShareLibrary
 
         public async Task<(TItem, TReceive)> WaitForReceive(TKey key, TItem item, CancellationToken cancellationToken, bool exceptionMode)
         {
-            var r = Dic.Execute(x =>
+            var pair = Dic.Execute(x =>
             {
-                if (!x.TryGetValue(key, out var r) || (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted))
+                if (!x.TryGetValue(key, out var pair) || (pair.Item.Task.IsCompleted && pair.Receive.Task.IsCompleted))
                 {
-                    r = new();
-                    x[key] = r;
+                    pair = new();
+                    x[key] = pair;
                 }
-                return r;
+                return pair;
             });
 
             CancellationTokenSource? cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -370,36 +370,36 @@ namespace NX_LiteShareLibrary
             }
             cts.Token.Register(() =>
             {
-                if (!r.Receive.Task.IsCompleted)
+                if (!pair.Receive.Task.IsCompleted)
                 {
                     if (exceptionMode)
                     {
-                        r.Receive.TrySetException(new OperationCanceledException($"等待Receive超時 [{Timeout}]"));
+                        pair.Receive.TrySetException(new OperationCanceledException($"等待Receive超時 [{Timeout}]"));
                     }
                     else
                     {
-                        r.Receive.TrySetResult(default);
+                        pair.Receive.TrySetResult(default);
                     }
                 }
 
-                if (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted)
+                if (pair.Item.Task.IsCompleted && pair.Receive.Task.IsCompleted)
                 {
-                    Dic.Execute(x => x.TryGetValue(key, out var c) && c == r && x.Remove(key));
+                    Dic.Execute(x => x.TryGetValue(key, out var c) && c == pair && x.Remove(key));
                 }
 
             });
-            if (!r.Item.Task.IsCompleted)
+            if (!pair.Item.Task.IsCompleted)
             {
-                r.Item.TrySetResult(item);
+                pair.Item.TrySetResult(item);
             }
-            else if (r.Item.Task.Exception != null)
+            else if (pair.Item.Task.Exception != null)
             {
-                throw r.Item.Task.Exception;
+                throw pair.Item.Task.Exception;
             }
 
-            var item1 = await r.Item.Task;
-            var item2 = await r.Receive.Task;
-            return (item1, item2!);
+            var sentItem = await pair.Item.Task;
+            var received = await pair.Receive.Task;
+            return (sentItem, received!);
         }
 
         public void Receive(TKey key, TReceive receive)
@@ -416,14 +416,14 @@ namespace NX_LiteShareLibrary
         {
             try
             {
-                var r = Dic.Execute(x =>
+                var pair = Dic.Execute(x =>
                 {
-                    if (!x.TryGetValue(key, out var r) || (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted))
+                    if (!x.TryGetValue(key, out var pair) || (pair.Item.Task.IsCompleted && pair.Receive.Task.IsCompleted))
                     {
-                        r = new();
-                        x[key] = r;
+                        pair = new();
+                        x[key] = pair;
                     }
-                    return r;
+                    return pair;
                 });
                 CancellationTokenSource? cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
@@ -436,27 +436,27 @@ namespace NX_LiteShareLibrary
 
                 cts.Token.Register(() =>
                 {
-                    if (!r.Item.Task.IsCompleted)
+                    if (!pair.Item.Task.IsCompleted)
                     {
                         if (exceptionMode)
                         {
-                            r.Item.TrySetException(new OperationCanceledException($"等待Item超時 [{Timeout}]"));
+                            pair.Item.TrySetException(new OperationCanceledException($"等待Item超時 [{Timeout}]"));
                         }
                         else
                         {
-                            r.Item.TrySetResult(default);
+                            pair.Item.TrySetResult(default);
                         }
                     }
 
-                    if (r.Item.Task.IsCompleted && r.Receive.Task.IsCompleted)
+                    if (pair.Item.Task.IsCompleted && pair.Receive.Task.IsCompleted)
                     {
-                        Dic.Execute(x => x.TryGetValue(key, out var c) && c == r && x.Remove(key));
+                        Dic.Execute(x => x.TryGetValue(key, out var c) && c == pair && x.Remove(key));
                     }
 
                 });
-                if (!r.Receive.Task.IsCompleted)
+                if (!pair.Receive.Task.IsCompleted)
                 {
-                    r.Receive.TrySetResult(receive);
+                    pair.Receive.TrySetResult(receive);
                 }
             }
             catch (Exception e)
@@ -578,8 +578,8 @@ namespace NX_LiteShareLibrary.Extension
 
         public static string GetIPAddress()
         {
-            var rr = tryGetIP();
-            if (string.IsNullOrWhiteSpace(rr))
+            var ip = tryGetIP();
+            if (string.IsNullOrWhiteSpace(ip))
             {
                 Task.Run(async () =>
                 {
@@ -589,12 +589,12 @@ namespace NX_LiteShareLibrary.Extension
                         await Task.Delay(30 * 1000);
                         try
                         {
-                            var rr = tryGetIP();
-                            if (!string.IsNullOrWhiteSpace(rr))
+                            var ip = tryGetIP();
+                            if (!string.IsNullOrWhiteSpace(ip))
                             {
-                                localIPAddress = rr;
-                                _localIPAddressCompletionSource.TrySetResult(rr);
-                                global::JalsaZo.Extension.Extension.Log(Microsoft.Extensions.Logging.LogLevel.Information, $"重取IP成功! [{rr}]");
+                                localIPAddress = ip;
+                                _localIPAddressCompletionSource.TrySetResult(ip);
+                                global::JalsaZo.Extension.Extension.Log(Microsoft.Extensions.Logging.LogLevel.Information, $"重取IP成功! [{ip}]");
                                 break;
                             }
 
@@ -609,9 +609,9 @@ namespace NX_LiteShareLibrary.Extension
             }
             else
             {
-                _localIPAddressCompletionSource.TrySetResult(rr);
+                _localIPAddressCompletionSource.TrySetResult(ip);
             }
-            return rr;
+            return ip;
         }
 
         internal static string tryGetIP()
