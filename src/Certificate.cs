@@ -10,8 +10,8 @@ public static class Certificate
             try
             {
 
-                using var token = new System.Threading.CancellationTokenSource(millisecondsDelay);
-                token.Token.Register(() =>
+                using var cts = new System.Threading.CancellationTokenSource(millisecondsDelay);
+                cts.Token.Register(() =>
                 {
                     if (!task.Task.IsCompleted)
                     {
@@ -39,7 +39,7 @@ public static class Certificate
                 };
 
                 var httpClient = new HttpClient(handler);
-                var response = await httpClient.GetAsync(url);
+                await httpClient.GetAsync(url);
                 task.TrySetResult("");
             }
             catch (HttpRequestException ex)
@@ -65,8 +65,8 @@ public static class Certificate
             try
             {
 
-                using var token = new System.Threading.CancellationTokenSource(millisecondsDelay);
-                token.Token.Register(() =>
+                using var cts = new System.Threading.CancellationTokenSource(millisecondsDelay);
+                cts.Token.Register(() =>
                 {
                     if (!task.Task.IsCompleted)
                     {
@@ -98,7 +98,7 @@ public static class Certificate
                 var uri = new Uri(domain);
                 var msg = new HttpRequestMessage(HttpMethod.Get, host);
                 msg.Headers.Host = uri.Host;
-                await httpClient.SendAsync(msg, token.Token);
+                await httpClient.SendAsync(msg, cts.Token);
                 task.TrySetResult("");
             }
             catch (HttpRequestException ex)

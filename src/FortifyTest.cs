@@ -13,10 +13,10 @@ public static class FortifyTest
             
             try
             {
-                var t = Activator.CreateInstance(type);
-                if (t is IFortifyTest r)
+                var instance = Activator.CreateInstance(type);
+                if (instance is IFortifyTest fortifyTest)
                 {
-                    await r.RunTest();
+                    await fortifyTest.RunTest();
                     print?.Invoke($"[{type.FullName}] Fortify檢驗完成");
                 }
             }

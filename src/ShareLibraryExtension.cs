@@ -83,15 +83,15 @@ public static class ShareLibraryExtension
 
         if (IntPtr.Size == 8)
         {
-            var d1 = (ulong*)replacement.MethodHandle.Value.ToPointer() + 1;
-            var i1 = (ulong*)original.MethodHandle.Value.ToPointer() + 1;
-            *i1 = *d1;
+            var pReplacement = (ulong*)replacement.MethodHandle.Value.ToPointer() + 1;
+            var pOriginal = (ulong*)original.MethodHandle.Value.ToPointer() + 1;
+            *pOriginal = *pReplacement;
         }
         else
         {
-            var d1 = (uint*)replacement.MethodHandle.Value.ToPointer() + 1;
-            var i1 = (uint*)original.MethodHandle.Value.ToPointer() + 1;
-            *i1 = *d1;
+            var pReplacement = (uint*)replacement.MethodHandle.Value.ToPointer() + 1;
+            var pOriginal = (uint*)original.MethodHandle.Value.ToPointer() + 1;
+            *pOriginal = *pReplacement;
         }
     }
 
@@ -105,9 +105,9 @@ public static class ShareLibraryExtension
                 {
                     Assembly.LoadFrom(file);
                 }
-                catch (Exception e3)
+                catch (Exception loadException)
                 {
-                    System.Ex.FortifyEmpty(e3);
+                    System.Ex.FortifyEmpty(loadException);
                 }
             }
         }
@@ -462,10 +462,9 @@ public static class ShareLibraryExtension
 
     public static unsafe void Copy(this byte[] srcArray, long srcStartIndex, long srclength, byte[] dstArray, long dstStartIndex)
     {
-        fixed (byte* ptr = srcArray, ptr2 = dstArray)
+        fixed (byte* pSrc = srcArray, pDst = dstArray)
         {
-            var ptr4 = ptr2 + dstStartIndex;
-            Buffer.MemoryCopy(ptr + srcStartIndex, ptr4, srclength, srclength);
+            Buffer.MemoryCopy(pSrc + srcStartIndex, pDst + dstStartIndex, srclength, srclength);
         }
     }
     public static string InternString(this string value)

@@ -15,9 +15,7 @@ public sealed class Fix
 
         var div = r % diff;
 
-        int tar = min + (int)(div);
-
-        return tar;
+        return min + (int)div;
     }
 
     public static void SafeExecute(Action action)

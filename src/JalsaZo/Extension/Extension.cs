@@ -30,7 +30,7 @@ public static class Extension
     public static void AddEasyLog(Action<DateTime, LogLevel, string, string, string> easyLog)
     {
         if (LoggerInstance is not null)
-            LoggerInstance.EasyLog += (p1, p2, p3, p4, p5) => easyLog?.Invoke(p1, p2, p3, p4, p5);
+            LoggerInstance.EasyLog += (dateTime, level, functionName, ip, message) => easyLog?.Invoke(dateTime, level, functionName, ip, message);
     }
     public static bool IsEnable(this LogLevel logLevel) => LoggerInstance?.IsEnable(logLevel) ?? false;
 

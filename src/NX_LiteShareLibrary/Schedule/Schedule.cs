@@ -191,21 +191,21 @@ namespace NX_LiteShareLibrary.Schedule
         /// <returns>工作的CancellationTokenSource</returns>
         public static CancellationTokenSource CreateAtTimePerDaySchedule(string scheduleName, TimeSpan[] times, AsyncAction action, CancellationToken token = default(CancellationToken), LogLevel? logLevel = default(LogLevel?), bool waitExcute = false)
         {
-            List<TimeSpan> sort = times.OrderBy((TimeSpan x) => x.Ticks).ToList<TimeSpan>();
+            List<TimeSpan> sort = times.OrderBy(x => x.Ticks).ToList();
             IEnumerable<DateTime> atTimesPerDay()
             {
-                DateTime now=DateTime.Now.Date;
+                DateTime day=DateTime.Now.Date;
                 while (true)
                 {
-                    foreach (var t in sort)
+                    foreach (var time in sort)
                     {
-                        var n= now+t;
-                        if (n>DateTime.Now)
+                        var runTime= day+time;
+                        if (runTime>DateTime.Now)
                         {
-                            yield return n;
+                            yield return runTime;
                         }
                     }
-                    now=now.AddDays(1);
+                    day=day.AddDays(1);
                 }
             }
             return Schedule.CreateSchedule(scheduleName, atTimesPerDay(), action, false, token, logLevel, waitExcute);

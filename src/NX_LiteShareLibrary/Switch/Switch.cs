@@ -99,7 +99,7 @@ namespace NX_LiteShareLibrary.Switch
 
         void OnCreateClientSuccess(Handle handle)
         {
-            var r = CurrentHandle.Execute(x =>
+            var change = CurrentHandle.Execute(x =>
             {
                 if (x is null || x?.CanUse != true)
                 {
@@ -111,14 +111,14 @@ namespace NX_LiteShareLibrary.Switch
                 }
                 return (false, default(TClient));
             });
-            if (r.Item1)
+            if (change.Item1)
             {
-                OnCurrentChanged?.Invoke(r.Item2);
+                OnCurrentChanged?.Invoke(change.Item2);
             }
         }
         void OnCheckFail(Handle handle)
         {
-            var r = CurrentHandle.Execute(x =>
+            var change = CurrentHandle.Execute(x =>
             {
                 if (x == handle)
                 {
@@ -130,9 +130,9 @@ namespace NX_LiteShareLibrary.Switch
                 }
                 return (false, default(TClient));
             });
-            if (r.Item1)
+            if (change.Item1)
             {
-                OnCurrentChanged?.Invoke(r.Item2);
+                OnCurrentChanged?.Invoke(change.Item2);
             }
         }
 
